@@ -1,6 +1,5 @@
 using System;
 using Dalladex.AccessConnector.Base;
-using Dalladex.AccessConnector.Controls;
 using System.Runtime.InteropServices;
 
 namespace Dalladex.AccessConnector

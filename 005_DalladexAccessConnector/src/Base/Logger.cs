@@ -60,7 +60,7 @@ namespace Dalladex.AccessConnector.Base
             _logger.RecordMessage(message, severity);
         }
 
-        public void RecordMessage(string message, LogBase.MessageType severity)
+        public void RecordMessage(string message, LogBase.MessageType severity = LogBase.MessageType.Debug)
         {
             _logger.RecordMessage(message, severity);
         }

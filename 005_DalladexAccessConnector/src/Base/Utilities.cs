@@ -9,7 +9,7 @@ using System.Xml;
 namespace Dalladex.AccessConnector.Base
 {
     [ComVisible(false)]
-    public class Utilities
+    public static class Utilities
     {
         /// <summary>
         /// DSX maps to "Dsx", not to its enum name. Values not listed give an empty string.
@@ -91,7 +91,7 @@ namespace Dalladex.AccessConnector.Base
         /// given an inner node. A null node, an empty name or no matching column gives an empty
         /// string.
         /// </summary>
-        public static string GetRecordColumnValue(XmlNode xmlDocument, string columnName)
+        public static string GetRecordColumnValue(this XmlNode xmlDocument, string columnName)
         {
             string columnValue = string.Empty;
 
