@@ -537,8 +537,8 @@ namespace Dalladex.S2Connector
 			}
 			finally
 			{
-				// Close all streams after the call.
-				if (request != null) { request.GetRequestStream().Close(); }
+				// Close the response stream after the call; the request stream was closed once it was
+				// written, and asking for it again after the response throws.
 				if (response != null) { response.GetResponseStream().Close(); }
 			}
 		}

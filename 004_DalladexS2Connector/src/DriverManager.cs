@@ -74,18 +74,18 @@ namespace Dalladex.S2Connector
                 {
                     GetLogger.RecordMessage("ExecuteCommand: Command: " + command, LogBase.MessageType.MessageOnly);
 
-                    // Each call logs in only when no session is held; the finally block logs out,
-                    // so the next call logs in again.
-                    if (_sessionId == 0)
-                        Login();
-
-                    // Reset comes after Login and before loading, so settings and card source
-                    // properties from an earlier call never carry over.
+                    // Reset comes before loading, so settings and card source properties from an
+                    // earlier call never carry over.
                     Reset();
 
                     CommandResult.Command = command;
 
                     LoadSettingsXml(settingsXml);
+
+                    // Each call logs in, with this call's settings, only when no session is held;
+                    // the finally block logs out, so the next call logs in again.
+                    if (_sessionId == 0)
+                        Login();
 
                     // Must follow LoadSettingsXml because the record values are looked up by the
                     // column names in Settings.FieldMappings.
@@ -280,13 +280,13 @@ namespace Dalladex.S2Connector
             if (_logger == null)
                 _logger = new Logger();
 
-            _logger.GetLogger().FileName = Constants.FilenameS2Log;
+            ((FileLog)_logger.GetLogger()).FileName = Constants.FilenameS2Log;
             // The log file goes to the user's temp directory, not beside the assembly.
-            _logger.GetLogger().FileLocation = Path.GetTempPath();
+            ((FileLog)_logger.GetLogger()).FileLocation = Path.GetTempPath();
 
             // With no logger setting the logger keeps its defaults.
             if (!string.IsNullOrEmpty(settings))
-                _logger.GetLogger().Configure(settings);
+                ((FileLog)_logger.GetLogger()).Configure(settings);
         }
 
         /// <summary>
