@@ -570,7 +570,8 @@ namespace Dalladex.BrivoConnector
 
             try
             {
-                string requestURI = "https://" + Constants.WebService + Constants.WebServiceUri;
+                string requestURI = (DriverManager.Instance.WebServiceAddress ?? "https://" + Constants.WebService) +
+                                    Constants.WebServiceUri;
                 // Credentials travel in the query string, escaped so characters such as & or = in
                 // them cannot split the parameters.
                 requestURI = requestURI + "?user=" + Uri.EscapeDataString(DriverManager.Instance.BrivoConnSettings.Username ?? string.Empty);

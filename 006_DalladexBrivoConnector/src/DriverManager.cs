@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using System.Xml;
 using Dalladex.AccessConnector.Base;
-using Dalladex.BrivoConnector.Views;
 
 namespace Dalladex.BrivoConnector
 {
@@ -37,6 +36,12 @@ namespace Dalladex.BrivoConnector
         public List<string> CardSourceDatabaseFields { get; private set; }
         public CommandResult CommandResult;
         public BrivoConnectionSettings BrivoConnSettings = new BrivoConnectionSettings();
+
+        /// <summary>
+        /// Scheme, host and port of the web service from brivo-config.xml; null keeps the
+        /// address in Constants.
+        /// </summary>
+        public string WebServiceAddress { get; private set; }
 
         public static DriverManager Instance
         {
@@ -514,6 +519,11 @@ namespace Dalladex.BrivoConnector
             XmlNode op3 = root.SelectSingleNode("/connector/settings/loggersetting");
             if (op3.InnerText.Length > 0)
                 ConfigureLogger(op3.InnerText);
+
+            // Optional: the web service's scheme, host and port, e.g. "http://127.0.0.1:8612".
+            XmlNode webService = root.SelectSingleNode("/connector/settings/webservice");
+            if (webService != null && webService.InnerText.Length > 0)
+                WebServiceAddress = webService.InnerText;
         }
 
         private void ParseConnAndFieldMappings(XmlReader reader)
