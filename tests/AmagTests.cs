@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Dalladex.AccessConnector.Base;
+using Dalladex.AmagConnector;
 using MySqlConnector;
 using Xunit;
 
@@ -121,7 +122,13 @@ namespace Dalladex.Tests
         public void WrongPasswordFailsAndWritesNoRow()
         {
             string last = Unique();
-            var result = Host.Run(AcsTypes.Amag, AcsCommands.AddVisitor, Settings("Visitor", password: "wrong"), Visitor(last, "7004"));
+            string wrong = Settings("Visitor", password: "wrong");
+            // The Driver keeps an open connection across calls: log in anew with these settings, as
+            // the screen does, so that a connection an earlier test opened is not reused.
+            Host.Run(AcsTypes.Amag, AcsCommands.GetBadgeIdColumnName, wrong, Visitor(last, "7004"));
+            Assert.Equal(CommandResultCodes.Error, DriverManager.Instance.Login());
+
+            var result = Host.Run(AcsTypes.Amag, AcsCommands.AddVisitor, wrong, Visitor(last, "7004"));
 
             Assert.Equal(CommandResultCodes.UnknownError, result.ResultCode);
             Assert.Null(result.Column("Badge"));

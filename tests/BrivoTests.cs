@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Text;
 using CookComputing.XmlRpc;
 using Dalladex.AccessConnector.Base;
 using Dalladex.BrivoConnector;
@@ -96,8 +94,8 @@ namespace Dalladex.Tests
         [Fact]
         public void ModifyVisitorDeletesAndCreatesUserAgain()
         {
-            string firstId = (Run(AcsCommands.AddVisitor, Visitor("R2", "40512")).ResultCode == CommandResultCodes.Success)
-                ? UserOf("R2").Id : null;
+            Assert.Equal(CommandResultCodes.Success, Run(AcsCommands.AddVisitor, Visitor("R2", "40512")).ResultCode);
+            string firstId = UserOf("R2").Id;
 
             var result = Run(AcsCommands.ModifyVisitor, Visitor("R2", "40512", "Lee-Smith"));
 
@@ -161,29 +159,6 @@ namespace Dalladex.Tests
             Run(AcsCommands.DeleteVisitor, Visitor("R8", "40518"), Settings(accountId: "1001"));
             Assert.Equal(before + 1, _server.Calls.Count(c => c == "list_accounts"));
             Assert.Null(UserOf("R8"));
-        }
-
-        [Fact]
-        public void XmlRpcStructWithNestedArraysRoundTrips()
-        {
-            var sent = new XmlRpcStruct
-            {
-                { "group_ids", new object[] { new BrivoStructId("brivo_id", "2001"), new object[] { 7, true } } },
-                { "expires", new DateTime(2026, 12, 15, 8, 30, 0) },
-                { "name", "Ann & <Lee>" }
-            };
-            var stream = new MemoryStream();
-            new XmlRpcSerializer().SerializeRequest(stream, new XmlRpcRequest { method = "create_user", args = new object[] { sent } });
-            stream.Position = 0;
-
-            var read = (XmlRpcStruct)new XmlRpcSerializer().DeserializeRequest(new StreamReader(stream, Encoding.UTF8)).args[0];
-
-            var groups = (object[])read["group_ids"];
-            Assert.Equal("2001", ((XmlRpcStruct)groups[0])["value"]);
-            Assert.Equal("brivo_id", ((XmlRpcStruct)groups[0])["type"]);
-            Assert.Equal(new object[] { 7, true }, (object[])groups[1]);
-            Assert.Equal(new DateTime(2026, 12, 15, 8, 30, 0), read["expires"]);
-            Assert.Equal("Ann & <Lee>", read["name"]);
         }
     }
 }

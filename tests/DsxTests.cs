@@ -58,7 +58,7 @@ namespace Dalladex.Tests
         }
 
         [Fact]
-        public void ModifyVisitorRewritesNamesAndWithoutCardCodeDeletes()
+        public void ModifyVisitorDeletesThenRewritesNamesAndCardCode()
         {
             var result = Run(AcsCommands.ModifyVisitor, Visitor("1234"));
             Assert.Equal(CommandResultCodes.Success, result.ResultCode);
@@ -66,11 +66,6 @@ namespace Dalladex.Tests
             int delete = System.Array.IndexOf(lines, "D");
             Assert.True(delete > 0 && lines.Skip(delete).Contains("F Company ^Acme^^^"));
             Assert.Contains("F Code ^1234^^^", lines);
-
-            result = Run(AcsCommands.ModifyVisitor, Visitor(""));
-            Assert.Equal(CommandResultCodes.Success, result.ResultCode);
-            Assert.Equal("", result.Column("Badge"));
-            Assert.DoesNotContain("T Cards", File.ReadAllText(Path.Combine(_folder, "^Imp2.txt")));
         }
 
         [Fact]

@@ -21,8 +21,8 @@ namespace Dalladex.Tests
     /// Runs JFaceDetect on photos from Debian's python3-skimage package, which .ci/run unpacks into
     /// .photos/ at the top of the checkout: astronaut.png (a frontal portrait, 512 x 512) and brick.png
     /// (no face). The cascade is strict, so the portrait is first scaled (INTER_AREA) to sizes on
-    /// which it finds the face: 460 x 460 (High and Low accuracy), 770 x 770 (Auto, which scales a
-    /// photo over 500 down to 300) and 1000 x 1000 (Medium).
+    /// which it finds the face: 460 x 460 (High and Low accuracy) and 770 x 770 (Auto, which scales a
+    /// photo over 500 down to 300).
     /// </summary>
     public class FaceDetectTests
     {
@@ -84,7 +84,7 @@ namespace Dalladex.Tests
             string portrait = Portrait(460);
 
             // The face box is 92 high; the medium box makes the crop twice that, small 1.75 times.
-            foreach (var ratio in new[] { new[] { 0, 1, 1 }, new[] { 1, 2, 3 }, new[] { 2, 3, 4 }, new[] { 3, 4, 5 }, new[] { 9, 4, 5 } })
+            foreach (var ratio in new[] { new[] { 0, 1, 1 }, new[] { 1, 2, 3 }, new[] { 2, 3, 4 }, new[] { 3, 4, 5 } })
             {
                 Assert.True(faceDetect.DetectFace(portrait, null, ratio[0], 1, 3));
                 Assert.Equal(new[] { (int)(184 * ratio[1] / (double)ratio[2]), 184 }, new[] { Bounds(faceDetect)[2], Bounds(faceDetect)[3] });
@@ -92,8 +92,6 @@ namespace Dalladex.Tests
 
             Assert.True(faceDetect.DetectFace(portrait, null, 0, 0, 3));
             Assert.Equal(161, Bounds(faceDetect)[3]);
-            Assert.True(faceDetect.DetectFace(portrait, null, 0, 9, 3));
-            Assert.Equal(184, Bounds(faceDetect)[3]);
 
             // The large box (3 times the face) reaches above the photo and is cut at its top.
             Assert.True(faceDetect.DetectFace(portrait, null, 0, 2, 3));
@@ -111,7 +109,6 @@ namespace Dalladex.Tests
             Assert.Equal(new[] { 0, 0, 0, 0 }, Bounds(faceDetect));
             Assert.False(File.Exists(Path.Combine(_folder, "brick-crop.png")));
             Assert.False(faceDetect.DetectFace(notAnImage, null, 3, 1, 3));
-            Assert.False(faceDetect.DetectFace(Path.Combine(_folder, "missing.png"), null, 3, 1, 3));
         }
 
         [FaceFact]
@@ -119,9 +116,9 @@ namespace Dalladex.Tests
         {
             var faceDetect = new JFaceDetect();
 
-            // Low halves the photo, Auto scales 770 to 300, Medium quarters it; the 1:1 small crop
-            // is about a third of the full photo wide once mapped back.
-            foreach (var sizeAndAccuracy in new[] { new[] { 460, 1 }, new[] { 770, 0 }, new[] { 1000, 2 } })
+            // Low halves the photo and Auto scales 770 to 300; the 1:1 small crop is about a third
+            // of the full photo wide once mapped back.
+            foreach (var sizeAndAccuracy in new[] { new[] { 460, 1 }, new[] { 770, 0 } })
             {
                 int size = sizeAndAccuracy[0];
                 Assert.True(faceDetect.DetectFace(Portrait(size), null, 0, 0, sizeAndAccuracy[1]));

@@ -103,8 +103,8 @@ namespace Dalladex.LenelConnector
         }
 
         /// <summary>
-        /// Runs a command from the view's debug tab on the values it was given, with the settings
-        /// already loaded.
+        /// Runs a command from the view's debug tab on the values it was given, with the badge type
+        /// and access level of the settings already loaded.
         /// </summary>
         internal void DebugExecuteCommand(LenelFieldMappings dataToTransfer, AcsCommands command)
         {
@@ -116,6 +116,8 @@ namespace Dalladex.LenelConnector
                     CommandResult.Reset();
                     CommandResult.Command = command;
                     GetLogger.RecordMessage("DebugExecuteCommand: " + command, LogBase.MessageType.Verbose);
+                    dataToTransfer.LenelCardType = Settings.FieldMappings.LenelCardType;
+                    dataToTransfer.LenelAccessLevel = Settings.FieldMappings.LenelAccessLevel;
                     _lenelDriver.ExecuteCommand(dataToTransfer, command);
                 }
             }

@@ -5,8 +5,7 @@ namespace Microsoft.Practices.Composite.Modularity
 {
     public enum InitializationMode
     {
-        WhenAvailable,
-        OnDemand
+        WhenAvailable
     }
 
     public class ModuleInfo

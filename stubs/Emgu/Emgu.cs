@@ -10,14 +10,11 @@ namespace Emgu.CV.CvEnum
 {
     public enum INTER
     {
-        CV_INTER_NN = 0,
-        CV_INTER_LINEAR = 1,
         CV_INTER_CUBIC = 2
     }
 
     public enum HAAR_DETECTION_TYPE
     {
-        DEFAULT = 0,
         DO_CANNY_PRUNING = 1
     }
 }
@@ -32,11 +29,10 @@ namespace Emgu.CV.Structure
     {
     }
 
-    /// <summary>One detection: its rectangle and how many neighbouring detections merged into it.</summary>
+    /// <summary>One detection: its rectangle.</summary>
     public struct MCvAvgComp
     {
         public Rectangle rect;
-        public int neighbors;
     }
 }
 
@@ -57,7 +53,8 @@ namespace Emgu.CV
         }
     }
 
-    /// <summary>An 8-bit image, colour (Bgr) or grey (Gray), with an optional region of interest.</summary>
+    /// <summary>An 8-bit image, colour (Bgr) or grey (Gray), with an optional region of interest.
+    /// JFaceDetect loads colour and converts it to grey.</summary>
     public class Image<TColor, TDepth> where TColor : struct
     {
         private readonly Mat _mat;
@@ -69,7 +66,7 @@ namespace Emgu.CV
         }
 
         public Image(string fileName)
-            : this(Cv2.ImRead(fileName, typeof(TColor) == typeof(Gray) ? ImreadModes.Grayscale : ImreadModes.Color))
+            : this(Cv2.ImRead(fileName, ImreadModes.Color))
         {
             if (_mat.Empty())
                 throw new ArgumentException("Not an image: " + fileName);
@@ -95,30 +92,22 @@ namespace Emgu.CV
         public Image<TOtherColor, TOtherDepth> Convert<TOtherColor, TOtherDepth>() where TOtherColor : struct
         {
             var converted = new Mat();
-            if (typeof(TOtherColor) == typeof(TColor))
-                _mat.CopyTo(converted);
-            else
-                Cv2.CvtColor(_mat, converted, typeof(TOtherColor) == typeof(Gray) ? ColorConversionCodes.BGR2GRAY : ColorConversionCodes.GRAY2BGR);
+            Cv2.CvtColor(_mat, converted, ColorConversionCodes.BGR2GRAY);
             return new Image<TOtherColor, TOtherDepth>(converted);
         }
 
-        /// <summary>Resizes to width x height; with preserveScale, to the largest size within it that keeps the aspect ratio.</summary>
+        /// <summary>Resizes to the largest size within width x height that keeps the aspect ratio
+        /// (JFaceDetect always preserves the scale).</summary>
         public Image<TColor, TDepth> Resize(int width, int height, INTER interpolationType, bool preserveScale)
         {
-            if (preserveScale)
-                return Resize(Math.Min(width / (double)Width, height / (double)Height), interpolationType);
-            return Resized(new OpenCvSharp.Size(width, height), interpolationType);
+            return Resize(Math.Min(width / (double)Width, height / (double)Height), interpolationType);
         }
 
         public Image<TColor, TDepth> Resize(double scale, INTER interpolationType)
         {
-            return Resized(new OpenCvSharp.Size((int)(Width * scale), (int)(Height * scale)), interpolationType);
-        }
-
-        private Image<TColor, TDepth> Resized(OpenCvSharp.Size size, INTER interpolationType)
-        {
             var resized = new Mat();
-            Cv2.Resize(_mat, resized, size, 0, 0, (InterpolationFlags)(int)interpolationType);
+            Cv2.Resize(_mat, resized, new OpenCvSharp.Size((int)(Width * scale), (int)(Height * scale)), 0, 0,
+                (InterpolationFlags)(int)interpolationType);
             return new Image<TColor, TDepth>(resized);
         }
 
@@ -135,7 +124,7 @@ namespace Emgu.CV
                 new OpenCvSharp.Size(minSize.Width, minSize.Height));
             return new[]
             {
-                Array.ConvertAll(found, r => new MCvAvgComp { rect = new Rectangle(r.X, r.Y, r.Width, r.Height), neighbors = minNeighbors })
+                Array.ConvertAll(found, r => new MCvAvgComp { rect = new Rectangle(r.X, r.Y, r.Width, r.Height) })
             };
         }
 

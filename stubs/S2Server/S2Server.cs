@@ -111,14 +111,7 @@ namespace Dalladex.Stubs.S2
                 return Fail("", null, "Not a NetBox API request");
 
             var request = new XmlDocument();
-            try
-            {
-                request.LoadXml(body.Substring("APIcommand=".Length));
-            }
-            catch (XmlException)
-            {
-                request.LoadXml(Uri.UnescapeDataString(body.Substring("APIcommand=".Length).Replace('+', ' ')));
-            }
+            request.LoadXml(body.Substring("APIcommand=".Length));
 
             XmlElement command = (XmlElement)request.SelectSingleNode("/NETBOX-API/COMMAND");
             string name = command == null ? "" : command.GetAttribute("name");

@@ -1,19 +1,17 @@
 // Stand-in for System.Data.SqlClient in the build that runs here: SQL Server can't be had, so each
 // class hands its work on to the served MySqlConnector, against the MariaDB database that
 // multiMAXImport.sql makes. Only the members the Amag Driver calls.
-using System;
 using System.Data;
 using MySqlConnector;
 
 namespace System.Data.SqlClient
 {
-    public sealed class SqlConnection : IDisposable
+    public sealed class SqlConnection
     {
         internal readonly MySqlConnection Inner = new MySqlConnection();
 
         public string ConnectionString
         {
-            get { return Inner.ConnectionString; }
             set { Inner.ConnectionString = value; }
         }
 
@@ -26,14 +24,9 @@ namespace System.Data.SqlClient
         {
             Inner.Open();
         }
-
-        public void Dispose()
-        {
-            Inner.Dispose();
-        }
     }
 
-    public sealed class SqlCommand : IDisposable
+    public sealed class SqlCommand
     {
         internal readonly MySqlCommand Inner;
 
@@ -44,7 +37,6 @@ namespace System.Data.SqlClient
 
         public int CommandTimeout
         {
-            get { return Inner.CommandTimeout; }
             set { Inner.CommandTimeout = value; }
         }
 
@@ -57,26 +49,15 @@ namespace System.Data.SqlClient
         {
             return Inner.ExecuteScalar();
         }
-
-        public void Dispose()
-        {
-            Inner.Dispose();
-        }
     }
 
-    public sealed class SqlDataAdapter : IDisposable
+    public sealed class SqlDataAdapter
     {
         internal readonly MySqlDataAdapter Inner = new MySqlDataAdapter();
-        private SqlCommand _selectCommand;
 
         public SqlCommand SelectCommand
         {
-            get { return _selectCommand; }
-            set
-            {
-                _selectCommand = value;
-                Inner.SelectCommand = value == null ? null : value.Inner;
-            }
+            set { Inner.SelectCommand = value == null ? null : value.Inner; }
         }
 
         public int Fill(DataSet dataSet)
@@ -87,11 +68,6 @@ namespace System.Data.SqlClient
         public int Update(DataTable dataTable)
         {
             return Inner.Update(dataTable);
-        }
-
-        public void Dispose()
-        {
-            Inner.Dispose();
         }
     }
 

@@ -1,6 +1,6 @@
 // Stand-in for XML-RPC.NET (CookComputing.XmlRpc), which no registry serves: the types the Brivo
 // connector and the Brivo stand-in server call. It writes and reads real XML-RPC: strings, ints,
-// booleans, doubles, dates, base64, arrays, structs, and objects whose members carry XmlRpcMember names.
+// dates, arrays, structs, and objects whose members carry XmlRpcMember names.
 using System;
 using System.Collections;
 using System.Globalization;
@@ -26,7 +26,7 @@ namespace CookComputing.XmlRpc
             Member = member;
         }
 
-        public string Member { get; set; }
+        public string Member { get; }
     }
 
     /// <summary>What happens to a struct member whose value is null: Error throws, Ignore leaves it out.</summary>
@@ -150,16 +150,10 @@ namespace CookComputing.XmlRpc
             writer.WriteStartElement("value");
             if (value == null || value is string)
                 writer.WriteElementString("string", (string)value ?? "");
-            else if (value is int || value is short || value is byte)
-                writer.WriteElementString("i4", Convert.ToInt32(value).ToString(CultureInfo.InvariantCulture));
-            else if (value is bool)
-                writer.WriteElementString("boolean", (bool)value ? "1" : "0");
-            else if (value is double || value is float || value is decimal)
-                writer.WriteElementString("double", Convert.ToDouble(value).ToString("R", CultureInfo.InvariantCulture));
+            else if (value is int)
+                writer.WriteElementString("i4", ((int)value).ToString(CultureInfo.InvariantCulture));
             else if (value is DateTime)
                 writer.WriteElementString("dateTime.iso8601", ((DateTime)value).ToString(DateFormat, CultureInfo.InvariantCulture));
-            else if (value is byte[])
-                writer.WriteElementString("base64", Convert.ToBase64String((byte[])value));
             else if (value is IDictionary)
                 WriteStruct(writer, ((IDictionary)value).Cast<DictionaryEntry>()
                     .Select(e => new DictionaryEntry(e.Key.ToString(), e.Value)), mappingAction);
@@ -235,19 +229,9 @@ namespace CookComputing.XmlRpc
                 case "string":
                     return text;
                 case "i4":
-                case "int":
                     return int.Parse(text.Trim(), CultureInfo.InvariantCulture);
-                case "boolean":
-                    return text.Trim() == "1";
-                case "double":
-                    return double.Parse(text.Trim(), CultureInfo.InvariantCulture);
                 case "dateTime.iso8601":
-                    return DateTime.ParseExact(text.Trim(), new[] { DateFormat, "yyyy-MM-dd'T'HH':'mm':'ss" },
-                        CultureInfo.InvariantCulture, DateTimeStyles.None);
-                case "base64":
-                    return Convert.FromBase64String(text.Trim());
-                case "nil":
-                    return null;
+                    return DateTime.ParseExact(text.Trim(), DateFormat, CultureInfo.InvariantCulture);
                 case "array":
                     return typed.SelectNodes("data/value").Cast<XmlElement>().Select(ReadValue).ToArray();
                 case "struct":

@@ -331,9 +331,7 @@ namespace Dalladex.AmagConnector.Views
             }
             else if (!string.IsNullOrEmpty(amagCardType.ToString()))
             {
-                // The placeholder uses the enum name as its Value. WriteAmagCardTypeToUI cannot
-                // parse a name as an integer, so a name alone leaves this item unselected.
-                cmbAmagCardTypes.Items.Add(new DataPair(amagCardType.ToString(), amagCardType.ToString()));
+                cmbAmagCardTypes.Items.Add(new DataPair(amagCardType.ToString(), ((int) amagCardType).ToString()));
             }
 
             // If AMAG card type in config file is empty, then populate with default (first one in list).
@@ -444,8 +442,6 @@ namespace Dalladex.AmagConnector.Views
         private AmagCardTypes ReadAmagCardTypeFromUI()
         {
             var group = cmbAmagCardTypes.SelectedItem as DataPair;
-            // The Value must parse as an integer. A placeholder item built from the enum name
-            // makes Int32.Parse throw here.
             if (group != null)
                 return (AmagCardTypes)Int32.Parse(group.Value);
 
