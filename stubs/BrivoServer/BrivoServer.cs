@@ -38,14 +38,14 @@ namespace Dalladex.Stubs.Brivo
         public List<User> Users = new List<User>();
     }
 
-    public class BrivoServer
+    public class BrivoServer : LocalHttpServer
     {
-        private readonly HttpListener _listener = new HttpListener();
         private readonly string _user;
         private readonly string _password;
         private int _lastUserId = 5000;
 
         public BrivoServer(int port, string seedXml)
+            : base(port)
         {
             var seed = new XmlDocument();
             seed.LoadXml(seedXml);
@@ -64,7 +64,6 @@ namespace Dalladex.Stubs.Brivo
                 });
             }
             Calls = new List<string>();
-            _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
         }
 
         public List<Account> Accounts { get; private set; }
@@ -84,46 +83,24 @@ namespace Dalladex.Stubs.Brivo
             System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
         }
 
-        public void Start()
+        protected override byte[] Respond(HttpListenerRequest request)
         {
-            _listener.Start();
-            _listener.BeginGetContext(OnRequest, null);
-        }
-
-        public void Stop()
-        {
-            _listener.Close();
-        }
-
-        private void OnRequest(IAsyncResult asyncResult)
-        {
-            HttpListenerContext context;
-            try
-            {
-                context = _listener.EndGetContext(asyncResult);
-                _listener.BeginGetContext(OnRequest, null);
-            }
-            catch (Exception)
-            {
-                return; // stopped
-            }
-
             var serializer = new XmlRpcSerializer();
             var body = new MemoryStream();
             try
             {
-                XmlRpcRequest request;
-                using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
-                    request = serializer.DeserializeRequest(reader);
+                XmlRpcRequest call;
+                using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
+                    call = serializer.DeserializeRequest(reader);
 
                 object result;
                 lock (Accounts)
                 {
-                    Calls.Add(request.method);
-                    if (context.Request.Url.AbsolutePath != "/sso/xml-rpc" ||
-                        context.Request.QueryString["user"] != _user || context.Request.QueryString["pass"] != _password)
+                    Calls.Add(call.method);
+                    if (request.Url.AbsolutePath != "/sso/xml-rpc" ||
+                        request.QueryString["user"] != _user || request.QueryString["pass"] != _password)
                         throw new XmlRpcFaultException(401, "Invalid user name or password");
-                    result = Call(request.method, request.args);
+                    result = Call(call.method, call.args);
                 }
                 serializer.SerializeResponse(body, new XmlRpcResponse { retVal = result });
             }
@@ -136,10 +113,7 @@ namespace Dalladex.Stubs.Brivo
                 serializer.SerializeFaultResponse(body, new XmlRpcFaultException(500, e.Message));
             }
 
-            context.Response.ContentType = "text/xml";
-            context.Response.ContentLength64 = body.Length;
-            context.Response.OutputStream.Write(body.ToArray(), 0, (int)body.Length);
-            context.Response.Close();
+            return body.ToArray();
         }
 
         private object Call(string method, object[] args)

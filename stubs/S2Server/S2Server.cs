@@ -20,12 +20,11 @@ namespace Dalladex.Stubs.S2
         public List<Dictionary<string, string>> Credentials = new List<Dictionary<string, string>>();
     }
 
-    public class S2Server
+    public class S2Server : LocalHttpServer
     {
         private static readonly string[] PersonFields = { "LASTNAME", "FIRSTNAME", "MIDDLENAME", "EXPDATE", "ACTDATE" };
         private static readonly string[] CredentialFields = { "ENCODEDNUM", "HOTSTAMP", "CARDFORMAT" };
 
-        private readonly HttpListener _listener = new HttpListener();
         private readonly string _user;
         private readonly string _password;
         private readonly List<string> _accessLevels;
@@ -36,12 +35,12 @@ namespace Dalladex.Stubs.S2
         private int _lastPersonId;
 
         public S2Server(int port, string user, string password, IEnumerable<string> accessLevels, IEnumerable<string> cardFormats)
+            : base(port)
         {
             _user = user;
             _password = password;
             _accessLevels = accessLevels.ToList();
             _cardFormats = cardFormats.ToList();
-            _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
         }
 
         /// <summary>Logins so far, and sessions not yet logged out.</summary>
@@ -65,43 +64,14 @@ namespace Dalladex.Stubs.S2
             System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
         }
 
-        public void Start()
+        protected override byte[] Respond(HttpListenerRequest request)
         {
-            _listener.Start();
-            _listener.BeginGetContext(OnRequest, null);
-        }
-
-        public void Stop()
-        {
-            _listener.Close();
-        }
-
-        private void OnRequest(IAsyncResult asyncResult)
-        {
-            HttpListenerContext context;
-            try
-            {
-                context = _listener.EndGetContext(asyncResult);
-                _listener.BeginGetContext(OnRequest, null);
-            }
-            catch (Exception)
-            {
-                return; // stopped
-            }
-
             string body;
-            using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+            using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
                 body = reader.ReadToEnd();
 
-            string answer;
             lock (_persons)
-                answer = Answer(context.Request.Url.AbsolutePath, body);
-
-            byte[] bytes = Encoding.UTF8.GetBytes(answer);
-            context.Response.ContentType = "text/xml";
-            context.Response.ContentLength64 = bytes.Length;
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
+                return Encoding.UTF8.GetBytes(Answer(request.Url.AbsolutePath, body));
         }
 
         /// <summary>Answers one posted "APIcommand=&lt;NETBOX-API ...&gt;" body.</summary>
