@@ -118,10 +118,11 @@ namespace Dalladex.Tests
         }
 
         [Fact]
-        public void CardOnAnotherActiveBadgeOrNotNumericCreatesNothing()
+        public void CardOnAnotherActiveBadgeOrNotNumericFailsAndChangesNothing()
         {
             Assert.Equal(CommandResultCodes.BadgeIdInUse, Run(AcsCommands.AddVisitor, Visitor("", "555")).ResultCode);
-            Assert.Equal(CommandResultCodes.UnknownError, Run(AcsCommands.AddVisitor, Visitor("", "12A")).ResultCode);
+            Assert.Equal(CommandResultCodes.InvalidBadgeId, Run(AcsCommands.AddVisitor, Visitor("", "12A")).ResultCode);
+            Assert.Equal(CommandResultCodes.UnknownError, Run(AcsCommands.DeleteVisitor, Visitor("", "12A")).ResultCode);
 
             Assert.Single(Stored("Lnl_Cardholder"));
             Assert.Single(Stored("Lnl_Badge"));
@@ -145,6 +146,18 @@ namespace Dalladex.Tests
             Assert.Equal(CommandResultCodes.UnknownError, result.ResultCode);
             Assert.Equal("", result.Column("LenelId"));
             Assert.Single(Stored("Lnl_Cardholder"));
+        }
+
+        [Fact]
+        public void SavedSettingsHoldNoClearPasswordAndStillLogIn()
+        {
+            Run(AcsCommands.GetBadgeIdColumnName, Visitor("", "1"));
+            string file = Path.Combine(_store, "saved.xml");
+            DriverManager.Instance.WriteAccessManagerSettingsToLobbyTrackTmpFile(file);
+
+            Assert.DoesNotContain("onguard", File.ReadAllText(file));
+            string saved = XDocument.Load(file).Root.Element("settings").ToString();
+            Assert.Equal(CommandResultCodes.Success, Run(AcsCommands.AddVisitor, Visitor("", "1007"), saved).ResultCode);
         }
 
         [Fact]

@@ -522,7 +522,7 @@ namespace Dalladex.LenelConnector
             GetLogger.RecordMessage("DeleteVisitor: Start ", LogBase.MessageType.Debug);
             try
             {
-                DeleteCard(lenelFieldMappings.CardNumber);
+                var cardDeleted = DeleteCard(lenelFieldMappings.CardNumber);
 
                 if (IsNumericId(lenelFieldMappings.LenelRecordId))
                 {
@@ -538,11 +538,13 @@ namespace Dalladex.LenelConnector
                         queryObj.Delete();
                     }
                 }
+
+                // A failed card delete keeps the result code DeleteCard set.
+                if (cardDeleted)
+                    DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Success;
             }
             catch (Exception ex)
             {
-                // Ends with Success whatever happened above, so this error code is always
-                // overwritten.
                 DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Unsuccessful;
                 GetLogger.RecordMessage("DeleteVisitor ", LogBase.MessageType.Error);
                 GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
@@ -555,7 +557,6 @@ namespace Dalladex.LenelConnector
                 DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.LenelRecordId, "");
             }
 
-            DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Success;
             GetLogger.RecordMessage("DeleteVisitor: End ", LogBase.MessageType.Debug);
         }
 
@@ -572,7 +573,10 @@ namespace Dalladex.LenelConnector
                 var cardNumber = dataToTransfer.CardNumber;
 
                 if (!IsNumericId(cardNumber))
+                {
+                    DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.SettingMissing;
                     return false;
+                }
 
                 var query = new ObjectQuery("SELECT * FROM Lnl_Badge WHERE ID = " + cardNumber);
                 var managementSearcher = new ManagementObjectSearcher(GetScope, query);
@@ -624,8 +628,8 @@ namespace Dalladex.LenelConnector
         }
 
         /// <summary>
-        /// Takes the caller's method name from the stack; the name is logged a second time when an
-        /// exception is given, but the exception itself is not logged.
+        /// Takes the caller's method name from the stack; the exception is logged after it when
+        /// one is given.
         /// </summary>
         private static void SetResultException(CommandResultCodes resultCode, Exception exception)
         {
@@ -635,7 +639,7 @@ namespace Dalladex.LenelConnector
             DriverManager.Instance.CommandResult.ResultCode = resultCode;
             GetLogger.RecordMessage($"{methodName} ", LogBase.MessageType.Error);
             if (exception != null)
-                GetLogger.RecordMessage($"{methodName} ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(exception, LogBase.MessageType.Error);
         }
         #endregion
     }

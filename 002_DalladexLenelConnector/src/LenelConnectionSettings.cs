@@ -2,6 +2,8 @@ namespace Dalladex.LenelConnector
 {
     using System;
     using System.IO;
+    using System.Security.Cryptography;
+    using System.Text;
     using System.Xml;
     using AccessConnector.Base;
 
@@ -49,7 +51,9 @@ namespace Dalladex.LenelConnector
                     writer.WriteElementString("servername", ServerName);
                     writer.WriteElementString("usecurrentuserscredentials", UseCurrentUsersCredentials.ToString());
                     writer.WriteElementString("username", Username);
-                    writer.WriteElementString("password", Password);
+                    // The password is stored encrypted for this machine, never in clear text.
+                    writer.WriteElementString("password", string.IsNullOrEmpty(Password) ? Password
+                        : Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(Password), null, DataProtectionScope.LocalMachine)));
                     writer.WriteEndElement();
                     // Closing first flushes the buffered element into the string writer, otherwise
                     // ToString could return partial XML.
@@ -77,7 +81,22 @@ namespace Dalladex.LenelConnector
             // bool.ToString output written by WriteXmlNode.
             UseCurrentUsersCredentials = Convert.ToBoolean(xmlNode.SelectSingleNode("usecurrentuserscredentials").InnerText);
             Username = xmlNode.SelectSingleNode("username").InnerText;
-            Password = xmlNode.SelectSingleNode("password").InnerText;
+            Password = ReadPassword(xmlNode.SelectSingleNode("password").InnerText);
+        }
+
+        /// <summary>
+        /// Decrypts a password WriteXmlNode stored; one saved in clear text before is read as it is.
+        /// </summary>
+        private static string ReadPassword(string storedPassword)
+        {
+            try
+            {
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(storedPassword), null, DataProtectionScope.LocalMachine));
+            }
+            catch (Exception ex) when (ex is FormatException || ex is CryptographicException)
+            {
+                return storedPassword;
+            }
         }
     }
 }
