@@ -145,6 +145,21 @@ namespace Dalladex.Tests
             Assert.Equal("Access code does not exist", result.ErrorMessage);
             Assert.Equal("", result.Column("Badge"));
             Assert.Equal(2, Assert.Single(Rows("VisitorDataImportTable", last))["RecordStatus"]);
+
+            Assert.Equal(CommandResultCodes.UnknownError, Host.Run(AcsTypes.Amag, AcsCommands.DeleteVisitor, Settings("Visitor", accessCode: "99"), Visitor(last, "7005")).ResultCode);
+        }
+
+        [Fact]
+        public void EmptyOrMalformedRecordValuesSendNothingOfTheCommandBefore()
+        {
+            string last = Unique();
+            Host.Run(AcsTypes.Amag, AcsCommands.AddVisitor, Settings("Visitor"), Visitor(last, "7007"));
+
+            Host.Run(AcsTypes.Amag, AcsCommands.DeleteVisitor, Settings("Visitor"), "");
+            Assert.Single(Rows("VisitorDataImportTable", last));
+
+            Host.Run(AcsTypes.Amag, AcsCommands.DeleteVisitor, Settings("Visitor"), "<recordvalues>", expected: false);
+            Assert.Single(Rows("VisitorDataImportTable", last));
         }
 
         [Theory]

@@ -48,13 +48,14 @@ namespace Dalladex.AmagConnector
         #endregion
 
         /// <summary>
-        /// Replaces the connection on every call and builds the connection string from the current
+        /// Replaces (and releases) the connection on every call and builds the connection string from the current
         /// settings. Every outcome is returned as a result code instead of being thrown.
         /// </summary>
         public CommandResultCodes Connect()
         {
             try
             {
+                _connection?.Dispose();
                 _connection = new SqlConnection();
                 string connectionString = "Data Source=" + DriverManager.Instance.Settings.ConnectionSettings.ServerName +
                             ";Initial Catalog=multiMAXImport;";
@@ -341,11 +342,9 @@ namespace Dalladex.AmagConnector
             dataToDelete.Assign(amagFieldMappings);
             dataToDelete.CardNumber = "";
 
-            AddRecordToImportTable(dataToDelete, AmagActions.Delete);
-
-            // Reports success whatever the import returned, overwriting any error code set during
-            // the import.
-            DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Success;
+            // A failed import keeps the error code it set.
+            if (AddRecordToImportTable(dataToDelete, AmagActions.Delete))
+                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Success;
             DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.CardNumber, "");
 
             GetLogger.RecordMessage("DeleteVisitor: End ", LogBase.MessageType.Message_Trace);
@@ -366,7 +365,7 @@ namespace Dalladex.AmagConnector
 
             if (exception != null)
             {
-                GetLogger.RecordMessage(stackTraceLabel + " ", LogBase.MessageType.Message_Error);
+                GetLogger.RecordMessage(exception, LogBase.MessageType.Message_Error);
             }
         }
 

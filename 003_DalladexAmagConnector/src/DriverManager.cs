@@ -50,10 +50,12 @@ namespace Dalladex.AmagConnector
                     {
                         if (_instance == null)
                         {
-                            _instance = new DriverManager();
+                            var instance = new DriverManager();
                             // Initialize loads amag-config.xml from the assembly directory, and
-                            // any exception it throws escapes from this getter.
-                            _instance.Initialize();
+                            // any exception it throws escapes from this getter. The instance is
+                            // published only once it is initialized.
+                            instance.Initialize();
+                            _instance = instance;
                         }
                     }
                 }
@@ -69,21 +71,21 @@ namespace Dalladex.AmagConnector
         {
             var result = false;
 
-            try
+            lock (TransferLock)
             {
-                GetLogger.RecordMessage("ExecuteCommand: Start", LogBase.MessageType.Verbose);
-                lock (TransferLock)
+                try
                 {
+                    GetLogger.RecordMessage("ExecuteCommand: Start", LogBase.MessageType.Verbose);
 
                     GetLogger.RecordMessage("ExecuteCommand: Command: " + command, LogBase.MessageType.Verbose);
-                    // Reset comes first so that the settings and result of the previous command
-                    // are not reused for this one.
+                    // Reset comes first so that the settings, record values and result of the
+                    // previous command are not reused for this one.
                     Reset();
                     CommandResult.Command = command;
                     // Settings must be loaded before the record values, because the mapping step
-                    // reads its column names from Settings.FieldMappings. Both loaders catch their
-                    // own errors, so the driver call still runs after a bad settings or record
-                    // document.
+                    // reads its column names from Settings.FieldMappings. The settings loader
+                    // catches its own errors; a bad record document throws, so the driver call
+                    // does not run on it.
                     LoadSettingsXml(settingsXml);
                     LoadAmagGroupFieldMappingsWithDataForTransfer(recordValuesXml);
 
@@ -91,22 +93,22 @@ namespace Dalladex.AmagConnector
 
                     result = true;
                 }
-            }
-            catch (Exception e)
-            {
-                GetLogger.RecordMessage("ExecuteCommand Error: ", LogBase.MessageType.Error);
-                GetLogger.RecordMessage(e, LogBase.MessageType.Error);
-                CommandResult.ErrorMessage = e.Message;
-                result = false;
-            }
-            finally
-            {
-                GetLogger.RecordMessage("ExecuteCommand: End ", LogBase.MessageType.Verbose);
-            }
+                catch (Exception e)
+                {
+                    GetLogger.RecordMessage("ExecuteCommand Error: ", LogBase.MessageType.Error);
+                    GetLogger.RecordMessage(e, LogBase.MessageType.Error);
+                    CommandResult.ErrorMessage = e.Message;
+                    result = false;
+                }
+                finally
+                {
+                    GetLogger.RecordMessage("ExecuteCommand: End ", LogBase.MessageType.Verbose);
+                }
 
-            // This sits outside the try so the caller gets a result document even when the command
-            // failed.
-            resultXml = GetResultXml();
+                // This sits outside the try so the caller gets a result document even when the
+                // command failed, and inside the lock so it is this command's result.
+                resultXml = GetResultXml();
+            }
             return result;
         }
 
@@ -341,13 +343,14 @@ namespace Dalladex.AmagConnector
 
         /// <summary>
         /// Replaces the objects instead of clearing them, so a reference taken during the previous
-        /// command keeps that command's values.
+        /// command keeps that command's values. The record values to transfer are blanked.
         /// </summary>
         private void Reset()
         {
             CommandResult.Reset();
             Settings = new AmagSettings();
             CardSourceProps = new CardSourceProperties();
+            _amagDataToTransfer.Assign(new AmagFieldMappings());
         }
 
         private void ReadSettingsFromConnectorConfigFile()
@@ -377,7 +380,7 @@ namespace Dalladex.AmagConnector
         {
             try
             {
-                // With empty input, _amagDataToTransfer is left as it was.
+                // With empty input, _amagDataToTransfer keeps the blanks Reset gave it.
                 if (string.IsNullOrEmpty(recordValuesXml))
                 {
                     return;
@@ -403,6 +406,7 @@ namespace Dalladex.AmagConnector
             {
                 GetLogger.RecordMessage("LoadRecordValuesXml ", LogBase.MessageType.Error);
                 GetLogger.RecordMessage(e, LogBase.MessageType.Error);
+                throw;
             }
             finally
             {

@@ -6,7 +6,7 @@ using MySqlConnector;
 
 namespace System.Data.SqlClient
 {
-    public sealed class SqlConnection
+    public sealed class SqlConnection : IDisposable
     {
         internal readonly MySqlConnection Inner = new MySqlConnection();
 
@@ -23,6 +23,11 @@ namespace System.Data.SqlClient
         public void Open()
         {
             Inner.Open();
+        }
+
+        public void Dispose()
+        {
+            Inner.Dispose();
         }
     }
 

@@ -179,9 +179,8 @@ namespace Dalladex.AmagConnector.Views
             AmagControl.IsEnabled = true;
             progressBar.Value = 0;
             Cursor = _originalCursor;
-            // The Settings tab is selected only when more than one card type came back. A server
-            // that returns exactly one card type leaves the Connection tab showing.
-            tabSettings.IsSelected = (_amagCardTypes.Count > 1);
+            // The Settings tab is selected once card types came back.
+            tabSettings.IsSelected = (_amagCardTypes.Count > 0);
         }
 
         void LoginToAmagServerProgressChanged(object sender, ProgressChangedEventArgs e)
