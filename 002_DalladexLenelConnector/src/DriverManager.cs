@@ -47,8 +47,10 @@ namespace Dalladex.LenelConnector
                     {
                         if (_instance == null)
                         {
-                            _instance = new DriverManager();
-                            _instance.Initialize();
+                            // Published only once initialized, so no caller sees it half made.
+                            var instance = new DriverManager();
+                            instance.Initialize();
+                            _instance = instance;
                         }
                     }
                 }
@@ -63,18 +65,18 @@ namespace Dalladex.LenelConnector
         }
 
         /// <summary>
-        /// Runs one command with this call's settings and record values. The result XML is always
-        /// written back, also when the command fails.
+        /// Runs one command with this call's settings and record values; a bad record document
+        /// fails it. The result XML is always written back, also when the command fails.
         /// </summary>
         public bool ExecuteCommand(AcsCommands command, string settingsXml, string recordValuesXml, ref string resultXml)
         {
             var result = false;
 
-            try
+            lock (TransferLock)
             {
-                GetLogger.RecordMessage("ExecuteCommand: Start", LogBase.MessageType.Verbose);
-                lock (TransferLock)
+                try
                 {
+                    GetLogger.RecordMessage("ExecuteCommand: Start", LogBase.MessageType.Verbose);
                     GetLogger.RecordMessage("ExecuteCommand: Command: " + command, LogBase.MessageType.Verbose);
                     Reset();
                     CommandResult.Command = command;
@@ -85,20 +87,20 @@ namespace Dalladex.LenelConnector
 
                     result = true;
                 }
-            }
-            catch (Exception e)
-            {
-                GetLogger.RecordMessage("ExecuteCommand Error: ", LogBase.MessageType.Error);
-                GetLogger.RecordMessage(e, LogBase.MessageType.Error);
-                CommandResult.ErrorMessage = e.Message;
-                result = false;
-            }
-            finally
-            {
-                GetLogger.RecordMessage("ExecuteCommand: End ", LogBase.MessageType.Verbose);
-            }
+                catch (Exception e)
+                {
+                    GetLogger.RecordMessage("ExecuteCommand Error: ", LogBase.MessageType.Error);
+                    GetLogger.RecordMessage(e, LogBase.MessageType.Error);
+                    CommandResult.ErrorMessage = e.Message;
+                    result = false;
+                }
+                finally
+                {
+                    GetLogger.RecordMessage("ExecuteCommand: End ", LogBase.MessageType.Verbose);
+                }
 
-            resultXml = GetResultXml();
+                resultXml = GetResultXml();
+            }
             return result;
         }
 
@@ -238,6 +240,7 @@ namespace Dalladex.LenelConnector
             CommandResult.Reset();
             Settings = new LenelSettings();
             CardSourceProps = new CardSourceProperties();
+            _lenelDataToTransfer.Assign(new LenelFieldMappings());
         }
 
         /// <summary>
@@ -319,6 +322,7 @@ namespace Dalladex.LenelConnector
             {
                 GetLogger.RecordMessage("LoadRecordValuesXml ", LogBase.MessageType.Error);
                 GetLogger.RecordMessage(e, LogBase.MessageType.Error);
+                throw;
             }
             finally
             {
