@@ -174,6 +174,18 @@ namespace Dalladex.Tests
         }
 
         [Fact]
+        public void EmptyOrMalformedRecordValuesSendNothingOfTheCommandBefore()
+        {
+            string id = Run(AcsCommands.AddVisitor, Visitor("", "1009")).Column("S2Id");
+
+            Run(AcsCommands.DeleteVisitor, "");
+            Assert.NotNull(GetPerson(id));
+
+            Host.Run(AcsTypes.S2, AcsCommands.DeleteVisitor, Settings(), "<recordvalues>", expected: false);
+            Assert.NotNull(GetPerson(id));
+        }
+
+        [Fact]
         public void AccessLevelListComesFromServer()
         {
             Run(AcsCommands.GetBadgeIdColumnName, Visitor("", "1"));

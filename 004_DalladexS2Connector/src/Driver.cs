@@ -54,7 +54,7 @@ namespace Dalladex.S2Connector
 
 				// The session id is read from the NETBOX root attribute, not from the
 				// RESPONSE/DETAILS path used for other data.
-				string sessionIdString = xmlResponse.SelectSingleNode("NETBOX").Attributes["sessionid"].Value;
+				string sessionIdString = xmlResponse.SelectSingleNode("NETBOX").Attributes["sessionid"]?.Value;
 
 				if (String.IsNullOrEmpty(sessionIdString))
 				{
@@ -505,12 +505,11 @@ namespace Dalladex.S2Connector
 					request.ServerCertificateValidationCallback = ServerCertificateValidationCallback;
 				}
 
-				// Send the command the S2.
-				Stream newStream = request.GetRequestStream();
-				newStream.Write(data, 0, data.Length);
-
-				// Close stream and complete the sending of the command.
-				newStream.Close();
+				// Send the command the S2; the stream is closed, also on error, to complete the sending.
+				using (Stream newStream = request.GetRequestStream())
+				{
+					newStream.Write(data, 0, data.Length);
+				}
 
 				// Get the response from the API.
 				response = (HttpWebResponse)request.GetResponse();

@@ -49,10 +49,12 @@ namespace Dalladex.S2Connector
                         // constructed even when several threads see null at once.
                         if (_instance == null)
                         {
-                            _instance = new DriverManager();
+                            var instance = new DriverManager();
                             // Initialize reads the connector config file, so a missing or
-                            // malformed file makes this getter throw.
-                            _instance.Initialize();
+                            // malformed file makes this getter throw. The instance is published
+                            // only once it is initialized.
+                            instance.Initialize();
+                            _instance = instance;
                         }
                     }
                 }
@@ -66,16 +68,15 @@ namespace Dalladex.S2Connector
         /// </summary>
         public bool ExecuteCommand(AcsCommands command, string settingsXml, string recordValuesXml, ref string resultXml)
         {
-            try
+            lock (TransferLock)
             {
-                GetLogger.RecordMessage("ExecuteCommand: Start ", LogBase.MessageType.MessageOnly);
-
-                lock (TransferLock)
+                try
                 {
+                    GetLogger.RecordMessage("ExecuteCommand: Start ", LogBase.MessageType.MessageOnly);
                     GetLogger.RecordMessage("ExecuteCommand: Command: " + command, LogBase.MessageType.MessageOnly);
 
-                    // Reset comes before loading, so settings and card source properties from an
-                    // earlier call never carry over.
+                    // Reset comes before loading, so settings, card source properties and record
+                    // values from an earlier call never carry over.
                     Reset();
 
                     CommandResult.Command = command;
@@ -95,23 +96,23 @@ namespace Dalladex.S2Connector
 
                     return true;
                 }
-            }
-            catch (Exception exception)
-            {
-                GetLogger.RecordMessage("ExecuteCommand Error: ", LogBase.MessageType.ErrorMessage);
-                GetLogger.RecordMessage(exception, LogBase.MessageType.ErrorMessage);
-                CommandResult.ErrorMessage = exception.Message;
+                catch (Exception exception)
+                {
+                    GetLogger.RecordMessage("ExecuteCommand Error: ", LogBase.MessageType.ErrorMessage);
+                    GetLogger.RecordMessage(exception, LogBase.MessageType.ErrorMessage);
+                    CommandResult.ErrorMessage = exception.Message;
 
-                return false;
-            }
-            finally
-            {
-                GetLogger.RecordMessage("ExecuteCommand: End ", LogBase.MessageType.MessageOnly);
+                    return false;
+                }
+                finally
+                {
+                    GetLogger.RecordMessage("ExecuteCommand: End ", LogBase.MessageType.MessageOnly);
 
-                // Runs on success and failure alike, so the caller always gets result XML,
-                // including any ErrorMessage set above.
-                Logout();
-                resultXml = GetResultXml();
+                    // Runs on success and failure alike, still inside the lock, so the caller
+                    // always gets this call's result XML, including any ErrorMessage set above.
+                    Logout();
+                    resultXml = GetResultXml();
+                }
             }
         }
 
@@ -294,8 +295,8 @@ namespace Dalladex.S2Connector
         /// </summary>
         private void LoadSettingsXml(string settingsXml)
         {
-            // Parse errors are logged and copied to ErrorMessage rather than thrown, so
-            // ExecuteCommand still goes on to run the command.
+            // Parse errors are logged, copied to ErrorMessage and rethrown, so ExecuteCommand
+            // reports them and does not run the command on default settings.
             try
             {
                 using (XmlReader reader = XmlReader.Create(new StringReader(settingsXml)))
@@ -314,6 +315,7 @@ namespace Dalladex.S2Connector
                 GetLogger.RecordMessage("LoadSettingsXml ", LogBase.MessageType.ErrorMessage);
                 GetLogger.RecordMessage(e, LogBase.MessageType.ErrorMessage);
                 CommandResult.ErrorMessage = e.Message;
+                throw;
             }
         }
 
@@ -366,6 +368,7 @@ namespace Dalladex.S2Connector
             CommandResult.Reset();
             Settings = new S2Settings();
             CardSourceProps = new CardSourceProperties();
+            _s2DataToTransfer.Assign(new S2FieldMappings());
         }
 
         /// <summary>
@@ -390,7 +393,7 @@ namespace Dalladex.S2Connector
         {
             try
             {
-                // An empty record XML returns early, leaving the mapping values as they were.
+                // An empty record XML returns early, leaving the mapping values Reset blanked.
                 if (string.IsNullOrEmpty(recordValuesXml))
                     return;
 
@@ -419,9 +422,10 @@ namespace Dalladex.S2Connector
             }
             catch (Exception e)
             {
-                // Errors here are logged only and do not set CommandResult.ErrorMessage.
+                // Rethrown, so ExecuteCommand reports the error and the driver does not run.
                 GetLogger.RecordMessage("LoadRecordValuesXml ", LogBase.MessageType.ErrorMessage);
                 GetLogger.RecordMessage(e, LogBase.MessageType.ErrorMessage);
+                throw;
             }
             finally
             {

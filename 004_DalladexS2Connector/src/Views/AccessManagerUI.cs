@@ -285,14 +285,13 @@ namespace Dalladex.S2Connector.Views
             // Close Access Manager
             var result = MessageBox.Show(MsgSettingsSaved, MsgSuccess, MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
             
-            // Yes logs out before shutting down. No and Cancel still shut down, but without
-            // calling Logout.
+            // Yes logs out and shuts down. No and Cancel leave the window open.
             if (result == MessageBoxResult.Yes)
             {
                 DriverManager.Instance.Logout();
+                // Close the window
+                Application.Current.Shutdown();
             }
-            // Close the window
-            Application.Current.Shutdown();
         }
 
         /// <summary>
