@@ -65,8 +65,8 @@ namespace Dalladex.LenelConnector
         }
 
         /// <summary>
-        /// Runs one command with this call's settings and record values; a bad record document
-        /// fails it. The result XML is always written back, also when the command fails.
+        /// Runs one command with this call's settings and record values; a bad settings or record
+        /// document fails it. The result XML is always written back, also when the command fails.
         /// </summary>
         public bool ExecuteCommand(AcsCommands command, string settingsXml, string recordValuesXml, ref string resultXml)
         {
@@ -287,6 +287,7 @@ namespace Dalladex.LenelConnector
                 GetLogger.RecordMessage("LoadSettingsXml ", LogBase.MessageType.Error);
                 GetLogger.RecordMessage(e, LogBase.MessageType.Error);
                 CommandResult.ErrorMessage = e.Message;
+                throw;
             }
         }
 

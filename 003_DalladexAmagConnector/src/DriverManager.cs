@@ -83,9 +83,8 @@ namespace Dalladex.AmagConnector
                     Reset();
                     CommandResult.Command = command;
                     // Settings must be loaded before the record values, because the mapping step
-                    // reads its column names from Settings.FieldMappings. The settings loader
-                    // catches its own errors; a bad record document throws, so the driver call
-                    // does not run on it.
+                    // reads its column names from Settings.FieldMappings. A bad settings or record
+                    // document throws, so the driver call does not run on it.
                     LoadSettingsXml(settingsXml);
                     LoadAmagGroupFieldMappingsWithDataForTransfer(recordValuesXml);
 
@@ -292,6 +291,7 @@ namespace Dalladex.AmagConnector
                 GetLogger.RecordMessage("LoadSettingsXml ", LogBase.MessageType.Error);
                 GetLogger.RecordMessage(e, LogBase.MessageType.Error);
                 CommandResult.ErrorMessage = e.Message;
+                throw;
             }
         }
 
