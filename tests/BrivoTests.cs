@@ -140,6 +140,31 @@ namespace Dalladex.Tests
         }
 
         [Fact]
+        public void BlankCardOrUnreadableDateCreatesNoUserAndFails()
+        {
+            Assert.Equal(CommandResultCodes.Success, Run(AcsCommands.AddVisitor, Visitor("R9", "40519")).ResultCode);
+
+            Assert.Equal(CommandResultCodes.UnknownError, Run(AcsCommands.ModifyVisitor, Visitor("R9", "")).ResultCode);
+            Assert.Null(UserOf("R9"));
+
+            var result = Run(AcsCommands.AddVisitor, Host.Record("RecId", "R10", "Badge", "40519", "Last", "Lee", "Start", "2026-31-12"));
+            Assert.Equal(CommandResultCodes.UnknownError, result.ResultCode);
+            Assert.Null(UserOf("R10"));
+        }
+
+        [Fact]
+        public void EmptyOrMalformedRecordValuesSendNothingOfTheCommandBefore()
+        {
+            Run(AcsCommands.AddVisitor, Visitor("R11", "40516"));
+
+            Run(AcsCommands.DeleteVisitor, "");
+            Assert.NotNull(UserOf("R11"));
+
+            Host.Run(AcsTypes.Brivo, AcsCommands.DeleteVisitor, Settings(), "<recordvalues>", expected: false);
+            Assert.NotNull(UserOf("R11"));
+        }
+
+        [Fact]
         public void FaultAnswerReachesErrorMessage()
         {
             var result = Run(AcsCommands.AddVisitor, Visitor("R7", "40517"), Settings(password: "wrong"));

@@ -141,9 +141,8 @@ namespace Dalladex.BrivoConnector
             this._logger.RecordMessage(
                 "BrivoUserStruct::GetUserXmlRpcStruct: Start ", 
                 AccessConnector.Base.LogBase.MessageType.Activity);
-            // If anything fails before BuildXmlRpcStructure returns, the caller gets the empty
-            // struct created above. BuildXmlRpcStructure catches its own errors and may return a
-            // partial struct.
+            // Any failure, also one in BuildXmlRpcStructure, is logged and thrown on to the caller,
+            // so no empty or partial struct is sent.
             try
             {
                 this.BrivoId.IdType = "brivo_id";
@@ -178,6 +177,7 @@ namespace Dalladex.BrivoConnector
                     "BrivoUserStruct::GetUserXmlRpcStruct ",
                     AccessConnector.Base.LogBase.MessageType.Error);
                 this._logger.RecordMessage(e, AccessConnector.Base.LogBase.MessageType.Error);
+                throw;
             }
 
             this._logger.RecordMessage(
@@ -238,10 +238,10 @@ namespace Dalladex.BrivoConnector
                 this.LastName = (string)responseStruct["last_name"];
                 this.Pin = (string)responseStruct["pin"];
                 // The service's "enabled" and "expires" values are stored as text in StartDate and
-                // EndDate, formatted by ToString in the current culture. A missing key throws
-                // here.
-                this.StartDate = responseStruct["enabled"].ToString();
-                this.EndDate = responseStruct["expires"].ToString();
+                // EndDate, formatted by ToString in the current culture. A missing key, as the
+                // builder leaves out for no date, gives null.
+                this.StartDate = responseStruct["enabled"]?.ToString();
+                this.EndDate = responseStruct["expires"]?.ToString();
 
                 // Each list is cleared before it is read, so a failed read can leave it empty or
                 // partly filled.
@@ -333,8 +333,8 @@ namespace Dalladex.BrivoConnector
                 DateTime tmpStartDate = new DateTime();
                 if (!string.IsNullOrEmpty(this.StartDate))
                 {
-                    // A StartDate that DateTime.Parse cannot read throws into the catch below, and
-                    // the caller gets only the keys added before it.
+                    // A StartDate that DateTime.Parse cannot read throws into the catch below, which
+                    // throws it on to the caller.
                     tmpStartDate = DateTime.Parse(this.StartDate);
                     // A start already in the past is moved up to now, so a visitor entered late is
                     // enabled from the moment of sending. For example, a start of yesterday 09:00
@@ -415,6 +415,7 @@ namespace Dalladex.BrivoConnector
                 this._logger.RecordMessage(
                     "BrivoUserStruct::BuildXmlRpcStructure ", AccessConnector.Base.LogBase.MessageType.Error);
                 this._logger.RecordMessage(e, AccessConnector.Base.LogBase.MessageType.Error);
+                throw;
             }
 
             this._logger.RecordMessage(

@@ -201,6 +201,8 @@ namespace Dalladex.BrivoConnector
             }
             catch (Exception ex)
             {
+                // The requests before the failure may have set success; the failure replaces it.
+                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.CmdRes_Error;
                 GetLogger.RecordMessage("CreateUser ", LogBase.MessageType.Exception);
                 GetLogger.RecordMessage(ex, LogBase.MessageType.Exception);
             }
@@ -266,6 +268,7 @@ namespace Dalladex.BrivoConnector
             {
                 if (String.IsNullOrEmpty(cardValue))
                 {
+                    DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.CmdRes_Error;
                     GetLogger.RecordMessage("GetBrivoCardId: End ", LogBase.MessageType.Debug);
                     return String.Empty;
                 }
@@ -610,18 +613,20 @@ namespace Dalladex.BrivoConnector
                 // ContentLength must be set before the request stream is opened.
                 webRequest.ContentLength = requestBytes.Length;
 
-                Stream requestStream = webRequest.GetRequestStream();
-                requestStream.Write(requestBytes, 0, requestBytes.Length);
-                requestStream.Close();
+                // Both the request stream and the response are closed, also when an error ends the
+                // exchange.
+                using (Stream requestStream = webRequest.GetRequestStream())
+                {
+                    requestStream.Write(requestBytes, 0, requestBytes.Length);
+                }
 
-                HttpWebResponse postResponse = (HttpWebResponse) webRequest.GetResponse();
+                using (HttpWebResponse postResponse = (HttpWebResponse) webRequest.GetResponse())
+                {
+                    Stream receiveStream = postResponse.GetResponseStream();
+                    StreamReader readStream = new StreamReader(receiveStream, Encoding.UTF8);
 
-                Stream receiveStream = postResponse.GetResponseStream();
-                StreamReader readStream = new StreamReader(receiveStream, Encoding.UTF8);
-
-                responseText = readStream.ReadToEnd();
-
-                postResponse.Close();
+                    responseText = readStream.ReadToEnd();
+                }
             }
             catch (Exception ex)
             {

@@ -23,8 +23,7 @@ namespace Dalladex.BrivoConnector
         /// </summary>
         private readonly object _transferLock = new object();
         /// <summary>
-        /// Reused across commands and never reset, so a record field that fails to load keeps the
-        /// value from the previous command.
+        /// Reused across commands and blanked by Reset, so no value of the previous command stays.
         /// </summary>
         private readonly BrivoGroupFieldMappings _dataToTransfer = new BrivoGroupFieldMappings();
         private Driver _driver = new Driver();
@@ -73,12 +72,11 @@ namespace Dalladex.BrivoConnector
         public bool ExecuteCommand(AcsCommands command, string settingsXml, string recordValuesXml, ref string resultXml)
         {
             var operationResult = false;
-            try
+            lock (_transferLock)
             {
-                GetLogger.RecordMessage("ExecuteCommand: Start ");
-
-                lock (_transferLock)
+                try
                 {
+                    GetLogger.RecordMessage("ExecuteCommand: Start ");
                     GetLogger.RecordMessage("ExecuteCommand::Command: " + command);
 
                     // Reset must come before loading, because the record values are looked up
@@ -87,28 +85,28 @@ namespace Dalladex.BrivoConnector
                     Reset();
                     CommandResult.Command = command;
                     LoadSettingsXml(settingsXml);
-                    // Parse errors in either loader are logged and swallowed, so the driver can
-                    // still run with empty mappings or stale record values.
+                    // Parse errors in either loader are logged and rethrown, so the driver does
+                    // not run on empty mappings or partly loaded record values.
                     LoadRecordValuesXml(recordValuesXml);
                     _driver.ExecuteCommand(_dataToTransfer, command);
                     operationResult = true;
                 }
+                catch (Exception ex)
+                {
+                    GetLogger.RecordMessage("ExecuteCommand::ExecuteCommand ", LogBase.MessageType.Error);
+                    GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
+                    // CommandResult is replaced inside the lock by Reset, so this write goes to the
+                    // current command's result when the failure happens after Reset.
+                    CommandResult.ErrorMessage = ex.Message;
+                }
+                finally
+                {
+                    GetLogger.RecordMessage("ExecuteCommand: End ");
+                }
+                // Still inside the lock, so no concurrent command can replace CommandResult before
+                // it is serialized.
+                resultXml = GetResultXml();
             }
-            catch (Exception ex)
-            {
-                GetLogger.RecordMessage("ExecuteCommand::ExecuteCommand ", LogBase.MessageType.Error);
-                GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
-                // CommandResult is replaced inside the lock by Reset, so this write goes to the
-                // current command's result when the failure happens after Reset.
-                CommandResult.ErrorMessage = ex.Message;
-            }
-            finally
-            {
-                GetLogger.RecordMessage("ExecuteCommand: End ");
-            }
-            // Runs outside the lock, so a concurrent command can replace CommandResult before it
-            // is serialized.
-            resultXml = GetResultXml();
             return operationResult;
         }
 
@@ -170,9 +168,9 @@ namespace Dalladex.BrivoConnector
                 // be reported as a successful login.
                 BrivoConnSettings.AccountId = string.Empty;
                 BrivoConnSettings.AccountId = _driver.GetBrivoAccountId();
-            }
 
-            return (!string.IsNullOrEmpty(BrivoConnSettings.AccountId));
+                return (!string.IsNullOrEmpty(BrivoConnSettings.AccountId));
+            }
         }
 
         private void LoadSettingsXml(string settingsXml)
@@ -200,6 +198,7 @@ namespace Dalladex.BrivoConnector
             {
                 GetLogger.RecordMessage("LoadSettingsXml Error: ", LogBase.MessageType.Error);
                 GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
+                throw;
             }
         }
 
@@ -207,8 +206,7 @@ namespace Dalladex.BrivoConnector
         {
             try
             {
-                // With no record XML, the values from the previous command stay in
-                // _dataToTransfer.
+                // With no record XML, _dataToTransfer keeps the blanks Reset gave it.
                 if (string.IsNullOrEmpty(recordValuesXml))
                     return;
 
@@ -233,6 +231,7 @@ namespace Dalladex.BrivoConnector
             {
                 GetLogger.RecordMessage("LoadRecordValuesXml ", LogBase.MessageType.Error);
                 GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
+                throw;
             }
             finally
             {
@@ -381,10 +380,11 @@ namespace Dalladex.BrivoConnector
             if (string.IsNullOrEmpty(fileName))
                 return;
 
+            XmlTextReader textReader = null;
             try
             {
                 // XmlResolver is null, so external DTDs and entities are not fetched.
-                XmlTextReader textReader = new XmlTextReader(fileName);
+                textReader = new XmlTextReader(fileName);
                 textReader.XmlResolver = null;
                 GetLogger.RecordMessage("LoadSettingsFile: file = " + fileName);
                 while (textReader.Read())
@@ -423,12 +423,16 @@ namespace Dalladex.BrivoConnector
                             break;
                     }
                 }
-                textReader.Close();
             }
             catch (Exception exception)
             {
                 GetLogger.RecordMessage("LoadSettingsFile ", LogBase.MessageType.Error);
                 GetLogger.RecordMessage(exception, LogBase.MessageType.Error);
+            }
+            finally
+            {
+                // Closed also after an error, so the file can be written again.
+                textReader?.Close();
             }
         }
 
@@ -501,6 +505,7 @@ namespace Dalladex.BrivoConnector
 
             BrivoConnSettings = new BrivoConnectionSettings();
             _brivoGroupToLobbyTrackFieldMappings = new BrivoGroupFieldMappings();
+            _dataToTransfer.Assign(null);
 
             CardSourceName = string.Empty;
             CardSourceDatabaseFields = new List<string>();

@@ -126,9 +126,9 @@ namespace Dalladex.BrivoConnector.Views
                 worker.ReportProgress(50, MsgRetrievingGroups);
                 _brivoGroups = DriverManager.Instance.GetAllBrivoGroups();
                 
-                // One group or none counts as failure here, so the Settings tab is not selected
+                // No group counts as failure here, so the Settings tab is not selected
                 // automatically in that case.
-                _loginSuccessful = _brivoGroups.Count > 1;
+                _loginSuccessful = _brivoGroups.Count > 0;
                 // The value 80 is the signal the progress handler uses to fill the group box early
                 // and jump the bar to 100.
                 worker.ReportProgress(80, _loginSuccessful ? MsgSuccess : MsgUnableToRetrieveGroups);
