@@ -90,13 +90,30 @@ namespace Dalladex.Tests
         }
 
         [Fact]
-        public void AddVisitorWithoutCardCodeFailsAndWritesNothing()
+        public void AddWithoutCardCodeOrDeleteWithoutUniqueIdFailsAndWritesNothing()
         {
             var result = Run(AcsCommands.AddVisitor, Visitor(""));
 
             Assert.Equal(CommandResultCodes.UnknownError, result.ResultCode);
             Assert.Equal("", result.Column("Badge"));
             Assert.Empty(ImportFiles());
+
+            result = Run(AcsCommands.DeleteVisitor, Host.Record("RecId", "", "Badge", "1234", "Last", "Lee"));
+            Assert.Equal(CommandResultCodes.UnknownError, result.ResultCode);
+            Assert.Null(result.Column("Badge"));
+            Assert.Empty(ImportFiles());
+        }
+
+        [Fact]
+        public void EmptyOrMalformedRecordValuesSendNothingOfTheCommandBefore()
+        {
+            Run(AcsCommands.AddVisitor, Visitor("1234"));
+
+            Run(AcsCommands.DeleteVisitor, "");
+            Assert.Single(ImportFiles());
+
+            Host.Run(AcsTypes.DSX, AcsCommands.DeleteVisitor, Settings(), "<recordvalues>", expected: false);
+            Assert.Single(ImportFiles());
         }
 
         [Fact]

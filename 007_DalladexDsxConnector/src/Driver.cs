@@ -127,7 +127,7 @@ namespace Dalladex.DsxConnector
             GetLogger.RecordMessage("ModifyVisitor: Start ", LogBase.MessageType.VerboseLvl2);
           
             // An empty badge code on modify removes the visitor instead of failing, and the result
-            // reports success with the code column cleared.
+            // is the delete's: success with the code column cleared once the script is written.
             if (String.IsNullOrEmpty(dataToTransfer.CardCode))  // treat as delete if no code is defined
             { 
                 this.DeleteVisitor(dataToTransfer);
@@ -160,11 +160,16 @@ namespace Dalladex.DsxConnector
             GetLogger.RecordMessage("DeleteVisitor: Start ", LogBase.MessageType.VerboseLvl2);
 
             var visitorscript = this.GetDeleteVisitorScript(dsxFieldMappings);
-            // The write result is ignored, so delete always reports success even when no script
-            // was produced or moved.
-            this.WriteImportScript(visitorscript, DriverManager.Instance.Settings.ImportFileFolder);
-            DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.SuccessfulCompletion;
-            DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.CardCode, "");
+            // Success, and the cleared code column, only once the script reached the import folder.
+            if (!this.WriteImportScript(visitorscript, DriverManager.Instance.Settings.ImportFileFolder))
+            {
+                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.BadGenerateCode;
+            }
+            else
+            {
+                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.SuccessfulCompletion;
+                DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.CardCode, "");
+            }
             GetLogger.RecordMessage("DeleteVisitor: End ", LogBase.MessageType.VerboseLvl2);
         }
 
@@ -186,7 +191,7 @@ namespace Dalladex.DsxConnector
             GetLogger.RecordMessage(callingMethod + " ", LogBase.MessageType.ExceptionMsg);
             if (exception != null)
             {
-                GetLogger.RecordMessage(callingMethod + " ", LogBase.MessageType.ExceptionMsg);
+                GetLogger.RecordMessage(exception, LogBase.MessageType.ExceptionMsg);
             }
         }
 

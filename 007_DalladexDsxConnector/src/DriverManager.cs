@@ -41,10 +41,11 @@ namespace Dalladex.DsxConnector
 					{
 						if (_instance == null)
 						{
-							_instance = new DriverManager();
-							// Initialize runs inside the lock before the instance is returned, so
+							var instance = new DriverManager();
+							// Initialize runs inside the lock before the instance is published, so
 							// callers never see a driver or CommandResult that is still null.
-							_instance.Initialize();
+							instance.Initialize();
+							_instance = instance;
 						}
 					}
 				return _instance;
@@ -60,42 +61,41 @@ namespace Dalladex.DsxConnector
 		//-----------------------------------------------------------------
 		public bool ExecuteCommand(AcsCommands command, string settingsXml, string recordValuesXml, ref string resultXml)
 		{
-			try
+			// One lock serialises every command, the debug path and the temp-file write,
+			// because all of them share Settings, CommandResult and the single mapping object.
+			lock (TransferLock)
 			{
-				GetLogger.RecordMessage("ExecuteCommand: Start ", LogBase.MessageType.Info);
-				// One lock serialises every command, the debug path and the temp-file write,
-				// because all of them share Settings, CommandResult and the single mapping object.
-				lock (TransferLock)
+				try
 				{
+					GetLogger.RecordMessage("ExecuteCommand: Start ", LogBase.MessageType.Info);
 					GetLogger.RecordMessage("ExecuteCommand: Command: " + command, LogBase.MessageType.Info);
-					// Settings and card source properties are rebuilt on every call, so nothing
-					// from a previous command's settings XML carries over.
+					// Settings, card source properties and record values are rebuilt on every
+					// call, so nothing from a previous command carries over.
 					Reset();
 					CommandResult.Command = command;
 					LoadSettingsXml(settingsXml);
 					// Runs after LoadSettingsXml because the record columns are looked up through
-					// Settings.FieldMappings. If the settings failed to load, the new empty
-					// settings from Reset are used instead.
+					// Settings.FieldMappings. Settings or record XML that fails to parse throws,
+					// so the driver does not run on it.
 					LoadDsxGroupFieldMappingsWithDataForTransfer(recordValuesXml);
-					// The mapping object is reused between calls. When the record XML is empty or
-					// fails to parse, it still holds the previous command's field values.
 					_dsxDriver.ExecuteCommand(_dsxDataToTransfer, command);
 					return true;
 				}
-			}
-			catch (Exception err)
-			{
-				GetLogger.RecordMessage("ExecuteCommand Error: ", LogBase.MessageType.Error);
-				GetLogger.RecordMessage(err, LogBase.MessageType.Error);
-				CommandResult.ErrorMessage = err.Message;
-				return false;
-			}
-			finally
-			{
-				GetLogger.RecordMessage("ExecuteCommand: End ", LogBase.MessageType.Info);
-				// Runs on both success and failure, so the caller always gets result XML,
-				// including the error message set in the catch.
-				resultXml = GetResultXml();
+				catch (Exception err)
+				{
+					GetLogger.RecordMessage("ExecuteCommand Error: ", LogBase.MessageType.Error);
+					GetLogger.RecordMessage(err, LogBase.MessageType.Error);
+					CommandResult.ErrorMessage = err.Message;
+					return false;
+				}
+				finally
+				{
+					GetLogger.RecordMessage("ExecuteCommand: End ", LogBase.MessageType.Info);
+					// Runs on both success and failure, still inside the lock, so the caller
+					// always gets this command's result XML, including the error message set in
+					// the catch.
+					resultXml = GetResultXml();
+				}
 			}
 		}
 
@@ -229,8 +229,8 @@ namespace Dalladex.DsxConnector
 		}
 
 		/// <summary>
-		/// A parse failure is logged and written to the result but not rethrown, so ExecuteCommand
-		/// still carries on and reports true.
+		/// A parse failure is logged, written to the result and rethrown, so ExecuteCommand
+		/// reports false and does not run the command.
 		/// </summary>
 		private void LoadSettingsXml(string settingsXml)
 		{
@@ -256,6 +256,7 @@ namespace Dalladex.DsxConnector
 				GetLogger.RecordMessage("LoadSettingsXml ", LogBase.MessageType.Error);
 				GetLogger.RecordMessage(err, LogBase.MessageType.Error);
 				CommandResult.ErrorMessage = err.Message;
+				throw;
 			}
 		}
 
@@ -303,6 +304,7 @@ namespace Dalladex.DsxConnector
 			CommandResult.Reset();
 			Settings = new DsxSettings();
 			CardSourceProps = new CardSourceProperties();
+			_dsxDataToTransfer.Assign(new DsxFieldMappings());
 		}
 
 		/// <summary>
@@ -324,8 +326,8 @@ namespace Dalladex.DsxConnector
 		{
 			try
 			{
-				// An empty record leaves the mapping fields as they were and returns without
-				// logging the start or end messages.
+				// An empty record leaves the mapping fields Reset blanked and returns without
+				// logging the start message.
 				if (String.IsNullOrEmpty(recordValuesXml)) return;
 
 				GetLogger.RecordMessage("LoadRecordValuesXml: Start ", LogBase.MessageType.Verbose);
@@ -356,6 +358,7 @@ namespace Dalladex.DsxConnector
 			{
 				GetLogger.RecordMessage("LoadRecordValuesXml ", LogBase.MessageType.Error);
 				GetLogger.RecordMessage(err, LogBase.MessageType.Error);
+				throw;
 			}
 			finally
 			{

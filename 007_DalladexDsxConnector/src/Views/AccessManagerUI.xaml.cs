@@ -214,19 +214,19 @@ namespace Dalladex.DsxConnector.Views
 
             if(string.IsNullOrEmpty(DriverManager.Instance.Settings.FieldMappings.LastName))
             {
-                msg += " - Last Name cannot be blank";
+                msg += " - Last Name cannot be blank" + Environment.NewLine;
                 rc = false;
             }
 
             if(string.IsNullOrEmpty(DriverManager.Instance.Settings.FieldMappings.Company))
             {
-                msg += " - Company cannot be blank";
+                msg += " - Company cannot be blank" + Environment.NewLine;
                 rc = false;
             }
 
             if(string.IsNullOrEmpty(DriverManager.Instance.Settings.FieldMappings.CardCode))
             {
-                msg += " - Card Code cannot be blank";
+                msg += " - Card Code cannot be blank" + Environment.NewLine;
                 rc = false;
             }
 
@@ -299,6 +299,8 @@ namespace Dalladex.DsxConnector.Views
                     "Unique ID UDF Number Missing",
                     MessageBoxButton.OK,
                     MessageBoxImage.Warning);
+
+                return false;
             }
 
 
