@@ -21,7 +21,7 @@ namespace Dalladex.Tests
     /// Runs JFaceDetect on photos from Debian's python3-skimage package, which .ci/run unpacks into
     /// .photos/ at the top of the checkout: astronaut.png (a frontal portrait, 512 x 512) and brick.png
     /// (no face). The cascade is strict, so the portrait is first scaled (INTER_AREA) to sizes on
-    /// which it finds the face: 460 x 460 (High and Low accuracy) and 770 x 770 (Auto, which scales a
+    /// which it finds the face: 460 x 460 (High, Medium and Low accuracy) and 770 x 770 (Auto, which scales a
     /// photo over 500 down to 300).
     /// </summary>
     public class FaceDetectTests
@@ -116,9 +116,9 @@ namespace Dalladex.Tests
         {
             var faceDetect = new JFaceDetect();
 
-            // Low halves the photo and Auto scales 770 to 300; the 1:1 small crop is about a third
-            // of the full photo wide once mapped back.
-            foreach (var sizeAndAccuracy in new[] { new[] { 460, 1 }, new[] { 770, 0 } })
+            // Low halves the photo, Medium takes a quarter off it and Auto scales 770 to 300; the
+            // 1:1 small crop is about a third of the full photo wide once mapped back.
+            foreach (var sizeAndAccuracy in new[] { new[] { 460, 1 }, new[] { 460, 2 }, new[] { 770, 0 } })
             {
                 int size = sizeAndAccuracy[0];
                 Assert.True(faceDetect.DetectFace(Portrait(size), null, 0, 0, sizeAndAccuracy[1]));

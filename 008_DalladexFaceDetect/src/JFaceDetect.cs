@@ -199,6 +199,7 @@ namespace Dalladex.FaceDetect
                 // false.
                 StreamReader cascadeDataFile = new StreamReader(asm.GetManifestResourceStream(@"Dalladex.FaceDetect.haarcascade_frontalface_alt_tree.xml"));
                 outputFileWriter.Write(cascadeDataFile.ReadToEnd());
+                cascadeDataFile.Close();
                 outputFileWriter.Close();
                 outputFile.Close();
             }
@@ -324,8 +325,8 @@ namespace Dalladex.FaceDetect
         }
 
         /// <summary>
-        /// Low halves the image and Medium quarters it, so Medium works on the smaller image. High
-        /// is the only option that never downsamples.
+        /// Low halves the image and Medium takes a quarter off it, so Medium works on the larger
+        /// image. High is the only option that never downsamples.
         /// </summary>
         private static void SetDownSampleOption(ZalnoDorAccuracy accuracy, ref bool downSample, ref double downSampleFactor)
         {
@@ -337,7 +338,7 @@ namespace Dalladex.FaceDetect
                     break;
                 case ZalnoDorAccuracy.TelnerenFdAccMedium:
                     downSample = true;
-                    downSampleFactor = 0.25;
+                    downSampleFactor = 0.75;
                     break;
                 case ZalnoDorAccuracy.TelnerenFdAccHigh:
                     downSample = false;
