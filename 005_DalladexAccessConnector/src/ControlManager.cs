@@ -128,10 +128,10 @@ namespace Dalladex.AccessConnector
                         parameters[1] = settingsXml;
                         parameters[2] = recordValuesXml;
                         // Invoke writes the ref argument back into this array slot, so the result
-                        // is read from parameters[3] afterwards.
+                        // is read from parameters[3] afterwards; it may be null.
                         parameters[3] = resultXml;
                         result = (bool)methodInfo.Invoke(o, parameters);
-                        resultXml = parameters[3].ToString();
+                        resultXml = (string)parameters[3];
                         break;
                     }
                 }

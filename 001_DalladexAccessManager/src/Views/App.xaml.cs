@@ -24,10 +24,11 @@ namespace Dalladex.AccessManager.Views
             }
             catch (Exception ex)
             {
-                // Only the message is shown, not the stack trace. The application keeps running
-                // until its windows close.
+                // Only the message is shown, not the stack trace. No window may have opened, so
+                // the application shuts itself down.
                 MessageBox.Show("An error occured while trying to start Access Manager: " + Environment.NewLine + ex.Message,
                   "Dalladex Access Manager", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                Shutdown();
             }
 
         }
