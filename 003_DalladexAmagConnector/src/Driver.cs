@@ -48,8 +48,9 @@ namespace Dalladex.AmagConnector
         #endregion
 
         /// <summary>
-        /// Replaces (and releases) the connection on every call and builds the connection string from the current
-        /// settings. Every outcome is returned as a result code instead of being thrown.
+        /// Replaces (and releases) the connection on every call and builds the connection string
+        /// from the current settings. Every outcome is returned as a result code instead of being
+        /// thrown.
         /// </summary>
         public CommandResultCodes Connect()
         {
