@@ -126,7 +126,7 @@ namespace Dalladex.Tests
             // The Driver keeps an open connection across calls: log in anew with these settings, as
             // the screen does, so that a connection an earlier test opened is not reused.
             Host.Run(AcsTypes.Amag, AcsCommands.GetBadgeIdColumnName, wrong, Visitor(last, "7004"));
-            Assert.Equal(CommandResultCodes.Error, DriverManager.Instance.Login());
+            Assert.Equal(CommandResultCodes.UnknownError, DriverManager.Instance.Login());
 
             var result = Host.Run(AcsTypes.Amag, AcsCommands.AddVisitor, wrong, Visitor(last, "7004"));
 

@@ -67,19 +67,19 @@ namespace Dalladex.LenelConnector
             catch (UnauthorizedAccessException)
             {
                 GetLogger.RecordMessage("DataManager::Login Failed - Unauthorized", LogBase.MessageType.Error);
-                return CommandResultCodes.AccessDenied;
+                return CommandResultCodes.Unauthorized;
             }
             catch (System.Runtime.InteropServices.COMException ex)
             {
                 GetLogger.RecordMessage("DataManager::Login Failed - COM Exception", LogBase.MessageType.Error);
                 GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
-                return CommandResultCodes.RpcUnavailable;
+                return CommandResultCodes.ConnectionTimeout;
             }
             catch (Exception ex)
             {
                 GetLogger.RecordMessage("DataManager::Login Failed", LogBase.MessageType.Error);
                 GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
-                return CommandResultCodes.Unsuccessful;
+                return CommandResultCodes.UnknownError;
             }
 
             GetLogger.RecordMessage("DataManager::Login ", LogBase.MessageType.Info);
@@ -184,13 +184,13 @@ namespace Dalladex.LenelConnector
             GetLogger.RecordMessage("AccessControlLenel::ExecuteCommand: Start ", LogBase.MessageType.Debug);
             try
             {
-                if (dataToTransfer == null || command == AcsCommands.Undefined)
+                if (dataToTransfer == null || command == AcsCommands.Unknown)
                     return;
 
                 GetLogger.RecordMessage("ExecuteCommand::Command: " + command, LogBase.MessageType.Info);
-                // GetBadgeId touches no server record; it only reports which column holds the card
+                // GetBadgeIdColumnName touches no server record; it only reports which column holds the card
                 // number.
-                if (command == AcsCommands.GetBadgeId)
+                if (command == AcsCommands.GetBadgeIdColumnName)
                 {
                     GetBadgeIdColumnName();
                     return;
@@ -202,15 +202,15 @@ namespace Dalladex.LenelConnector
                 DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.LenelRecordId, "");
                 switch (command)
                 {
-                    case AcsCommands.Add:
+                    case AcsCommands.AddVisitor:
                         AddVisitor(dataToTransfer);
                         break;
-                    case AcsCommands.Delete:
+                    case AcsCommands.DeleteVisitor:
                         DeleteVisitor(dataToTransfer);
                         break;
                     // An update is a full delete followed by a fresh add, so the record and badge
                     // get new server ids and the old ones are not kept.
-                    case AcsCommands.Update:
+                    case AcsCommands.ModifyVisitor:
                         DeleteVisitor(dataToTransfer);
                         AddVisitor(dataToTransfer);
                         break;
@@ -237,7 +237,7 @@ namespace Dalladex.LenelConnector
             }
             catch (Exception)
             {
-                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Unsuccessful;
+                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.UnknownError;
                 DriverManager.Instance.CommandResult.ResultText = string.Empty;
             }
         }
@@ -268,7 +268,7 @@ namespace Dalladex.LenelConnector
                 var managementObj = managementObject.CreateInstance();
                 if (managementObj == null)
                 {
-                    SetResultException(CommandResultCodes.Unsuccessful, null);
+                    SetResultException(CommandResultCodes.UnknownError, null);
                     return;
                 }
 
@@ -286,7 +286,7 @@ namespace Dalladex.LenelConnector
                 // back, so the add is treated as failed.
                 if (string.IsNullOrEmpty(dataToTransfer.LenelRecordId) || string.IsNullOrEmpty(DriverManager.Instance.Settings.FieldMappings.LenelRecordId))
                 {
-                    SetResultException(CommandResultCodes.Unsuccessful, null);
+                    SetResultException(CommandResultCodes.UnknownError, null);
                     return;
                 }
 
@@ -300,13 +300,13 @@ namespace Dalladex.LenelConnector
                     DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.CardNumber, "");
                     DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.LenelRecordId, "");
                     DeleteVisitor(dataToTransfer);
-                    DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Unsuccessful;
+                    DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.UnknownError;
                     return;
                 }
             }
             catch (Exception ex)
             {
-                SetResultException(CommandResultCodes.Unsuccessful, ex);
+                SetResultException(CommandResultCodes.UnknownError, ex);
                 return;
             }
 
@@ -328,7 +328,7 @@ namespace Dalladex.LenelConnector
 
                 if (string.IsNullOrEmpty(cardNumber))
                 {
-                    SetResultException(CommandResultCodes.SettingMissing, null);
+                    SetResultException(CommandResultCodes.InvalidBadgeId, null);
                     return false;
                 }
 
@@ -344,7 +344,7 @@ namespace Dalladex.LenelConnector
 
                 if (string.IsNullOrEmpty(cardTypeId))
                 {
-                    SetResultException(CommandResultCodes.Unsuccessful, null);
+                    SetResultException(CommandResultCodes.UnknownError, null);
                     return false;
                 }
 
@@ -354,7 +354,7 @@ namespace Dalladex.LenelConnector
                 var managementObj = managementClass.CreateInstance();
                 if (managementObj == null)
                 {
-                    SetResultException(CommandResultCodes.Unsuccessful, null);
+                    SetResultException(CommandResultCodes.UnknownError, null);
                     return false;
                 }
 
@@ -380,7 +380,7 @@ namespace Dalladex.LenelConnector
                 dataToTransfer.CardNumber = managementObj["ID"].ToString();
                 if (string.IsNullOrEmpty(dataToTransfer.CardNumber) || string.IsNullOrEmpty(DriverManager.Instance.Settings.FieldMappings.CardNumber))
                 {
-                    SetResultException(CommandResultCodes.Unsuccessful, null);
+                    SetResultException(CommandResultCodes.UnknownError, null);
                     return false;
                 }
                 DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.CardNumber, dataToTransfer.CardNumber);
@@ -396,7 +396,7 @@ namespace Dalladex.LenelConnector
             }
             catch (Exception ex)
             {
-                SetResultException(CommandResultCodes.Unsuccessful, ex);
+                SetResultException(CommandResultCodes.UnknownError, ex);
                 return false;
             }
 
@@ -485,13 +485,13 @@ namespace Dalladex.LenelConnector
 
                 if (string.IsNullOrEmpty(cardNumber))
                 {
-                    SetResultException(CommandResultCodes.SettingMissing, null);
+                    SetResultException(CommandResultCodes.InvalidBadgeId, null);
                     return false;
                 }
 
                 if (!IsNumericId(cardNumber))
                 {
-                    SetResultException(CommandResultCodes.Unsuccessful, null);
+                    SetResultException(CommandResultCodes.UnknownError, null);
                     return false;
                 }
 
@@ -505,7 +505,7 @@ namespace Dalladex.LenelConnector
             }
             catch (Exception ex)
             {
-                SetResultException(CommandResultCodes.Unsuccessful, ex);
+                SetResultException(CommandResultCodes.UnknownError, ex);
                 return false;
             }
 
@@ -545,7 +545,7 @@ namespace Dalladex.LenelConnector
             }
             catch (Exception ex)
             {
-                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Unsuccessful;
+                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.UnknownError;
                 GetLogger.RecordMessage("DeleteVisitor ", LogBase.MessageType.Error);
                 GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
             }
@@ -562,7 +562,7 @@ namespace Dalladex.LenelConnector
 
         /// <summary>
         /// True when no active badge with this number exists or it already belongs to this person;
-        /// false with CardAlreadyInUse for another owner, and false with SettingMissing for a
+        /// false with BadgeIdInUse for another owner, and false with InvalidBadgeId for a
         /// non-numeric number or a query error.
         /// </summary>
         private bool IsLenelCardNumberAvailable(LenelFieldMappings dataToTransfer)
@@ -574,7 +574,7 @@ namespace Dalladex.LenelConnector
 
                 if (!IsNumericId(cardNumber))
                 {
-                    DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.SettingMissing;
+                    DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.InvalidBadgeId;
                     return false;
                 }
 
@@ -599,7 +599,7 @@ namespace Dalladex.LenelConnector
                 if (queryObj["PERSONID"].ToString() == dataToTransfer.LenelRecordId)
                     return true;
 
-                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.CardAlreadyInUse;
+                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.BadgeIdInUse;
                 return false;
             }
             catch (Exception ex)
@@ -609,7 +609,7 @@ namespace Dalladex.LenelConnector
             }
 
             GetLogger.RecordMessage("IsLenelCardIdAvailable: End ", LogBase.MessageType.Debug);
-            DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.SettingMissing;
+            DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.InvalidBadgeId;
             return false;
         }
 

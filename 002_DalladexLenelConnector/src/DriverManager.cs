@@ -76,8 +76,8 @@ namespace Dalladex.LenelConnector
             {
                 try
                 {
-                    GetLogger.RecordMessage("ExecuteCommand: Start", LogBase.MessageType.Verbose);
-                    GetLogger.RecordMessage("ExecuteCommand: Command: " + command, LogBase.MessageType.Verbose);
+                    GetLogger.RecordMessage("ExecuteCommand: Start", LogBase.MessageType.Debug);
+                    GetLogger.RecordMessage("ExecuteCommand: Command: " + command, LogBase.MessageType.Debug);
                     Reset();
                     CommandResult.Command = command;
                     LoadSettingsXml(settingsXml);
@@ -96,7 +96,7 @@ namespace Dalladex.LenelConnector
                 }
                 finally
                 {
-                    GetLogger.RecordMessage("ExecuteCommand: End ", LogBase.MessageType.Verbose);
+                    GetLogger.RecordMessage("ExecuteCommand: End ", LogBase.MessageType.Debug);
                 }
 
                 resultXml = GetResultXml();
@@ -112,12 +112,12 @@ namespace Dalladex.LenelConnector
         {
             try
             {
-                GetLogger.RecordMessage("DebugExecuteCommand: Start ", LogBase.MessageType.Verbose);
+                GetLogger.RecordMessage("DebugExecuteCommand: Start ", LogBase.MessageType.Debug);
                 lock (TransferLock)
                 {
                     CommandResult.Reset();
                     CommandResult.Command = command;
-                    GetLogger.RecordMessage("DebugExecuteCommand: " + command, LogBase.MessageType.Verbose);
+                    GetLogger.RecordMessage("DebugExecuteCommand: " + command, LogBase.MessageType.Debug);
                     dataToTransfer.LenelCardType = Settings.FieldMappings.LenelCardType;
                     dataToTransfer.LenelAccessLevel = Settings.FieldMappings.LenelAccessLevel;
                     _lenelDriver.ExecuteCommand(dataToTransfer, command);
@@ -131,7 +131,7 @@ namespace Dalladex.LenelConnector
             }
             finally
             {
-                GetLogger.RecordMessage("DebugExecuteCommand: End ", LogBase.MessageType.Verbose);
+                GetLogger.RecordMessage("DebugExecuteCommand: End ", LogBase.MessageType.Debug);
             }
         }
 
@@ -302,7 +302,7 @@ namespace Dalladex.LenelConnector
                 if (string.IsNullOrEmpty(recordValuesXml))
                     return;
 
-                GetLogger.RecordMessage("LoadRecordValuesXml: Start ", LogBase.MessageType.Milestone);
+                GetLogger.RecordMessage("LoadRecordValuesXml: Start ", LogBase.MessageType.Debug);
                 var xDoc = new XmlDocument();
                 xDoc.Load(XmlReader.Create(new StringReader(recordValuesXml)));
 
@@ -327,7 +327,7 @@ namespace Dalladex.LenelConnector
             }
             finally
             {
-                GetLogger.RecordMessage("LoadRecordValuesXml : End ", LogBase.MessageType.Milestone);
+                GetLogger.RecordMessage("LoadRecordValuesXml : End ", LogBase.MessageType.Debug);
             }
         }
     }

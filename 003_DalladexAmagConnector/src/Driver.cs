@@ -78,23 +78,23 @@ namespace Dalladex.AmagConnector
             }
             catch (UnauthorizedAccessException)
             {
-                GetLogger.RecordMessage("DataManager::Login Failed - Unauthorized", LogBase.MessageType.Message_Error);
-                return CommandResultCodes.Error_MissingPermission;
+                GetLogger.RecordMessage("DataManager::Login Failed - Unauthorized", LogBase.MessageType.Error);
+                return CommandResultCodes.Unauthorized;
             }
             catch (COMException unauthorizedAccess)
             {
-                GetLogger.RecordMessage("DataManager::Login Failed - COM Exception", LogBase.MessageType.Message_Error);
-                GetLogger.RecordMessage(unauthorizedAccess, LogBase.MessageType.Message_Error);
-                return CommandResultCodes.Error_DatabaseConnecton;
+                GetLogger.RecordMessage("DataManager::Login Failed - COM Exception", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(unauthorizedAccess, LogBase.MessageType.Error);
+                return CommandResultCodes.ConnectionTimeout;
             }
             catch (Exception ex)
             {
-                GetLogger.RecordMessage("DataManager::Login Failed", LogBase.MessageType.Message_Error);
-                GetLogger.RecordMessage(ex, LogBase.MessageType.Message_Error);
-                return CommandResultCodes.Error;
+                GetLogger.RecordMessage("DataManager::Login Failed", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
+                return CommandResultCodes.UnknownError;
             }
 
-            GetLogger.RecordMessage("DataManagerL::Login ", LogBase.MessageType.Message_Info);
+            GetLogger.RecordMessage("DataManagerL::Login ", LogBase.MessageType.Info);
             
             return CommandResultCodes.Success;
         }
@@ -106,7 +106,7 @@ namespace Dalladex.AmagConnector
         {
             List<DataPair> amagCardTypes = new List<DataPair>();
 
-            GetLogger.RecordMessage("GetAmagCardTypes: Start ", LogBase.MessageType.Message_Trace);
+            GetLogger.RecordMessage("GetAmagCardTypes: Start ", LogBase.MessageType.Debug);
             // Builds one entry per enum value below Count, so values 0 and 1 give "Cardholder" and
             // "Visitor". The Value is the numeric index as text.
             for (int cardTypeIndex = 0; cardTypeIndex < (int)AmagCardTypes.Count; ++cardTypeIndex)
@@ -114,7 +114,7 @@ namespace Dalladex.AmagConnector
                 DataPair amagCardType = new DataPair { Name = GetAmagCardTypeCaption((AmagCardTypes)cardTypeIndex), Value = cardTypeIndex.ToString() };
                 amagCardTypes.Add(amagCardType);
             }
-            GetLogger.RecordMessage("GetAmagCardTypes: End ", LogBase.MessageType.Message_Trace);
+            GetLogger.RecordMessage("GetAmagCardTypes: End ", LogBase.MessageType.Debug);
             return amagCardTypes;
         }
 
@@ -164,7 +164,7 @@ namespace Dalladex.AmagConnector
         public List<DataPair> GetAmagAccessCodes()
         {
             List<DataPair> accessCodes = new List<DataPair>();
-            GetLogger.RecordMessage("GetAmagAccessCodes: Start ", LogBase.MessageType.Message_Trace);
+            GetLogger.RecordMessage("GetAmagAccessCodes: Start ", LogBase.MessageType.Debug);
             try
             {
                 // Any failure here, including a null connection, is only logged, and the caller
@@ -187,10 +187,10 @@ namespace Dalladex.AmagConnector
             }
             catch (Exception ex)
             {
-                GetLogger.RecordMessage("GetAmagAccessCodes ", LogBase.MessageType.Message_Error);
-                GetLogger.RecordMessage(ex, LogBase.MessageType.Message_Error);
+                GetLogger.RecordMessage("GetAmagAccessCodes ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
             }
-            GetLogger.RecordMessage("GetAmagAccessCodes: End ", LogBase.MessageType.Message_Trace);
+            GetLogger.RecordMessage("GetAmagAccessCodes: End ", LogBase.MessageType.Debug);
             return accessCodes;
         }
 
@@ -199,7 +199,7 @@ namespace Dalladex.AmagConnector
         /// </summary>
         public void ExecuteCommand(AmagFieldMappings dataToTransfer, AcsCommands command)
         {
-            GetLogger.RecordMessage("AccessControlAmag::ExecuteCommand: Start ", LogBase.MessageType.Message_Trace);
+            GetLogger.RecordMessage("AccessControlAmag::ExecuteCommand: Start ", LogBase.MessageType.Debug);
 
             try
             {
@@ -210,20 +210,20 @@ namespace Dalladex.AmagConnector
                     return;
                 }
 
-                GetLogger.RecordMessage("ExectueCommand::Command: " + command, LogBase.MessageType.Message_Info);
+                GetLogger.RecordMessage("ExectueCommand::Command: " + command, LogBase.MessageType.Info);
 
                 switch (command)
                 {
-                    case (AcsCommands.Add):
+                    case (AcsCommands.AddVisitor):
                         AddVisitor(dataToTransfer);
                         break;
-                    case (AcsCommands.Delete):
+                    case (AcsCommands.DeleteVisitor):
                         DeleteVisitor(dataToTransfer);
                         break;
-                    case (AcsCommands.Modify):
+                    case (AcsCommands.ModifyVisitor):
                         ModifyVisitor(dataToTransfer);    
                         break;
-                    case (AcsCommands.SendIdToFormatter):
+                    case (AcsCommands.GetBadgeIdColumnName):
                         // Does not touch the access-control system. It only returns the configured
                         // card number column name in ResultText.
                         GetBadgeIdColumnName();
@@ -232,11 +232,11 @@ namespace Dalladex.AmagConnector
             }
             catch (Exception ex)
             {
-                GetLogger.RecordMessage("ExecuteCommand ", LogBase.MessageType.Message_Error);
-                GetLogger.RecordMessage(ex, LogBase.MessageType.Message_Error);
+                GetLogger.RecordMessage("ExecuteCommand ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
             }
 
-            GetLogger.RecordMessage("AccessControlAmag::ExecuteCommand: End ", LogBase.MessageType.Message_Trace);
+            GetLogger.RecordMessage("AccessControlAmag::ExecuteCommand: End ", LogBase.MessageType.Debug);
         }
 
         private static void GetBadgeIdColumnName()
@@ -250,7 +250,7 @@ namespace Dalladex.AmagConnector
             }
             catch (Exception)
             {
-                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Error;
+                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.UnknownError;
                 DriverManager.Instance.CommandResult.ResultText = string.Empty;
             }
         }
@@ -277,13 +277,13 @@ namespace Dalladex.AmagConnector
         /// <param name="dataToTransfer">Record data to be added</param>
         private void AddVisitor(AmagFieldMappings dataToTransfer)
         {
-            GetLogger.RecordMessage("AddVisitor: Start ", LogBase.MessageType.Message_Trace);
+            GetLogger.RecordMessage("AddVisitor: Start ", LogBase.MessageType.Debug);
 
             // Only null is checked here. An empty card number passes and leads to a row without
             // CardNumber.
             if (dataToTransfer.CardNumber == null)
             {
-                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Error_MissingRequiredField;
+                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.InvalidBadgeId;
                 DriverManager.Instance.CommandResult.DbColumnUpdates.Clear();
                 DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.CardNumber, "");
                 return;
@@ -298,7 +298,7 @@ namespace Dalladex.AmagConnector
                 DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Success;
             }
 
-            GetLogger.RecordMessage("AddVisitor: End ", LogBase.MessageType.Message_Trace);
+            GetLogger.RecordMessage("AddVisitor: End ", LogBase.MessageType.Debug);
         }
 
         /// <summary>
@@ -307,7 +307,7 @@ namespace Dalladex.AmagConnector
         /// <param name="dataToTransfer">Record data to be updated</param>
         private void ModifyVisitor(AmagFieldMappings dataToTransfer)
         {
-            GetLogger.RecordMessage("ModifyVisitor: Start ", LogBase.MessageType.Message_Trace);
+            GetLogger.RecordMessage("ModifyVisitor: Start ", LogBase.MessageType.Debug);
 
             // Runs even when the new card number is empty, so clearing the card number removes the
             // record without adding a new one. DeleteVisitor also adds a card number entry to
@@ -326,7 +326,7 @@ namespace Dalladex.AmagConnector
                 DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Success;
             }
 
-            GetLogger.RecordMessage("ModifyVisitor: End ", LogBase.MessageType.Message_Trace);
+            GetLogger.RecordMessage("ModifyVisitor: End ", LogBase.MessageType.Debug);
         }
 
         /// <summary>
@@ -335,7 +335,7 @@ namespace Dalladex.AmagConnector
         /// <param name="amagFieldMappings">Record data to be deleted</param>
         private void DeleteVisitor(AmagFieldMappings amagFieldMappings)
         {
-            GetLogger.RecordMessage("DeleteVisitor: Start ", LogBase.MessageType.Message_Trace);
+            GetLogger.RecordMessage("DeleteVisitor: Start ", LogBase.MessageType.Debug);
 
             // Works on a copy so that blanking the card number does not clear the caller's data,
             // which ModifyVisitor still needs.
@@ -348,7 +348,7 @@ namespace Dalladex.AmagConnector
                 DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Success;
             DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.CardNumber, "");
 
-            GetLogger.RecordMessage("DeleteVisitor: End ", LogBase.MessageType.Message_Trace);
+            GetLogger.RecordMessage("DeleteVisitor: End ", LogBase.MessageType.Debug);
         }
 
         /// <summary>
@@ -362,11 +362,11 @@ namespace Dalladex.AmagConnector
             string stackTraceLabel = stackTrace.GetFrame(1).GetMethod().Name;
 
             DriverManager.Instance.CommandResult.ResultCode = resultCode;
-            GetLogger.RecordMessage(stackTraceLabel + " ", LogBase.MessageType.Message_Error);
+            GetLogger.RecordMessage(stackTraceLabel + " ", LogBase.MessageType.Error);
 
             if (exception != null)
             {
-                GetLogger.RecordMessage(exception, LogBase.MessageType.Message_Error);
+                GetLogger.RecordMessage(exception, LogBase.MessageType.Error);
             }
         }
 
@@ -454,7 +454,7 @@ namespace Dalladex.AmagConnector
             }
             catch (Exception ex)
             {
-                SetResultException(CommandResultCodes.Error, ex);
+                SetResultException(CommandResultCodes.UnknownError, ex);
                 return false;
             }
 
@@ -503,7 +503,7 @@ namespace Dalladex.AmagConnector
                     {
                         DriverManager.Instance.CommandResult.DbColumnUpdates.Clear();
                         DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.CardNumber, "");
-                        DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Error;
+                        DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.UnknownError;
                         DriverManager.Instance.CommandResult.ErrorMessage = recordStatusRow["Message"].ToString();
                         return false;
                     }
@@ -514,7 +514,7 @@ namespace Dalladex.AmagConnector
             }
             catch (Exception ex)
             {
-                SetResultException(CommandResultCodes.Error, ex);
+                SetResultException(CommandResultCodes.UnknownError, ex);
                 return false;
             }
 

@@ -75,9 +75,9 @@ namespace Dalladex.AmagConnector
             {
                 try
                 {
-                    GetLogger.RecordMessage("ExecuteCommand: Start", LogBase.MessageType.Verbose);
+                    GetLogger.RecordMessage("ExecuteCommand: Start", LogBase.MessageType.Debug);
 
-                    GetLogger.RecordMessage("ExecuteCommand: Command: " + command, LogBase.MessageType.Verbose);
+                    GetLogger.RecordMessage("ExecuteCommand: Command: " + command, LogBase.MessageType.Debug);
                     // Reset comes first so that the settings, record values and result of the
                     // previous command are not reused for this one.
                     Reset();
@@ -101,7 +101,7 @@ namespace Dalladex.AmagConnector
                 }
                 finally
                 {
-                    GetLogger.RecordMessage("ExecuteCommand: End ", LogBase.MessageType.Verbose);
+                    GetLogger.RecordMessage("ExecuteCommand: End ", LogBase.MessageType.Debug);
                 }
 
                 // This sits outside the try so the caller gets a result document even when the
@@ -119,13 +119,13 @@ namespace Dalladex.AmagConnector
         {
             try
             {
-                GetLogger.RecordMessage("DebugExecuteCommand: Start ", LogBase.MessageType.Verbose);
+                GetLogger.RecordMessage("DebugExecuteCommand: Start ", LogBase.MessageType.Debug);
                 lock (TransferLock)
                 {
                     CommandResult.Reset();
                     CommandResult.Command = command;
 
-                    GetLogger.RecordMessage("DebugExecuteCommand: " + command, LogBase.MessageType.Verbose);
+                    GetLogger.RecordMessage("DebugExecuteCommand: " + command, LogBase.MessageType.Debug);
 
                     _amagDriver.ExecuteCommand(dataToTransfer, command);
 
@@ -139,7 +139,7 @@ namespace Dalladex.AmagConnector
             }
             finally
             {
-                GetLogger.RecordMessage("DebugExecuteCommand: End ", LogBase.MessageType.Verbose);
+                GetLogger.RecordMessage("DebugExecuteCommand: End ", LogBase.MessageType.Debug);
             }
 
 
@@ -386,7 +386,7 @@ namespace Dalladex.AmagConnector
                     return;
                 }
 
-                GetLogger.RecordMessage("LoadRecordValuesXml: Start ", LogBase.MessageType.Milestone);
+                GetLogger.RecordMessage("LoadRecordValuesXml: Start ", LogBase.MessageType.Debug);
                 XmlReader reader = XmlReader.Create(new StringReader(recordValuesXml));
                 var xDoc = new XmlDocument();
                 xDoc.Load(reader);
@@ -410,7 +410,7 @@ namespace Dalladex.AmagConnector
             }
             finally
             {
-                GetLogger.RecordMessage("LoadRecordvaluesXml : End ", LogBase.MessageType.Milestone);
+                GetLogger.RecordMessage("LoadRecordvaluesXml : End ", LogBase.MessageType.Debug);
             }
         }
     }

@@ -48,7 +48,7 @@ namespace Dalladex.S2Connector
 				if (!WasActionSuccessful(xmlResponse))
 				{
 					// Both a server refusal and a missing session id are routed through this
-					// exception, so they report DB_OPEN_FAILED instead of GENERIC_FAILURE.
+					// exception, so they report Unauthorized instead of UnknownError.
 					throw new UnauthorizedAccessException();
 				}
 
@@ -63,25 +63,25 @@ namespace Dalladex.S2Connector
 
 				// The id is kept only if it parses as a 64-bit integer. Non-numeric text is
 				// treated as a failed login, not as a generic error.
-				commandResult = Int64.TryParse(sessionIdString, out sessionId) ? CommandResultCodes.SUCCEED : CommandResultCodes.DB_OPEN_FAILED;
+				commandResult = Int64.TryParse(sessionIdString, out sessionId) ? CommandResultCodes.Success : CommandResultCodes.Unauthorized;
 			}
 			catch (UnauthorizedAccessException) // Bad login password
 			{
                 GetLogger.RecordMessage("DataManager::Login Failed - Unauthorized", LogBase.MessageType.Error);
 
-				commandResult = CommandResultCodes.DB_OPEN_FAILED;
+				commandResult = CommandResultCodes.Unauthorized;
 			}
 			catch (Exception e)
 			{
                 GetLogger.RecordMessage("DataManager::Login Failed", LogBase.MessageType.Error);
                 GetLogger.RecordMessage(e, LogBase.MessageType.Error);
 
-				commandResult = CommandResultCodes.GENERIC_FAILURE;
+				commandResult = CommandResultCodes.UnknownError;
 			}
 			finally
 			{
                 // Logged after both success and failure.
-                GetLogger.RecordMessage("DataManager::Login ", LogBase.MessageType.Information);
+                GetLogger.RecordMessage("DataManager::Login ", LogBase.MessageType.Info);
 			}
 
 			return commandResult;
@@ -101,17 +101,17 @@ namespace Dalladex.S2Connector
 				SendXml(BuildXmlRequest(S2Commands.Logout, null), ref xmlResponse);
 				// The document is created just above and SendXml never replaces it, so failure is
 				// found by the success check on the next line.
-				if (xmlResponse == null) { return CommandResultCodes.GENERIC_FAILURE; }
-				commandResult = !WasActionSuccessful(xmlResponse) ? CommandResultCodes.GENERIC_FAILURE : CommandResultCodes.SUCCEED;
+				if (xmlResponse == null) { return CommandResultCodes.UnknownError; }
+				commandResult = !WasActionSuccessful(xmlResponse) ? CommandResultCodes.UnknownError : CommandResultCodes.Success;
 			}
 			catch (Exception ex)
 			{
 				GetLogger.RecordMessage("DataManager::Logout", LogBase.MessageType.Error);
 				GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
-				return CommandResultCodes.GENERIC_FAILURE;
+				return CommandResultCodes.UnknownError;
 			}
 
-            GetLogger.RecordMessage("DataManager::Logout ", LogBase.MessageType.Information);
+            GetLogger.RecordMessage("DataManager::Logout ", LogBase.MessageType.Info);
 
 			return commandResult;
 		}
@@ -202,16 +202,16 @@ namespace Dalladex.S2Connector
 		/// <param name="command">The command's ID number.</param>
 		public void ExecuteCommand(S2FieldMappings dataToTransfer, AcsCommands command)
 		{
-            if (dataToTransfer == null || command == AcsCommands.INVALID) { return; }
+            if (dataToTransfer == null || command == AcsCommands.Unknown) { return; }
 
 			try
 			{
-                GetLogger.RecordMessage("ExecuteComand::Command: " + command, LogBase.MessageType.Information);
+                GetLogger.RecordMessage("ExecuteComand::Command: " + command, LogBase.MessageType.Info);
 
 				//-------------------------------------
 
 				// User asked for only the Card-ID.
-				if (command == AcsCommands.GET_CARD_ID_COL_NAME)
+				if (command == AcsCommands.GetBadgeIdColumnName)
 				{
 					// Only this command skips the column setup below. It reports the configured
 					// card-number column name through ResultText and touches no server data.
@@ -229,9 +229,9 @@ namespace Dalladex.S2Connector
 
 				switch (command)
 				{
-					case AcsCommands.ADD: // Adding existing visitor will replace the visitor's credentials.
+					case AcsCommands.AddVisitor: // Adding existing visitor will replace the visitor's credentials.
 						{
-							// ADD and CHANGE are handled the same way. The choice between modify
+							// AddVisitor and ModifyVisitor are handled the same way. The choice between modify
 							// and add depends only on whether GetPerson succeeds for the stored
 							// record id.
 							if (DoesVisitorExist(dataToTransfer)) { ModifyVisitor(dataToTransfer); }
@@ -239,17 +239,17 @@ namespace Dalladex.S2Connector
 						}
 						break;
 
-					case AcsCommands.CHANGE: // Modifying a visitor that doesn't exist will create a new visitor.
+					case AcsCommands.ModifyVisitor: // Modifying a visitor that doesn't exist will create a new visitor.
 						{
 							if (DoesVisitorExist(dataToTransfer)) { ModifyVisitor(dataToTransfer); }
 							else { AddVisitor(dataToTransfer); }
 						}
 						break;
 
-					case AcsCommands.DELETE: // Ignore deleting a visitor that doesn't exist in the software.
+					case AcsCommands.DeleteVisitor: // Ignore deleting a visitor that doesn't exist in the software.
 						{
 							// Delete is sent whether or not the person exists. Server failures are
-							// not checked, and the result is always SUCCEED.
+							// not checked, and the result is always Success.
 							DeleteVisitor(dataToTransfer);
 						}
 						break;
@@ -262,7 +262,7 @@ namespace Dalladex.S2Connector
 			}
 			finally
 			{
-                GetLogger.RecordMessage("AccessControlLenel::ExecuteCommand: End ", LogBase.MessageType.Separator);
+                GetLogger.RecordMessage("AccessControlLenel::ExecuteCommand: End ", LogBase.MessageType.Debug);
 			}
 		}
 
@@ -274,12 +274,12 @@ namespace Dalladex.S2Connector
 			try
 			{
 				S2FieldMappings fieldMappings = DriverManager.Instance.Settings.FieldMappings;
-				DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.SUCCEED;
+				DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Success;
 				DriverManager.Instance.CommandResult.ResultText = fieldMappings.EncodedCardNumber;
 			}
 			catch (Exception)
 			{
-				DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.GENERIC_FAILURE;
+				DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.UnknownError;
 				DriverManager.Instance.CommandResult.ResultText = string.Empty;
 			}
 		}
@@ -290,7 +290,7 @@ namespace Dalladex.S2Connector
 		/// <param name="dataToTransfer">The data to transfer.</param>
 		private void AddVisitor(S2FieldMappings dataToTransfer)
 		{
-            GetLogger.RecordMessage("AddVisitor: Start ", LogBase.MessageType.Separator);
+            GetLogger.RecordMessage("AddVisitor: Start ", LogBase.MessageType.Debug);
 
 			// Builder Add Requests
 			var responseXml = new XmlDocument();
@@ -320,13 +320,13 @@ namespace Dalladex.S2Connector
 					DriverManager.Instance.CommandResult.DbColumnUpdates.Clear();
 					DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.EncodedCardNumber, dataToTransfer.EncodedCardNumber);
 					DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.S2RecordId, personId);
-					DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.SUCCEED;
+					DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Success;
 					return;
 				}
 				else
 				{
 					// COULD NOT ADD VISITOR CREDENTIALS: Delete visitor.
-					DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.GENERIC_FAILURE;
+					DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.UnknownError;
 					DriverManager.Instance.CommandResult.ErrorMessage = GetErrorMessageFromResponse(responseXml);
 
 					// If the credential cannot be added, the just-created person is removed so
@@ -338,7 +338,7 @@ namespace Dalladex.S2Connector
 			else
 			{
 				// COULD NOT ADD VISITOR.
-				DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.GENERIC_FAILURE;
+				DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.UnknownError;
 				DriverManager.Instance.CommandResult.ErrorMessage = GetErrorMessageFromResponse(responseXml);
 			}
 
@@ -354,7 +354,7 @@ namespace Dalladex.S2Connector
 		/// <param name="dataToTransfer">The data to transfer.</param>
 		private void ModifyVisitor(S2FieldMappings dataToTransfer)
 		{
-            GetLogger.RecordMessage("ModifyVisitor: Start ", LogBase.MessageType.Separator);
+            GetLogger.RecordMessage("ModifyVisitor: Start ", LogBase.MessageType.Debug);
 
 			// Build modify requests.
 			var responseXml = new XmlDocument();
@@ -389,13 +389,13 @@ namespace Dalladex.S2Connector
 					DriverManager.Instance.CommandResult.DbColumnUpdates.Clear();
 					DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.EncodedCardNumber, dataToTransfer.EncodedCardNumber);
 					DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.S2RecordId, dataToTransfer.S2RecordId);
-					DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.SUCCEED;
+					DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Success;
 					return;
 				}
 				else
 				{
 					// COULD NOT MODIFY VISITOR CREDENTIALS.
-					DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.GENERIC_FAILURE;
+					DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.UnknownError;
 					DriverManager.Instance.CommandResult.ErrorMessage = GetErrorMessageFromResponse(responseXml);
 
 					// Because of bad credential data - delete visitor.
@@ -405,7 +405,7 @@ namespace Dalladex.S2Connector
 			else
 			{
 				// COULD NOT MODIFY VISITOR.
-				DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.GENERIC_FAILURE;
+				DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.UnknownError;
 				DriverManager.Instance.CommandResult.ErrorMessage = GetErrorMessageFromResponse(responseXml);
 			}
 
@@ -421,7 +421,7 @@ namespace Dalladex.S2Connector
 		/// <param name="s2FieldMappings">The S2 personnel Id.</param>
 		private void DeleteVisitor(S2FieldMappings s2FieldMappings)
 		{
-            GetLogger.RecordMessage("DeleteVisitor: Start ", LogBase.MessageType.Separator);
+            GetLogger.RecordMessage("DeleteVisitor: Start ", LogBase.MessageType.Debug);
 
 			// SET the XML connection.
 			var xRequest = new XmlDocument();
@@ -435,15 +435,15 @@ namespace Dalladex.S2Connector
 			SendXml(BuildXmlRequest(S2Commands.DeleteCredential, o), ref xRequest);
 			SendXml(BuildXmlRequest(S2Commands.DeleteVisitor, o), ref xRequest);
 
-			// The outcome of both delete requests is ignored. The result is always SUCCEED and the
+			// The outcome of both delete requests is ignored. The result is always Success and the
 			// card-number column is blanked, and the record id column keeps whatever
 			// ExecuteCommand put there.
-			DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.SUCCEED;
+			DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Success;
 			// This Add runs after ExecuteCommand has already added the same key. If
 			// DbColumnUpdates rejects duplicate keys, this throws and the caller's catch logs it.
 			DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.EncodedCardNumber, "");
 
-			GetLogger.RecordMessage("DeleteVisitor: End ", LogBase.MessageType.Separator);
+			GetLogger.RecordMessage("DeleteVisitor: End ", LogBase.MessageType.Debug);
 		}
 
 		/// <summary>
@@ -602,7 +602,7 @@ namespace Dalladex.S2Connector
 				case S2Commands.Logout:
 				{
 					// Logout without a session id has nothing to end. Returning empty makes
-					// SendXml skip the call, and Logout then reports GENERIC_FAILURE because the
+					// SendXml skip the call, and Logout then reports UnknownError because the
 					// empty response has no success code.
 					if (GetSessionId == 0) { return string.Empty; }
 					commandName = "Logout";

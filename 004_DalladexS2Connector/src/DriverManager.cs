@@ -72,8 +72,8 @@ namespace Dalladex.S2Connector
             {
                 try
                 {
-                    GetLogger.RecordMessage("ExecuteCommand: Start ", LogBase.MessageType.MessageOnly);
-                    GetLogger.RecordMessage("ExecuteCommand: Command: " + command, LogBase.MessageType.MessageOnly);
+                    GetLogger.RecordMessage("ExecuteCommand: Start ", LogBase.MessageType.Debug);
+                    GetLogger.RecordMessage("ExecuteCommand: Command: " + command, LogBase.MessageType.Debug);
 
                     // Reset comes before loading, so settings, card source properties and record
                     // values from an earlier call never carry over.
@@ -98,15 +98,15 @@ namespace Dalladex.S2Connector
                 }
                 catch (Exception exception)
                 {
-                    GetLogger.RecordMessage("ExecuteCommand Error: ", LogBase.MessageType.ErrorMessage);
-                    GetLogger.RecordMessage(exception, LogBase.MessageType.ErrorMessage);
+                    GetLogger.RecordMessage("ExecuteCommand Error: ", LogBase.MessageType.Error);
+                    GetLogger.RecordMessage(exception, LogBase.MessageType.Error);
                     CommandResult.ErrorMessage = exception.Message;
 
                     return false;
                 }
                 finally
                 {
-                    GetLogger.RecordMessage("ExecuteCommand: End ", LogBase.MessageType.MessageOnly);
+                    GetLogger.RecordMessage("ExecuteCommand: End ", LogBase.MessageType.Debug);
 
                     // Runs on success and failure alike, still inside the lock, so the caller
                     // always gets this call's result XML, including any ErrorMessage set above.
@@ -124,27 +124,27 @@ namespace Dalladex.S2Connector
         {
             try
             {
-                GetLogger.RecordMessage("DebugExecuteCommand: Start ", LogBase.MessageType.MessageOnly);
+                GetLogger.RecordMessage("DebugExecuteCommand: Start ", LogBase.MessageType.Debug);
 
                 lock (TransferLock)
                 {
                     CommandResult.Reset();
                     CommandResult.Command = command;
 
-                    GetLogger.RecordMessage("DebugExecuteCommand: " + command, LogBase.MessageType.MessageOnly);
+                    GetLogger.RecordMessage("DebugExecuteCommand: " + command, LogBase.MessageType.Debug);
 
                     _s2Driver.ExecuteCommand(dataToTransfer, command);
                 }
             }
             catch (Exception exception)
             {
-                GetLogger.RecordMessage("DebugExecuteCommand Error: ", LogBase.MessageType.ErrorMessage);
-                GetLogger.RecordMessage(exception, LogBase.MessageType.ErrorMessage);
+                GetLogger.RecordMessage("DebugExecuteCommand Error: ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(exception, LogBase.MessageType.Error);
                 CommandResult.ErrorMessage = exception.Message;
             }
             finally
             {
-                GetLogger.RecordMessage("DebugExecuteCommand: End ", LogBase.MessageType.MessageOnly);
+                GetLogger.RecordMessage("DebugExecuteCommand: End ", LogBase.MessageType.Debug);
             }
         }
 
@@ -234,7 +234,7 @@ namespace Dalladex.S2Connector
                 if (string.IsNullOrEmpty(fileName))
                 {
                     CommandResult.ErrorMessage = "Unable to open Lobby Track temp file.";
-                    GetLogger.RecordMessage("WriteAccessManagerSettingsToLobbyTrackTmpFile: unable to open Lobby Track tmp file", LogBase.MessageType.ErrorMessage);
+                    GetLogger.RecordMessage("WriteAccessManagerSettingsToLobbyTrackTmpFile: unable to open Lobby Track tmp file", LogBase.MessageType.Error);
                     return;
                 }
 
@@ -266,8 +266,8 @@ namespace Dalladex.S2Connector
             }
             catch (Exception e)
             {
-                GetLogger.RecordMessage("WriteMappingXMLToInterProcessFile ", LogBase.MessageType.ErrorMessage);
-                GetLogger.RecordMessage(e, LogBase.MessageType.ErrorMessage);
+                GetLogger.RecordMessage("WriteMappingXMLToInterProcessFile ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(e, LogBase.MessageType.Error);
                 CommandResult.ErrorMessage = e.Message;
             }
         }
@@ -312,8 +312,8 @@ namespace Dalladex.S2Connector
             }
             catch (Exception e)
             {
-                GetLogger.RecordMessage("LoadSettingsXml ", LogBase.MessageType.ErrorMessage);
-                GetLogger.RecordMessage(e, LogBase.MessageType.ErrorMessage);
+                GetLogger.RecordMessage("LoadSettingsXml ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(e, LogBase.MessageType.Error);
                 CommandResult.ErrorMessage = e.Message;
                 throw;
             }
@@ -337,8 +337,8 @@ namespace Dalladex.S2Connector
             catch (Exception e)
             {
 
-                GetLogger.RecordMessage("LoadSettingsFile ", LogBase.MessageType.ErrorMessage);
-                GetLogger.RecordMessage(e, LogBase.MessageType.ErrorMessage);
+                GetLogger.RecordMessage("LoadSettingsFile ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(e, LogBase.MessageType.Error);
                 CommandResult.ErrorMessage = e.Message;
             }
         }
@@ -397,7 +397,7 @@ namespace Dalladex.S2Connector
                 if (string.IsNullOrEmpty(recordValuesXml))
                     return;
 
-                GetLogger.RecordMessage("LoadRecordValuesXml: Start ", LogBase.MessageType.DebugMessage);
+                GetLogger.RecordMessage("LoadRecordValuesXml: Start ", LogBase.MessageType.Debug);
 
                 XmlReader reader = XmlReader.Create(new StringReader(recordValuesXml));
                 var xdoc = new XmlDocument();
@@ -423,13 +423,13 @@ namespace Dalladex.S2Connector
             catch (Exception e)
             {
                 // Rethrown, so ExecuteCommand reports the error and the driver does not run.
-                GetLogger.RecordMessage("LoadRecordValuesXml ", LogBase.MessageType.ErrorMessage);
-                GetLogger.RecordMessage(e, LogBase.MessageType.ErrorMessage);
+                GetLogger.RecordMessage("LoadRecordValuesXml ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(e, LogBase.MessageType.Error);
                 throw;
             }
             finally
             {
-                GetLogger.RecordMessage("LoadRecordvaluesXml : End ", LogBase.MessageType.DebugMessage);
+                GetLogger.RecordMessage("LoadRecordvaluesXml : End ", LogBase.MessageType.Debug);
             }
         }
     }

@@ -140,7 +140,7 @@ namespace Dalladex.BrivoConnector
 
             this._logger.RecordMessage(
                 "BrivoUserStruct::GetUserXmlRpcStruct: Start ", 
-                AccessConnector.Base.LogBase.MessageType.Activity);
+                AccessConnector.Base.LogBase.MessageType.Debug);
             // Any failure, also one in BuildXmlRpcStructure, is logged and thrown on to the caller,
             // so no empty or partial struct is sent.
             try
@@ -182,7 +182,7 @@ namespace Dalladex.BrivoConnector
 
             this._logger.RecordMessage(
                 "BrivoUserStruct::GetUserXmlRpcStruct: End ",
-                AccessConnector.Base.LogBase.MessageType.Activity);
+                AccessConnector.Base.LogBase.MessageType.Debug);
             return xmlRpcStructure;
         }
 
@@ -221,7 +221,7 @@ namespace Dalladex.BrivoConnector
         public bool ReadFromXmlRpcStructure(XmlRpcStruct responseStruct)
         {
             this._logger.RecordMessage(
-                "BrivoUserStruct::ReadFromXmlRpcStructure: Start ", AccessConnector.Base.LogBase.MessageType.Activity);
+                "BrivoUserStruct::ReadFromXmlRpcStructure: Start ", AccessConnector.Base.LogBase.MessageType.Debug);
 
             bool returnedValue;
             try
@@ -290,7 +290,7 @@ namespace Dalladex.BrivoConnector
             }
 
             this._logger.RecordMessage(
-                "BrivoUserStruct::ReadFromXmlRpcStructure: End ", AccessConnector.Base.LogBase.MessageType.Activity);
+                "BrivoUserStruct::ReadFromXmlRpcStructure: End ", AccessConnector.Base.LogBase.MessageType.Debug);
             return returnedValue;
         }
 
@@ -309,7 +309,7 @@ namespace Dalladex.BrivoConnector
             var xmlRpcStructure = new XmlRpcStruct();
 
             this._logger.RecordMessage(
-                "BrivoUserStruct::BuildXmlRpcStructure: Start ", AccessConnector.Base.LogBase.MessageType.Activity);
+                "BrivoUserStruct::BuildXmlRpcStructure: Start ", AccessConnector.Base.LogBase.MessageType.Debug);
             try
             {
                 // Ids with an empty value are left out rather than sent as empty structs. The same
@@ -419,7 +419,7 @@ namespace Dalladex.BrivoConnector
             }
 
             this._logger.RecordMessage(
-                "BrivoUserStruct::BuildXmlRpcStructure: End ", AccessConnector.Base.LogBase.MessageType.Activity);
+                "BrivoUserStruct::BuildXmlRpcStructure: End ", AccessConnector.Base.LogBase.MessageType.Debug);
             return xmlRpcStructure;
         }
 

@@ -27,14 +27,14 @@ namespace Dalladex.BrivoConnector
 
             try
             {
-                if (dataToTransfer == null || command == AcsCommands.AccessCmd_Unknown)
+                if (dataToTransfer == null || command == AcsCommands.Unknown)
                     return;
 
                 GetLogger.RecordMessage("ExecuteCommand::Command: " + command, LogBase.MessageType.Info);
 
                 //check the command value first
 
-                if (command == AcsCommands.AccessCmd_GetBadgeIdColumnName)
+                if (command == AcsCommands.GetBadgeIdColumnName)
                 {
                     GetBadgeIdColumnName();
                     //caller does not expect this so just return when done
@@ -49,17 +49,17 @@ namespace Dalladex.BrivoConnector
 
                 switch (command)
                 {
-                    case AcsCommands.AccessCmd_AddVisitorCareCenterVisit:     //create a user based on the attributes
+                    case AcsCommands.AddVisitor:     //create a user based on the attributes
                         CreateUser(dataToTransfer);
                         break;
 
-                    case AcsCommands.AccessCmd_DeleteVisitorCareCenterVisit:     //remove the user
+                    case AcsCommands.DeleteVisitor:     //remove the user
                         DeleteUser(dataToTransfer);
                         break;
 
                     // Update is delete then create, so the user is rebuilt from the current visit
                     // data; if creation fails the old user is already gone.
-                    case AcsCommands.AccessCmd_UpdateVisitorCareCenterVisit:      //recreate the user
+                    case AcsCommands.ModifyVisitor:      //recreate the user
                         DeleteUser(dataToTransfer); 
                         CreateUser(dataToTransfer);
                         break;
@@ -68,8 +68,8 @@ namespace Dalladex.BrivoConnector
             }//end try
             catch (Exception ex)
             {
-                GetLogger.RecordMessage("ExecuteCommand ", LogBase.MessageType.Exception);
-                GetLogger.RecordMessage(ex, LogBase.MessageType.Exception);
+                GetLogger.RecordMessage("ExecuteCommand ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
             }//end catch
 
             GetLogger.RecordMessage("AccessControlBrivo::ExecuteCommand: End ", LogBase.MessageType.Debug);
@@ -93,8 +93,8 @@ namespace Dalladex.BrivoConnector
             }
             catch (Exception ex)
             {
-                GetLogger.RecordMessage("GetAllBrivoGroups ", LogBase.MessageType.Exception);
-                GetLogger.RecordMessage(ex, LogBase.MessageType.Exception);
+                GetLogger.RecordMessage("GetAllBrivoGroups ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
             }
 
             GetLogger.RecordMessage("GetAllBrivoGroups: End ", LogBase.MessageType.Debug);
@@ -119,8 +119,8 @@ namespace Dalladex.BrivoConnector
             }
             catch (Exception ex)
             {
-                GetLogger.RecordMessage("GetBrivoGroup ", LogBase.MessageType.Exception);
-                GetLogger.RecordMessage(ex, LogBase.MessageType.Exception);
+                GetLogger.RecordMessage("GetBrivoGroup ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
             }
 
             GetLogger.RecordMessage("GetBrivoGroup: End ", LogBase.MessageType.Debug);
@@ -196,15 +196,15 @@ namespace Dalladex.BrivoConnector
                     DriverManager.Instance.CommandResult.DbColumnUpdates.Add(
                         DriverManager.Instance.GetBrivoGroupFieldMappings().CardNumber, visitorData.CardNumber);
 
-                    DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.CmdRes_Success;
+                    DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Success;
                 }
             }
             catch (Exception ex)
             {
                 // The requests before the failure may have set success; the failure replaces it.
-                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.CmdRes_Error;
-                GetLogger.RecordMessage("CreateUser ", LogBase.MessageType.Exception);
-                GetLogger.RecordMessage(ex, LogBase.MessageType.Exception);
+                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.UnknownError;
+                GetLogger.RecordMessage("CreateUser ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
             }
 
             GetLogger.RecordMessage("CreateUser: End ", LogBase.MessageType.Debug);
@@ -230,12 +230,12 @@ namespace Dalladex.BrivoConnector
                 // not exist still reports success; Update relies on this to go on to CreateUser.
                 ProcessXmlRequestResultStatus(xmlResponse);
 
-                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.CmdRes_Success;
+                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Success;
             }
             catch (Exception ex)
             {
-                GetLogger.RecordMessage("DeleteUser ", LogBase.MessageType.Exception);
-                GetLogger.RecordMessage(ex, LogBase.MessageType.Exception);
+                GetLogger.RecordMessage("DeleteUser ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
             }
 
             GetLogger.RecordMessage("DeleteUser: End ", LogBase.MessageType.Debug);
@@ -268,7 +268,7 @@ namespace Dalladex.BrivoConnector
             {
                 if (String.IsNullOrEmpty(cardValue))
                 {
-                    DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.CmdRes_Error;
+                    DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.UnknownError;
                     GetLogger.RecordMessage("GetBrivoCardId: End ", LogBase.MessageType.Debug);
                     return String.Empty;
                 }
@@ -295,14 +295,14 @@ namespace Dalladex.BrivoConnector
                 }
                 else
                 {
-                    DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.CmdRes_Error_UnknownCardId;
+                    DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.InvalidBadgeId;
                     GetLogger.RecordMessage("GetBrivoCardId: End ", LogBase.MessageType.Debug);
                 }
             }
             catch (Exception ex)
             {
-                GetLogger.RecordMessage("GetBrivoCardId ", LogBase.MessageType.Exception);
-                GetLogger.RecordMessage(ex, LogBase.MessageType.Exception);
+                GetLogger.RecordMessage("GetBrivoCardId ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
             }
 
             GetLogger.RecordMessage("GetBrivoCardId: End ", LogBase.MessageType.Debug);
@@ -347,14 +347,14 @@ namespace Dalladex.BrivoConnector
                 if (cardNotAssigned)
                 {
                     DriverManager.Instance.CommandResult.ResultCode =
-                        CommandResultCodes.CmdRes_Error_CardIdNotInPool;
+                        CommandResultCodes.BadgeIdInUse;
                     GetLogger.RecordMessage("IsBrivoCardIdAssigned: End ", LogBase.MessageType.Debug);
                 }
             }
             catch (Exception ex)
             {
-                GetLogger.RecordMessage("IsBrivoCardIdAssigned ", LogBase.MessageType.Exception);
-                GetLogger.RecordMessage(ex, LogBase.MessageType.Exception);
+                GetLogger.RecordMessage("IsBrivoCardIdAssigned ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
             }
 
             GetLogger.RecordMessage("IsBrivoCardIdAssigned: End ", LogBase.MessageType.Debug);
@@ -384,8 +384,8 @@ namespace Dalladex.BrivoConnector
             }
             catch (Exception ex)
             {
-                GetLogger.RecordMessage("retrieveAccountID ", LogBase.MessageType.Exception);
-                GetLogger.RecordMessage(ex, LogBase.MessageType.Exception);
+                GetLogger.RecordMessage("retrieveAccountID ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
             }
 
             GetLogger.RecordMessage("retrieveAccountID: End ", LogBase.MessageType.Debug);
@@ -407,8 +407,8 @@ namespace Dalladex.BrivoConnector
             }
             catch (Exception ex)
             {
-                GetLogger.RecordMessage("GetBrivoIds ", LogBase.MessageType.Exception);
-                GetLogger.RecordMessage(ex, LogBase.MessageType.Exception);
+                GetLogger.RecordMessage("GetBrivoIds ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
             }
 
             GetLogger.RecordMessage("GetBrivoIds: End ", LogBase.MessageType.Debug);
@@ -448,8 +448,8 @@ namespace Dalladex.BrivoConnector
             }
             catch (Exception ex)
             {
-                GetLogger.RecordMessage("GetBrivoIdsFromResponse ", LogBase.MessageType.Exception);
-                GetLogger.RecordMessage(ex, LogBase.MessageType.Exception);
+                GetLogger.RecordMessage("GetBrivoIdsFromResponse ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
             }
 
             GetLogger.RecordMessage("GetBrivoIdsFromResponse: End ", LogBase.MessageType.Debug);
@@ -520,8 +520,8 @@ namespace Dalladex.BrivoConnector
             }
             catch (Exception ex)
             {
-                GetLogger.RecordMessage("SendRpcXmlRequestToBrivo ", LogBase.MessageType.Exception);
-                GetLogger.RecordMessage(ex, LogBase.MessageType.Exception);
+                GetLogger.RecordMessage("SendRpcXmlRequestToBrivo ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
             }
 
             return returnValue;
@@ -560,8 +560,8 @@ namespace Dalladex.BrivoConnector
             }
             catch (Exception ex)
             {
-                GetLogger.RecordMessage("SendRpcXmlRequestToBrivo ", LogBase.MessageType.Exception);
-                GetLogger.RecordMessage(ex, LogBase.MessageType.Exception);
+                GetLogger.RecordMessage("SendRpcXmlRequestToBrivo ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
             }
 
             return returnValue;
@@ -589,14 +589,14 @@ namespace Dalladex.BrivoConnector
             }
             catch (Exception ex)
             {
-                GetLogger.RecordMessage("BuildBrivoXmlRpcRequest ", LogBase.MessageType.Exception);
-                GetLogger.RecordMessage(ex, LogBase.MessageType.Exception);
+                GetLogger.RecordMessage("BuildBrivoXmlRpcRequest ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
             }
 
             GetLogger.RecordMessage("BuildBrivoXmlRpcRequest: End ", LogBase.MessageType.Debug);
 
             // A null request makes SendWebRequestToBrivo throw, which is logged and gives an empty
-            // response, read later as CmdRes_Error.
+            // response, read later as UnknownError.
             return null;
         }
 
@@ -630,8 +630,8 @@ namespace Dalladex.BrivoConnector
             }
             catch (Exception ex)
             {
-                GetLogger.RecordMessage("SendWebRequestToBrivo ", LogBase.MessageType.Exception);
-                GetLogger.RecordMessage(ex, LogBase.MessageType.Exception);
+                GetLogger.RecordMessage("SendWebRequestToBrivo ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
             }
 
             GetLogger.RecordMessage("SendWebRequestToBrivo: End ", LogBase.MessageType.Debug);
@@ -659,8 +659,8 @@ namespace Dalladex.BrivoConnector
             }
             catch (Exception ex)
             {
-                GetLogger.RecordMessage("GetXmlRpcStructFromResponse ", LogBase.MessageType.Exception);
-                GetLogger.RecordMessage(ex, LogBase.MessageType.Exception);
+                GetLogger.RecordMessage("GetXmlRpcStructFromResponse ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
             }
 
             // When deserializing throws, rpcResponse still holds the new empty response, whose
@@ -679,7 +679,7 @@ namespace Dalladex.BrivoConnector
 
             if (String.IsNullOrEmpty(responseXml))
             {
-                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.CmdRes_Error;
+                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.UnknownError;
                 return false;
             }
 
@@ -702,8 +702,8 @@ namespace Dalladex.BrivoConnector
                 // trap in case error code matches HTTP associates
                 if (xmlRpcFaultException.FaultCode > 0 || xmlRpcFaultException.FaultString.Length > 0)
                 {
-                    GetLogger.RecordMessage("ProcessXmlRequestResultStatus", LogBase.MessageType.Warn);
-                    GetLogger.RecordMessage(xmlRpcFaultException.ToString(), LogBase.MessageType.Warn);
+                    GetLogger.RecordMessage("ProcessXmlRequestResultStatus", LogBase.MessageType.Warning);
+                    GetLogger.RecordMessage(xmlRpcFaultException.ToString(), LogBase.MessageType.Warning);
                     DriverManager.Instance.CommandResult.ErrorMessage = xmlRpcFaultException.Message;
                 }
             }
@@ -720,8 +720,8 @@ namespace Dalladex.BrivoConnector
             GetLogger.RecordMessage("ProcessXmlRequestResultStatus: End ", LogBase.MessageType.Debug);
 
             DriverManager.Instance.CommandResult.ResultCode = status
-                                                                  ? CommandResultCodes.CmdRes_Success
-                                                                  : CommandResultCodes.CmdRes_Error;
+                                                                  ? CommandResultCodes.Success
+                                                                  : CommandResultCodes.UnknownError;
 
             return status;
         }
@@ -740,12 +740,12 @@ namespace Dalladex.BrivoConnector
             {
                 BrivoGroupFieldMappings mappings = DriverManager.Instance.GetBrivoGroupFieldMappings();
 
-                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.CmdRes_Success;
+                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Success;
                 DriverManager.Instance.CommandResult.ResultText = mappings.CardNumber;
             }
             catch (Exception)
             {
-                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.CmdRes_Error;
+                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.UnknownError;
                 DriverManager.Instance.CommandResult.ResultText = String.Empty;
             }
         }

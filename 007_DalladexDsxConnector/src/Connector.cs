@@ -12,7 +12,7 @@ namespace Dalladex.DsxConnector
         /// <summary>
         /// Execute an action included in the AcsCommands-enum
         /// </summary>
-        /// <param name="command">The command to execute, can be AddVisitor, ModifyVisitor, DeleteVisitor or GetBadgeIDColumnName</param>
+        /// <param name="command">The command to execute, can be AddVisitor, ModifyVisitor, DeleteVisitor or GetBadgeIdColumnName</param>
         /// <param name="settingsXml">XML with all settings needed by the connector</param>
         /// <param name="recordValuesXml">XML with values as they are stored in the database</param>
         /// <param name="resultXml">XML with the result from the connector after is has completed</param>

@@ -33,11 +33,11 @@ namespace Dalladex.DsxConnector
         /// <param name="command">Command to be executed</param>
         public void ExecuteCommand(DsxFieldMappings dataToTransfer, AcsCommands command)
         {
-            GetLogger.RecordMessage("AccessControlDSX::ExecuteCommand: Start ", LogBase.MessageType.VerboseLvl2);
+            GetLogger.RecordMessage("AccessControlDSX::ExecuteCommand: Start ", LogBase.MessageType.Debug);
             try
             {
                 // if any param is null then just exit
-                if (dataToTransfer == null || command == AcsCommands.NotSet)
+                if (dataToTransfer == null || command == AcsCommands.Unknown)
                 {
                     return;
                 }
@@ -55,7 +55,7 @@ namespace Dalladex.DsxConnector
                         this.ModifyVisitor(dataToTransfer);
                         break;
 
-                    case AcsCommands.GetBadgeIDColumnName:
+                    case AcsCommands.GetBadgeIdColumnName:
                         GetBadgeIDColumnName();
                         break;
                     
@@ -63,10 +63,10 @@ namespace Dalladex.DsxConnector
             }
             catch (Exception exception)
             {
-                GetLogger.RecordMessage("ExecuteCommand ", LogBase.MessageType.ExceptionMsg);
-                GetLogger.RecordMessage(exception, LogBase.MessageType.ExceptionMsg);
+                GetLogger.RecordMessage("ExecuteCommand ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage(exception, LogBase.MessageType.Error);
             }
-            GetLogger.RecordMessage("AccessControlDSX::ExecuteCommand: End ", LogBase.MessageType.VerboseLvl2);
+            GetLogger.RecordMessage("AccessControlDSX::ExecuteCommand: End ", LogBase.MessageType.Debug);
         }
 
         /// <summary>
@@ -77,14 +77,14 @@ namespace Dalladex.DsxConnector
             try
             {
                 var settings = DriverManager.Instance.Settings.FieldMappings;
-                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.SuccessfulCompletion;
+                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Success;
                 // The result text carries the configured column name for the badge code, not a
                 // badge value.
                 DriverManager.Instance.CommandResult.ResultText = settings.CardCode;
             }
             catch (Exception)
             {
-                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.UnsuccessfulCompletion;
+                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.UnknownError;
                 DriverManager.Instance.CommandResult.ResultText = String.Empty;
             }
         }
@@ -95,12 +95,12 @@ namespace Dalladex.DsxConnector
         /// <param name="dataToTransfer">Data to transfer</param>
         private void AddVisitor(DsxFieldMappings dataToTransfer)
         {
-            GetLogger.RecordMessage("AddVisitor: Start ", LogBase.MessageType.VerboseLvl2);                        
+            GetLogger.RecordMessage("AddVisitor: Start ", LogBase.MessageType.Debug);                        
             // Without a badge code no script could be built, so this fails early with the code
             // column reset to empty.
             if (String.IsNullOrEmpty(dataToTransfer.CardCode))  // we need a cardcode
             {
-                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.BadGenerateCode;
+                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.UnknownError;
                 DriverManager.Instance.CommandResult.DbColumnUpdates.Clear();
                 DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.CardCode, "");
                 return;
@@ -108,7 +108,7 @@ namespace Dalladex.DsxConnector
             var visitorscript = this.GetAddVisitorScript(dataToTransfer);
             if (!this.WriteImportScript(visitorscript, DriverManager.Instance.Settings.ImportFileFolder))
             {
-                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.BadGenerateCode;
+                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.UnknownError;
                 DriverManager.Instance.CommandResult.DbColumnUpdates.Clear();
                 DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.CardCode, "");
             }
@@ -117,14 +117,14 @@ namespace Dalladex.DsxConnector
                 // Unlike the failure branches, this adds without clearing first, so any earlier
                 // entry for the same column must not already be present.
                 DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.CardCode, dataToTransfer.CardCode);
-                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.SuccessfulCompletion;
+                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Success;
             }
-            GetLogger.RecordMessage("AddVisitor: End ", LogBase.MessageType.VerboseLvl2);
+            GetLogger.RecordMessage("AddVisitor: End ", LogBase.MessageType.Debug);
         }
 
         private void ModifyVisitor(DsxFieldMappings dataToTransfer)
         {
-            GetLogger.RecordMessage("ModifyVisitor: Start ", LogBase.MessageType.VerboseLvl2);
+            GetLogger.RecordMessage("ModifyVisitor: Start ", LogBase.MessageType.Debug);
           
             // An empty badge code on modify removes the visitor instead of failing, and the result
             // is the delete's: success with the code column cleared once the script is written.
@@ -138,17 +138,17 @@ namespace Dalladex.DsxConnector
                 var visitorscript = this.GetModifyVisitorScript(dataToTransfer);
                 if (!this.WriteImportScript(visitorscript, DriverManager.Instance.Settings.ImportFileFolder))
                 {
-                    DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.BadGenerateCode;
+                    DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.UnknownError;
                     DriverManager.Instance.CommandResult.DbColumnUpdates.Clear();
                     DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.CardCode, "");
                 }
                 else
                 {
                     DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.CardCode, dataToTransfer.CardCode);
-                    DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.SuccessfulCompletion;
+                    DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Success;
                 }
             }
-            GetLogger.RecordMessage("ModifyVisitor: End ", LogBase.MessageType.VerboseLvl2);
+            GetLogger.RecordMessage("ModifyVisitor: End ", LogBase.MessageType.Debug);
         }
 
         /// <summary>
@@ -157,20 +157,20 @@ namespace Dalladex.DsxConnector
         /// <param name="dsxFieldMappings">Data to transfer</param>
         private void DeleteVisitor(DsxFieldMappings dsxFieldMappings)
         {
-            GetLogger.RecordMessage("DeleteVisitor: Start ", LogBase.MessageType.VerboseLvl2);
+            GetLogger.RecordMessage("DeleteVisitor: Start ", LogBase.MessageType.Debug);
 
             var visitorscript = this.GetDeleteVisitorScript(dsxFieldMappings);
             // Success, and the cleared code column, only once the script reached the import folder.
             if (!this.WriteImportScript(visitorscript, DriverManager.Instance.Settings.ImportFileFolder))
             {
-                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.BadGenerateCode;
+                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.UnknownError;
             }
             else
             {
-                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.SuccessfulCompletion;
+                DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Success;
                 DriverManager.Instance.CommandResult.DbColumnUpdates.Add(DriverManager.Instance.Settings.FieldMappings.CardCode, "");
             }
-            GetLogger.RecordMessage("DeleteVisitor: End ", LogBase.MessageType.VerboseLvl2);
+            GetLogger.RecordMessage("DeleteVisitor: End ", LogBase.MessageType.Debug);
         }
 
 
@@ -188,10 +188,10 @@ namespace Dalladex.DsxConnector
             string callingMethod = st.GetFrame(1).GetMethod().Name;
 
             DriverManager.Instance.CommandResult.ResultCode = resultCode;
-            GetLogger.RecordMessage(callingMethod + " ", LogBase.MessageType.ExceptionMsg);
+            GetLogger.RecordMessage(callingMethod + " ", LogBase.MessageType.Error);
             if (exception != null)
             {
-                GetLogger.RecordMessage(exception, LogBase.MessageType.ExceptionMsg);
+                GetLogger.RecordMessage(exception, LogBase.MessageType.Error);
             }
         }
 
@@ -411,7 +411,7 @@ namespace Dalladex.DsxConnector
             }
             catch (System.Exception exception)
             {
-                Driver.SetResultException(CommandResultCodes.UnsuccessfulCompletion, exception);
+                Driver.SetResultException(CommandResultCodes.UnknownError, exception);
                 return false;
             }
             return true;

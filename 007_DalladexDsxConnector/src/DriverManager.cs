@@ -330,7 +330,7 @@ namespace Dalladex.DsxConnector
 				// logging the start message.
 				if (String.IsNullOrEmpty(recordValuesXml)) return;
 
-				GetLogger.RecordMessage("LoadRecordValuesXml: Start ", LogBase.MessageType.Verbose);
+				GetLogger.RecordMessage("LoadRecordValuesXml: Start ", LogBase.MessageType.Debug);
 
 				XmlReader reader = XmlReader.Create(new StringReader(recordValuesXml));
 
@@ -362,7 +362,7 @@ namespace Dalladex.DsxConnector
 			}
 			finally
 			{
-				GetLogger.RecordMessage("LoadRecordValuesXml: End ", LogBase.MessageType.Verbose);
+				GetLogger.RecordMessage("LoadRecordValuesXml: End ", LogBase.MessageType.Debug);
 			}
 		}
 	}

@@ -124,12 +124,12 @@ namespace Dalladex.LenelConnector.Views
 			// shows its message for 4 seconds.
 			switch (loginResult)
 			{
-				case CommandResultCodes.UnableToConnectToServer:
+				case CommandResultCodes.ConnectionTimeout:
 					worker.ReportProgress(100, MsgErrorContactingServer);
 					Thread.Sleep(4000);
 					return;
 
-				case CommandResultCodes.InvalidCredentialsOrInsufficientPermissions:
+				case CommandResultCodes.Unauthorized:
 					worker.ReportProgress(100, MsgLoginFailed);
 					Thread.Sleep(4000);
 					return;
@@ -555,7 +555,7 @@ namespace Dalladex.LenelConnector.Views
 			// DriverManager.Instance.Settings before the command runs, without writing the
 			// settings file.
 			ReadValuesFromUI();
-			DriverManager.Instance.DebugExecuteCommand(ReadDebugDataFromUI(), AcsCommands.AddCardholder);
+			DriverManager.Instance.DebugExecuteCommand(ReadDebugDataFromUI(), AcsCommands.AddVisitor);
 			txtResult.Text = DateTime.Now + Environment.NewLine + DriverManager.Instance.GetResultXml();
 		}
 
@@ -564,7 +564,7 @@ namespace Dalladex.LenelConnector.Views
 			// This is for debugging purposes only
 			txtResult.Clear();
 			ReadValuesFromUI();
-			DriverManager.Instance.DebugExecuteCommand(ReadDebugDataFromUI(), AcsCommands.ModifyCardholder);
+			DriverManager.Instance.DebugExecuteCommand(ReadDebugDataFromUI(), AcsCommands.ModifyVisitor);
 			txtResult.Text = DateTime.Now + Environment.NewLine + DriverManager.Instance.GetResultXml();
 		}
 
@@ -573,7 +573,7 @@ namespace Dalladex.LenelConnector.Views
 			// This is for debugging purposes only
 			txtResult.Clear();
 			ReadValuesFromUI();
-			DriverManager.Instance.DebugExecuteCommand(ReadDebugDataFromUI(), AcsCommands.DeleteCardholder);
+			DriverManager.Instance.DebugExecuteCommand(ReadDebugDataFromUI(), AcsCommands.DeleteVisitor);
 			txtResult.Text = DateTime.Now + Environment.NewLine + DriverManager.Instance.GetResultXml();
 		}
    }

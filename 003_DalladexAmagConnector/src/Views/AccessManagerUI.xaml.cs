@@ -115,19 +115,19 @@ namespace Dalladex.AmagConnector.Views
             var result = DriverManager.Instance.Login();
             switch (result)
             {
-                case CommandResultCodes.ErrorContactingServer:
+                case CommandResultCodes.ConnectionTimeout:
                     worker.ReportProgress(100, MsgErrorContactingServer);
                     // The sleep keeps the failure message on screen for about four seconds before
                     // the completed handler hides the status panel.
                     Thread.Sleep(4000);
                     return;
-                case CommandResultCodes.LoginFailed:
+                case CommandResultCodes.Unauthorized:
                     worker.ReportProgress(100, MsgLoginFailed);
                     Thread.Sleep(4000);
                     return;
                 // Only a successful login falls through to fetching the lists. Every other result
                 // returns early and leaves the lists as they were before this run.
-                case CommandResultCodes.SuccessfulLogin:
+                case CommandResultCodes.Success:
                     worker.ReportProgress(25, MsgLoginSuccess);
                     Thread.Sleep(500);
                     break;
@@ -542,7 +542,7 @@ namespace Dalladex.AmagConnector.Views
             // The settings are read first so the driver uses the current connection values. The
             // card data itself comes from the Debug tab fields, not from the mapped record fields.
             ReadValuesFromUI();
-            DriverManager.Instance.DebugExecuteCommand(ReadDebugDataFromUI(), AcsCommands.AddCard);
+            DriverManager.Instance.DebugExecuteCommand(ReadDebugDataFromUI(), AcsCommands.AddVisitor);
             txtResult.Text = DateTime.Now + Environment.NewLine + DriverManager.Instance.GetResultXml();
         }
 
@@ -550,7 +550,7 @@ namespace Dalladex.AmagConnector.Views
         {
             txtResult.Clear();
             ReadValuesFromUI();
-            DriverManager.Instance.DebugExecuteCommand(ReadDebugDataFromUI(), AcsCommands.ModifyCard);
+            DriverManager.Instance.DebugExecuteCommand(ReadDebugDataFromUI(), AcsCommands.ModifyVisitor);
             txtResult.Text = DateTime.Now + Environment.NewLine + DriverManager.Instance.GetResultXml();
         }
 
@@ -558,7 +558,7 @@ namespace Dalladex.AmagConnector.Views
         {
             txtResult.Clear();
             ReadValuesFromUI();
-            DriverManager.Instance.DebugExecuteCommand(ReadDebugDataFromUI(), AcsCommands.DeleteCard);
+            DriverManager.Instance.DebugExecuteCommand(ReadDebugDataFromUI(), AcsCommands.DeleteVisitor);
             txtResult.Text = DateTime.Now + Environment.NewLine + DriverManager.Instance.GetResultXml();
         }
 

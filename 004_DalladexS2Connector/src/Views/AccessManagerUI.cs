@@ -140,11 +140,11 @@ namespace Dalladex.S2Connector.Views
             {
                 // Each failure reports 100% with its message, then sleeps so the message stays
                 // readable before the completed handler hides the status panel.
-                case CommandResultCodes.ErrorConnectingToServer:
+                case CommandResultCodes.ConnectionTimeout:
                     worker.ReportProgress(100, MsgErrorContactingServer);
                     Thread.Sleep(4000);
                     return;
-                case CommandResultCodes.LoginFailed:
+                case CommandResultCodes.Unauthorized:
                     worker.ReportProgress(100, MsgLoginFailed);
                     Thread.Sleep(4000);
                     return;
@@ -587,7 +587,7 @@ namespace Dalladex.S2Connector.Views
             ReadValuesFromUI();
             // ReadValuesFromUI runs first so the test command uses the connection settings and
             // mappings currently on screen, even though they have not been saved.
-            DriverManager.Instance.DebugExecuteCommand(ReadDebugDataFromUI(), Dalladex.AccessConnector.Base.AcsCommands.Add);
+            DriverManager.Instance.DebugExecuteCommand(ReadDebugDataFromUI(), Dalladex.AccessConnector.Base.AcsCommands.AddVisitor);
             // The timestamp separates each test run's result from the previous one.
             txtResult.Text = DateTime.Now + Environment.NewLine + DriverManager.Instance.GetResultXml();
         }
@@ -596,7 +596,7 @@ namespace Dalladex.S2Connector.Views
         {
             txtResult.Clear();
             ReadValuesFromUI();
-            DriverManager.Instance.DebugExecuteCommand(ReadDebugDataFromUI(), Dalladex.AccessConnector.Base.AcsCommands.Modify);
+            DriverManager.Instance.DebugExecuteCommand(ReadDebugDataFromUI(), Dalladex.AccessConnector.Base.AcsCommands.ModifyVisitor);
             txtResult.Text = DateTime.Now + Environment.NewLine + DriverManager.Instance.GetResultXml();
         }
 
@@ -604,7 +604,7 @@ namespace Dalladex.S2Connector.Views
         {
             txtResult.Clear();
             ReadValuesFromUI();
-            DriverManager.Instance.DebugExecuteCommand(ReadDebugDataFromUI(), Dalladex.AccessConnector.Base.AcsCommands.Delete);
+            DriverManager.Instance.DebugExecuteCommand(ReadDebugDataFromUI(), Dalladex.AccessConnector.Base.AcsCommands.DeleteVisitor);
             txtResult.Text = DateTime.Now + Environment.NewLine + DriverManager.Instance.GetResultXml();
         }
     }

@@ -440,19 +440,7 @@ namespace Dalladex.AccessConnector.Base
         AddVisitor = 0,
         ModifyVisitor = 1,
         DeleteVisitor = 2,
-        GetBadgeIdColumnName = 3,
-
-        // Names the connectors use for the same commands.
-        Undefined = Unknown, NotSet = Unknown, INVALID = Unknown, AccessCmd_Unknown = Unknown,
-        Add = AddVisitor, ADD = AddVisitor, AddCard = AddVisitor, AddCardholder = AddVisitor,
-        AccessCmd_AddVisitorCareCenterVisit = AddVisitor,
-        Modify = ModifyVisitor, Update = ModifyVisitor, CHANGE = ModifyVisitor, ModifyCard = ModifyVisitor,
-        ModifyCardholder = ModifyVisitor, AccessCmd_UpdateVisitorCareCenterVisit = ModifyVisitor,
-        Delete = DeleteVisitor, DELETE = DeleteVisitor, DeleteCard = DeleteVisitor, DeleteCardholder = DeleteVisitor,
-        AccessCmd_DeleteVisitorCareCenterVisit = DeleteVisitor,
-        GetBadgeId = GetBadgeIdColumnName, GetBadgeIDColumnName = GetBadgeIdColumnName,
-        GET_CARD_ID_COL_NAME = GetBadgeIdColumnName, SendIdToFormatter = GetBadgeIdColumnName,
-        AccessCmd_GetBadgeIdColumnName = GetBadgeIdColumnName
+        GetBadgeIdColumnName = 3
     }
 
     public enum AcsTypes
@@ -475,18 +463,6 @@ namespace Dalladex.AccessConnector.Base
         Unauthorized = -2,
         ConnectionTimeout = -3,
         InvalidBadgeId = -4,
-        BadgeIdInUse = -5,
-
-        // Names the connectors use for the same results.
-        SUCCEED = Success, CmdRes_Success = Success, SuccessfulCompletion = Success, SuccessfulLogin = Success,
-        Error = UnknownError, CmdRes_Error = UnknownError, GENERIC_FAILURE = UnknownError, Unsuccessful = UnknownError,
-        UnsuccessfulCompletion = UnknownError, BadGenerateCode = UnknownError,
-        AccessDenied = Unauthorized, Error_MissingPermission = Unauthorized,
-        InvalidCredentialsOrInsufficientPermissions = Unauthorized, LoginFailed = Unauthorized, DB_OPEN_FAILED = Unauthorized,
-        RpcUnavailable = ConnectionTimeout, Error_DatabaseConnecton = ConnectionTimeout,
-        UnableToConnectToServer = ConnectionTimeout, ErrorContactingServer = ConnectionTimeout,
-        ErrorConnectingToServer = ConnectionTimeout,
-        SettingMissing = InvalidBadgeId, Error_MissingRequiredField = InvalidBadgeId, CmdRes_Error_UnknownCardId = InvalidBadgeId,
-        CardAlreadyInUse = BadgeIdInUse, CmdRes_Error_CardIdNotInPool = BadgeIdInUse
+        BadgeIdInUse = -5
     }
 }

@@ -16,13 +16,6 @@ namespace Dalladex.AccessConnector.Base
             Warning,
             Error,
             Debug,
-
-            // Names the connectors use for the same levels.
-            Information = Info, Message_Info = Info,
-            Warn = Warning,
-            Exception = Error, ExceptionMsg = Error, ErrorMessage = Error, Message_Error = Error,
-            DebugMessage = Debug, Verbose = Debug, VerboseLvl2 = Debug, Message_Trace = Debug, Activity = Debug,
-            Separator = Debug, MessageOnly = Debug, Milestone = Debug,
         }
 
         public abstract void RecordMessage(Exception message, MessageType severity);
