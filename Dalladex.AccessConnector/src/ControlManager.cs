@@ -151,25 +151,22 @@ namespace Dalladex.AccessConnector
         {
             var tempPath = Path.GetTempPath();
             _logger = new Logger();
-            ((FileLog)_logger.GetLogger()).FileName = LoggerFilename;
-            ((FileLog)_logger.GetLogger()).FileLocation = tempPath;
+            var fileLog = (FileLog)_logger.GetLogger();
+            fileLog.FileName = LoggerFilename;
+            fileLog.FileLocation = tempPath;
 
             
-			int strpos = logSettings.IndexOf('I');
-			if (strpos != -1)
-				((FileLog)_logger.GetLogger()).IsInfoEnabled = true;
+			if (logSettings.IndexOf('I') != -1)
+				fileLog.IsInfoEnabled = true;
 
-			strpos = logSettings.IndexOf('D');
-			if (strpos != -1)
-				((FileLog)_logger.GetLogger()).IsDebugEnabled = true;
+			if (logSettings.IndexOf('D') != -1)
+				fileLog.IsDebugEnabled = true;
 
-			strpos = logSettings.IndexOf('W');
-			if (strpos != -1)
-				((FileLog)_logger.GetLogger()).IsWarnEnabled = true;
+			if (logSettings.IndexOf('W') != -1)
+				fileLog.IsWarnEnabled = true;
 
-			strpos = logSettings.IndexOf('E');
-			if (strpos != -1)
-				((FileLog)_logger.GetLogger()).IsErrorEnabled = true;
+			if (logSettings.IndexOf('E') != -1)
+				fileLog.IsErrorEnabled = true;
 
             GetLogger.RecordMessage("Start connector: " + tempPath, LogBase.MessageType.Info);
         }

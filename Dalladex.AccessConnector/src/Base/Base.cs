@@ -157,11 +157,10 @@ namespace Dalladex.AccessConnector.Base
                 streamWriter.WriteLine(output.ToString());
                 streamWriter.Flush();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Logging failures are swallowed so that a bad path or a locked file never breaks
                 // the caller's command.
-                string error = ex.Message;
                 //Not much we can do if an error occurs during logging other
                 // than exception
             }
@@ -234,9 +233,7 @@ namespace Dalladex.AccessConnector.Base
     [ComVisible(false)]
     public class DatabaseColumnUpdates : BaseClass<DatabaseColumnUpdates>
     {
-#pragma warning disable 0169
         private List<DataPair> ColumnUpdates { get; set; }
-#pragma warning restore 0169
 
         public DatabaseColumnUpdates()
         {
