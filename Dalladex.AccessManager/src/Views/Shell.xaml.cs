@@ -35,9 +35,9 @@ namespace Dalladex.AccessManager.Views
             {
                 // Only the first view in MainRegion is asked to exit. If the region is missing or
                 // empty, the catch shuts the app down directly.
-                var obj = _regionManager.Regions["MainRegion"].Views.First();
-                if (obj as IAccessManagerUI != null)
-                    (obj as IAccessManagerUI).ExitApp();
+                var view = _regionManager.Regions["MainRegion"].Views.First();
+                if (view is IAccessManagerUI accessManagerUI)
+                    accessManagerUI.ExitApp();
                 else
                     Application.Current.Shutdown();
             }
