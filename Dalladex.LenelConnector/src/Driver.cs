@@ -88,7 +88,7 @@ namespace Dalladex.LenelConnector
 
         public List<string> GetLenelAccessLevels()
         {
-            var l = new List<string>();
+            var accessLevels = new List<string>();
 
             GetLogger.RecordMessage("GetLenelAccessLevels: Start ", LogBase.MessageType.Debug);
             try
@@ -98,7 +98,7 @@ namespace Dalladex.LenelConnector
 
                 // Levels with a null NAME are skipped; any query failure is logged and yields
                 // whatever was collected so far, possibly an empty list.
-                l.AddRange(from ManagementObject queryObj in searcher.Get()
+                accessLevels.AddRange(from ManagementObject queryObj in searcher.Get()
                            where queryObj["NAME"] != null
                            select queryObj["NAME"].ToString());
             }
@@ -109,7 +109,7 @@ namespace Dalladex.LenelConnector
             }
 
             GetLogger.RecordMessage("GetLenelAccessLevels: End ", LogBase.MessageType.Debug);
-            return l;
+            return accessLevels;
         }
 
         public List<string> GetLenelCardTypes()
@@ -257,15 +257,15 @@ namespace Dalladex.LenelConnector
                 if (!IsLenelCardNumberAvailable(dataToTransfer))
                     return;
 
-                ManagementClass managementObject;
+                ManagementClass managementClass;
                 // The badge type decides the WMI class: visitor-class types go to Lnl_Visitor, all
                 // others to Lnl_Cardholder.
                 if (IsVisitorClass(dataToTransfer.LenelCardType))
-                    managementObject = new ManagementClass(GetScope, new ManagementPath("Lnl_Visitor"), null);
+                    managementClass = new ManagementClass(GetScope, new ManagementPath("Lnl_Visitor"), null);
                 else
-                    managementObject = new ManagementClass(GetScope, new ManagementPath("Lnl_Cardholder"), null);
+                    managementClass = new ManagementClass(GetScope, new ManagementPath("Lnl_Cardholder"), null);
 
-                var managementObj = managementObject.CreateInstance();
+                var managementObj = managementClass.CreateInstance();
                 if (managementObj == null)
                 {
                     SetResultException(CommandResultCodes.UnknownError, null);
@@ -361,9 +361,8 @@ namespace Dalladex.LenelConnector
                 managementObj["ID"] = dataToTransfer.CardNumber;
                 managementObj["PERSONID"] = dataToTransfer.LenelRecordId;
                 managementObj["TYPE"] = cardTypeId;
-                // STATUS "1" is the value treated as active; IsLenelCardNumberAvailable checks the
-                // same value.
-                managementObj["STATUS"] = "1";
+                // IsLenelCardNumberAvailable checks the same active status.
+                managementObj["STATUS"] = Constants.BadgeStatusActive;
 
                 if (!string.IsNullOrEmpty(dataToTransfer.Pin))
                     managementObj["PIN"] = dataToTransfer.Pin;
@@ -592,7 +591,7 @@ namespace Dalladex.LenelConnector
                     return true;
 
                 // Is the Status not active
-                if (queryObj["STATUS"].ToString() != "1")
+                if (queryObj["STATUS"].ToString() != Constants.BadgeStatusActive)
                     return true;
 
                 // Is this the same person

@@ -264,11 +264,12 @@ namespace Dalladex.LenelConnector
             if (_logger == null)
                 _logger = new Logger();
 
-            ((FileLog)_logger.GetLogger()).FileName = Constants.FilenameLenelLog;
-            ((FileLog)_logger.GetLogger()).FileLocation = Path.GetTempPath();
+            var fileLog = (FileLog)_logger.GetLogger();
+            fileLog.FileName = Constants.FilenameLenelLog;
+            fileLog.FileLocation = Path.GetTempPath();
 
             if (!string.IsNullOrEmpty(settings))
-                ((FileLog)_logger.GetLogger()).Configure(settings);
+                fileLog.Configure(settings);
         }
 
         private void LoadSettingsXml(string settingsXml)

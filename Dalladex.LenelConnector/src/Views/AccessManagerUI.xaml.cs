@@ -317,22 +317,22 @@ namespace Dalladex.LenelConnector.Views
 			{
 				for (int i = 0; i < _lenelAccessLevels.Count(); i++)
 				{
-					defaultAccessLevel = new ComboBoxItem()
+					var item = new ComboBoxItem()
 					{
 						Content = _lenelAccessLevels[i]
 					};
 
-					cmbLenelAccessLevels.Items.Add(defaultAccessLevel);
+					cmbLenelAccessLevels.Items.Add(item);
 				}
 			}
 			else if (!string.IsNullOrEmpty(currentlyMappedAccessLevel))
 			{
-				defaultAccessLevel = new ComboBoxItem()
+				var item = new ComboBoxItem()
 				{
 					Content = currentlyMappedAccessLevel
 				};
 
-				cmbLenelAccessLevels.Items.Add(defaultAccessLevel);
+				cmbLenelAccessLevels.Items.Add(item);
 			}
 
 			if (string.IsNullOrEmpty(currentlyMappedAccessLevel))
@@ -427,7 +427,7 @@ namespace Dalladex.LenelConnector.Views
 
 		private LenelFieldMappings ReadDebugDataFromUI()
 		{
-			var value = new LenelFieldMappings
+			return new LenelFieldMappings
 			{
 				FirstName = txtFirstname.Text,
 				MiddleName = txtMiddlename.Text,
@@ -439,8 +439,6 @@ namespace Dalladex.LenelConnector.Views
 				EnableDate = txtStartDate.Text,
 				ExpirationDate = txtEndDate.Text
 			};
-
-			return value;
 		}
 		#endregion Private
 
