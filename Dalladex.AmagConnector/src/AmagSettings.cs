@@ -93,11 +93,11 @@ namespace Dalladex.AmagConnector
 
             // Child lookups use each child's own tag name, so renaming a SaveTag changes both the
             // written and the read layout.
-            XmlNode node2 = node.SelectSingleNode(ConnectionSettings.GetXmlNodeName());
-            ConnectionSettings.ReadXmlNode(node2);
+            XmlNode subNode = node.SelectSingleNode(ConnectionSettings.GetXmlNodeName());
+            ConnectionSettings.ReadXmlNode(subNode);
 
-            node2 = node.SelectSingleNode(FieldMappings.GetXmlNodeName());
-            FieldMappings.ReadXmlNode(node2);
+            subNode = node.SelectSingleNode(FieldMappings.GetXmlNodeName());
+            FieldMappings.ReadXmlNode(subNode);
         }
     }
 }

@@ -9,7 +9,7 @@ namespace Dalladex.AmagConnector
         AddOrModify = 0,
         Modify = 1,
         Deactivate = 2,
-        Reacivate = 5,
+        Reactivate = 5,
         Delete = 42
     }
 
@@ -27,7 +27,7 @@ namespace Dalladex.AmagConnector
     static class Constants
     {
         public const string XmlNodeResult = "result";
-        public const string XmlNoedErrorMessage = "errormessage";
+        public const string XmlNodeErrorMessage = "errormessage";
         public const string XmlNodeAmagConnector = "connector";
         public const string XmlNodeSettings = "settings";
         public const string XmlNodeLoggerSettings = "loggersetting";

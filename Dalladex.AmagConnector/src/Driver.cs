@@ -81,10 +81,10 @@ namespace Dalladex.AmagConnector
                 GetLogger.RecordMessage("DataManager::Login Failed - Unauthorized", LogBase.MessageType.Error);
                 return CommandResultCodes.Unauthorized;
             }
-            catch (COMException unauthorizedAccess)
+            catch (COMException ex)
             {
                 GetLogger.RecordMessage("DataManager::Login Failed - COM Exception", LogBase.MessageType.Error);
-                GetLogger.RecordMessage(unauthorizedAccess, LogBase.MessageType.Error);
+                GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
                 return CommandResultCodes.ConnectionTimeout;
             }
             catch (Exception ex)
@@ -203,9 +203,9 @@ namespace Dalladex.AmagConnector
 
             try
             {
-                // A command value of -1 counts as "no command" and does nothing, leaving the
+                // An Unknown command counts as "no command" and does nothing, leaving the
                 // result untouched.
-                if (dataToTransfer == null || (int)command == -1)
+                if (dataToTransfer == null || command == AcsCommands.Unknown)
                 {
                     return;
                 }
@@ -527,10 +527,9 @@ namespace Dalladex.AmagConnector
             string importTable = GetImportTable(amagCardType);
 
             // The join to MessageTable means a status with no message row returns no rows at all.
-            string selectStatement = "SELECT " + importTable + ".RecordStatus, MessageTable.Message FROM " + importTable + ", MessageTable WHERE " +
+            return "SELECT " + importTable + ".RecordStatus, MessageTable.Message FROM " + importTable + ", MessageTable WHERE " +
                                        importTable + ".RecordCount = @RecordCount AND " + importTable +
                                        ".RecordStatus = MessageTable.RecordStatus";
-            return selectStatement;
         }
     }
 }

@@ -258,12 +258,13 @@ namespace Dalladex.AmagConnector
             if (_logger == null)
                 _logger = new Logger();
 
-            ((FileLog)_logger.GetLogger()).FileName = "garraro.log";
-            ((FileLog)_logger.GetLogger()).FileLocation = Path.GetTempPath();
+            var fileLog = (FileLog)_logger.GetLogger();
+            fileLog.FileName = Constants.FilenameAmagLog;
+            fileLog.FileLocation = Path.GetTempPath();
 
             if (!String.IsNullOrEmpty(settings))
             {
-                ((FileLog) _logger.GetLogger()).Configure(settings);
+                fileLog.Configure(settings);
             }
         }
 
@@ -358,7 +359,7 @@ namespace Dalladex.AmagConnector
             // get the config from the default settings file
             var xDoc = new XmlDocument();
             xDoc.XmlResolver = null;
-            xDoc.Load(SystemUtils.AssemblyDirectory() + @"\amag-config.xml");
+            xDoc.Load(SystemUtils.AssemblyDirectory() + @"\" + Constants.FilenameAmagXml);
 
             var rootElement = xDoc.DocumentElement;
             if (rootElement == null)

@@ -15,7 +15,7 @@ namespace Dalladex.AmagConnector.Views
     {
         #region Constants
 
-        private const string MsgContactinServer = "Attempting to contact AMAG server...";
+        private const string MsgContactingServer = "Attempting to contact AMAG server...";
         private const string MsgLoginSuccess = "Login successful...";
         private const string MsgLoginFailed = "Unable to login to server, check user name and password";
         private const string MsgErrorContactingServer = "Unable to contact server, check server name";
@@ -198,11 +198,11 @@ namespace Dalladex.AmagConnector.Views
         {
             // Convert.ToBoolean turns a null IsChecked (the indeterminate state) into false, which
             // leaves the user name and password fields enabled.
-            var value = Convert.ToBoolean(chkUseWindowsAccount.IsChecked);
-            lblUsername.IsEnabled = !value;
-            txtUsername.IsEnabled = !value;
-            lblPassword.IsEnabled = !value;
-            txtPassword.IsEnabled = !value;
+            var useWindowsCredentials = Convert.ToBoolean(chkUseWindowsAccount.IsChecked);
+            lblUsername.IsEnabled = !useWindowsCredentials;
+            txtUsername.IsEnabled = !useWindowsCredentials;
+            lblPassword.IsEnabled = !useWindowsCredentials;
+            txtPassword.IsEnabled = !useWindowsCredentials;
         }
 
         private void LoginToAmagServer()
@@ -217,7 +217,7 @@ namespace Dalladex.AmagConnector.Views
             _originalCursor = Cursor;
             Cursor = Cursors.Wait;
             AmagControl.IsEnabled = false;
-            lblProgressBar.Content = MsgContactinServer;
+            lblProgressBar.Content = MsgContactingServer;
             panAmagConnectionStatus.Visibility = Visibility.Visible;
             // The argument passed here is not read by the DoWork handler.
             _loginToAmagServerWorker.RunWorkerAsync(this);
@@ -413,7 +413,7 @@ namespace Dalladex.AmagConnector.Views
 
         private AmagFieldMappings ReadDebugDataFromUI()
         {
-            var fieldMappings = new AmagFieldMappings
+            return new AmagFieldMappings
             {
                 AmagCardType       = ReadAmagCardTypeFromUI(),
                 AmagAccessCode     = ReadAccessCodeFromUI(),
@@ -426,7 +426,6 @@ namespace Dalladex.AmagConnector.Views
                 ExpireDate         = txtEndDate.Text,
                 Pin                = txtPIN.Text
             };
-            return fieldMappings;
         }
 
         private string ReadAccessCodeFromUI()
