@@ -54,7 +54,7 @@ namespace Dalladex.S2Connector
 
 				// The session id is read from the NETBOX root attribute, not from the
 				// RESPONSE/DETAILS path used for other data.
-				string sessionIdString = xmlResponse.SelectSingleNode("NETBOX").Attributes["sessionid"]?.Value;
+				string sessionIdString = xmlResponse.SelectSingleNode(Constants.XmlNodeNetbox).Attributes[Constants.XmlAttributeSessionId]?.Value;
 
 				if (String.IsNullOrEmpty(sessionIdString))
 				{
@@ -133,7 +133,7 @@ namespace Dalladex.S2Connector
 
 			try
 			{
-				XmlNode accessLevelNode = GetDetailsNode(xmlResponse, "ACCESSLEVELS");
+				XmlNode accessLevelNode = GetDetailsNode(xmlResponse, Constants.XmlNodeAccessLevels);
 				if (accessLevelNode == null) { return null; }
 				int size = accessLevelNode.ChildNodes.Count;
 
@@ -173,7 +173,7 @@ namespace Dalladex.S2Connector
 
 			try
 			{
-				XmlNode cardFormatNode = GetDetailsNode(xmlResponse, "CARDFORMATS");
+				XmlNode cardFormatNode = GetDetailsNode(xmlResponse, Constants.XmlNodeCardFormats);
 				if (cardFormatNode == null) { return null; }
 				int size = cardFormatNode.ChildNodes.Count;
 
@@ -299,7 +299,7 @@ namespace Dalladex.S2Connector
 			if (WasActionSuccessful(responseXml))
 			{
 				// GET PERSON ID.
-				XmlNode personIdNode = GetDetailsNode(responseXml, "PERSONID");
+				XmlNode personIdNode = GetDetailsNode(responseXml, Constants.XmlNodeS2RecordId);
 				if (personIdNode == null) { return; }
 
 				string personId = personIdNode.InnerText;
@@ -427,13 +427,13 @@ namespace Dalladex.S2Connector
 			var xRequest = new XmlDocument();
 
 			// Copy data
-			var o = new S2FieldMappings();
+			var dataToDelete = new S2FieldMappings();
 			// The delete requests are built from a copy, so the caller's mapping object is not
 			// passed to the request builders.
-			o.Assign(s2FieldMappings);
+			dataToDelete.Assign(s2FieldMappings);
 
-			SendXml(BuildXmlRequest(S2Commands.DeleteCredential, o), ref xRequest);
-			SendXml(BuildXmlRequest(S2Commands.DeleteVisitor, o), ref xRequest);
+			SendXml(BuildXmlRequest(S2Commands.DeleteCredential, dataToDelete), ref xRequest);
+			SendXml(BuildXmlRequest(S2Commands.DeleteVisitor, dataToDelete), ref xRequest);
 
 			// The outcome of both delete requests is ignored. The result is always Success and the
 			// card-number column is blanked, and the record id column keeps whatever
@@ -462,8 +462,7 @@ namespace Dalladex.S2Connector
 			SendXml(BuildXmlRequest(S2Commands.GetVisitor, visitorData), ref xResponse);
 			// Any non-success answer counts as "does not exist", including a failed connection. In
 			// that case the caller goes on to add a new person.
-			bool wasReadSuccessful = WasActionSuccessful(xResponse);
-			return wasReadSuccessful;
+			return WasActionSuccessful(xResponse);
 		}
 
 		/// <summary>
@@ -485,7 +484,7 @@ namespace Dalladex.S2Connector
 				var encoding = new UTF8Encoding();
 
 				// 2) Convert the command to bytes.
-				byte[] data = encoding.GetBytes("APIcommand=" + xmlData);
+				byte[] data = encoding.GetBytes(Constants.UrlParameterApiCommand + xmlData);
 
 				// Create and update the web request
 				request = (HttpWebRequest)WebRequest.Create(DriverManager.Instance.Settings.ConnectionSettings.GenerateWebAddress());
@@ -560,43 +559,43 @@ namespace Dalladex.S2Connector
 				case S2Commands.AddVisitor:
 				{
 					xmlParams = BuildAddVisitorXml(dataToTransfer);
-					commandName = "AddPerson";
+					commandName = Constants.S2CommandAddPerson;
 					break;
 				}
 				case S2Commands.ModifyVisitor:
 				{
 					xmlParams = BuildModifyVisitorXml(dataToTransfer);
-					commandName = "ModifyPerson";
+					commandName = Constants.S2CommandModifyPerson;
 					break;
 				}
 				case S2Commands.DeleteVisitor:
 				{
 					xmlParams = BuildDeleteVisitorXml(dataToTransfer);
-					commandName = "RemovePerson";
+					commandName = Constants.S2CommandDeletePerson;
 					break;
 				}
 				case S2Commands.GetVisitor:
 				{
 					xmlParams = BuildGetVisitorXml(dataToTransfer);
-					commandName = "GetPerson";
+					commandName = Constants.S2CommandGetPerson;
 					break;
 				}
 				case S2Commands.AddCredential:
 				{
 					xmlParams = BuildAddCredentialXml(dataToTransfer);
-					commandName = "AddCredential";
+					commandName = Constants.S2CommandAddCredential;
 					break;
 				}
 				case S2Commands.DeleteCredential:
 				{
 					xmlParams = BuildDeleteCredentialXml(dataToTransfer);
-					commandName = "RemoveCredential";
+					commandName = Constants.S2CommandDeleteCredential;
 					break;
 				}
 				case S2Commands.Login:
 				{
 					xmlParams = BuildLoginXml();
-					commandName = "Login";
+					commandName = Constants.S2CommandLogin;
 					break;
 				}
 				case S2Commands.Logout:
@@ -605,18 +604,18 @@ namespace Dalladex.S2Connector
 					// SendXml skip the call, and Logout then reports UnknownError because the
 					// empty response has no success code.
 					if (GetSessionId == 0) { return string.Empty; }
-					commandName = "Logout";
+					commandName = Constants.S2CommandLogout;
 					break;
 				}
 				case S2Commands.GetAccessLevels:
 				{
 					xmlParams = BuildGetAccessLevelsXml();
-					commandName = "GetAccessLevels";
+					commandName = Constants.S2CommandGetAccessLevels;
 					break;
 				}
 				case S2Commands.GetCardFormats:
 				{
-					commandName = "GetCardFormats";
+					commandName = Constants.S2CommandGetCardFormats;
 					break;
 				}
 				default:
@@ -644,20 +643,20 @@ namespace Dalladex.S2Connector
 					if (xWriter == null) { return String.Empty; }
 
 					// API COMMAND TAG
-					xWriter.WriteStartElement("NETBOX-API");
+					xWriter.WriteStartElement(Constants.XmlNodeNetboxApi);
 
 					// The session id attribute is added only after login has set one. That is why
 					// the Login request itself goes out without it.
 					if (GetSessionId != 0)
 					{
 						// Add the sessions ID.
-						xWriter.WriteAttributeString("sessionid", GetSessionId.ToString());
+						xWriter.WriteAttributeString(Constants.XmlAttributeSessionId, GetSessionId.ToString());
 					}
 
 					// S2 COMMAND
-					xWriter.WriteStartElement("COMMAND");
-					xWriter.WriteAttributeString("name", commandName);
-					xWriter.WriteAttributeString("num", "1");
+					xWriter.WriteStartElement(Constants.XmlNodeCommand);
+					xWriter.WriteAttributeString(Constants.XmlAttributeName, commandName);
+					xWriter.WriteAttributeString(Constants.XmlAttributeNum, "1");
 
 					// WriteRaw inserts the PARAMS fragment without escaping. This works because
 					// each builder produced that fragment with its own XmlWriter, which already
@@ -697,9 +696,9 @@ namespace Dalladex.S2Connector
 					if (xWriter == null) { return String.Empty; }
 
 					// Server setup data
-					xWriter.WriteStartElement("PARAMS");
-					xWriter.WriteElementString("USERNAME", DriverManager.Instance.Settings.ConnectionSettings.Username);
-					xWriter.WriteElementString("PASSWORD", DriverManager.Instance.Settings.ConnectionSettings.Password);
+					xWriter.WriteStartElement(Constants.XmlNodeParams);
+					xWriter.WriteElementString(Constants.XmlNodeUsername, DriverManager.Instance.Settings.ConnectionSettings.Username);
+					xWriter.WriteElementString(Constants.XmlNodePassword, DriverManager.Instance.Settings.ConnectionSettings.Password);
 					xWriter.WriteEndElement();
 
 					xWriter.Close();
@@ -732,12 +731,12 @@ namespace Dalladex.S2Connector
 				{
 					if (xWriter == null) { return String.Empty; }
 
-					xWriter.WriteStartElement("PARAMS");
-					xWriter.WriteElementString("LASTNAME", dataToTransfer.LastName);
-					xWriter.WriteElementString("FIRSTNAME", dataToTransfer.FirstName);
-					xWriter.WriteElementString("MIDDLENAME", dataToTransfer.MiddleName);
-					xWriter.WriteElementString("EXPDATE", dataToTransfer.ExpirationDate);
-					xWriter.WriteElementString("ACTDATE", dataToTransfer.ActivationDate);
+					xWriter.WriteStartElement(Constants.XmlNodeParams);
+					xWriter.WriteElementString(Constants.XmlNodeLastName, dataToTransfer.LastName);
+					xWriter.WriteElementString(Constants.XmlNodeFirstName, dataToTransfer.FirstName);
+					xWriter.WriteElementString(Constants.XmlNodeMiddleName, dataToTransfer.MiddleName);
+					xWriter.WriteElementString(Constants.XmlNodeExpirationDate, dataToTransfer.ExpirationDate);
+					xWriter.WriteElementString(Constants.XmlNodeActivationDate, dataToTransfer.ActivationDate);
 					// The access-level block is inserted as already-escaped XML, so it must come
 					// from BuildAccessLevelsXml and not from raw user text.
 					xWriter.WriteRaw(BuildAccessLevelsXml(dataToTransfer));
@@ -774,16 +773,16 @@ namespace Dalladex.S2Connector
 					if (xWriter == null) { return String.Empty; }
 
 					// Server setup data
-					xWriter.WriteStartElement("PARAMS");
-					xWriter.WriteElementString("LASTNAME", dataToTransfer.LastName);
-					xWriter.WriteElementString("FIRSTNAME", dataToTransfer.FirstName);
-					xWriter.WriteElementString("MIDDLENAME", dataToTransfer.MiddleName);
-					xWriter.WriteElementString("EXPDATE", dataToTransfer.ExpirationDate);
-					xWriter.WriteElementString("ACTDATE", dataToTransfer.ActivationDate);
+					xWriter.WriteStartElement(Constants.XmlNodeParams);
+					xWriter.WriteElementString(Constants.XmlNodeLastName, dataToTransfer.LastName);
+					xWriter.WriteElementString(Constants.XmlNodeFirstName, dataToTransfer.FirstName);
+					xWriter.WriteElementString(Constants.XmlNodeMiddleName, dataToTransfer.MiddleName);
+					xWriter.WriteElementString(Constants.XmlNodeExpirationDate, dataToTransfer.ExpirationDate);
+					xWriter.WriteElementString(Constants.XmlNodeActivationDate, dataToTransfer.ActivationDate);
 					xWriter.WriteRaw(BuildAccessLevelsXml(dataToTransfer));
 					// PERSONID identifies the person to change. The other fields replace the
 					// server's current values, including with empty strings when fields are blank.
-					xWriter.WriteElementString("PERSONID", dataToTransfer.S2RecordId);
+					xWriter.WriteElementString(Constants.XmlNodeS2RecordId, dataToTransfer.S2RecordId);
 
 					xWriter.WriteEndElement();
 					xWriter.Close();
@@ -816,8 +815,8 @@ namespace Dalladex.S2Connector
 				{
 					if (xWriter == null) { return String.Empty; }
 
-					xWriter.WriteStartElement("PARAMS");
-					xWriter.WriteElementString("PERSONID", dataToTransfer.S2RecordId);
+					xWriter.WriteStartElement(Constants.XmlNodeParams);
+					xWriter.WriteElementString(Constants.XmlNodeS2RecordId, dataToTransfer.S2RecordId);
 					xWriter.WriteEndElement();
 					xWriter.Close();
 
@@ -849,8 +848,8 @@ namespace Dalladex.S2Connector
 				{
 					if (xWriter == null) { return String.Empty; }
 
-					xWriter.WriteStartElement("PARAMS");
-					xWriter.WriteElementString("PERSONID", dataToTransfer.S2RecordId);
+					xWriter.WriteStartElement(Constants.XmlNodeParams);
+					xWriter.WriteElementString(Constants.XmlNodeS2RecordId, dataToTransfer.S2RecordId);
 					xWriter.WriteEndElement();
 					xWriter.Close();
 
@@ -881,20 +880,20 @@ namespace Dalladex.S2Connector
 				using (XmlWriter xWriter = XmlWriter.Create(stringWriter, xwSettings))
 				{
 					if (xWriter == null) { return String.Empty; }
-					xWriter.WriteStartElement("PARAMS");
+					xWriter.WriteStartElement(Constants.XmlNodeParams);
 
-					xWriter.WriteElementString("PERSONID", dataToTransfer.S2RecordId);
+					xWriter.WriteElementString(Constants.XmlNodeS2RecordId, dataToTransfer.S2RecordId);
 					// ENCODEDNUM and HOTSTAMP are sent only when they have a value, but PERSONID
 					// and CARDFORMAT are always written, even when empty.
 					if (!String.IsNullOrEmpty(dataToTransfer.EncodedCardNumber))
 					{
-						xWriter.WriteElementString("ENCODEDNUM", dataToTransfer.EncodedCardNumber);
+						xWriter.WriteElementString(Constants.XmlNodeEncodedCardNumber, dataToTransfer.EncodedCardNumber);
 					}
 					if (!String.IsNullOrEmpty(dataToTransfer.CardId))
 					{
-						xWriter.WriteElementString("HOTSTAMP", dataToTransfer.CardId);
+						xWriter.WriteElementString(Constants.XmlNodeCardId, dataToTransfer.CardId);
 					}
-					xWriter.WriteElementString("CARDFORMAT", dataToTransfer.S2CardFormat);
+					xWriter.WriteElementString(Constants.XmlNodeCardFormat, dataToTransfer.S2CardFormat);
 
 					xWriter.WriteEndElement();
 					xWriter.Close();
@@ -926,26 +925,25 @@ namespace Dalladex.S2Connector
 				{
 					if (xWriter == null) { return String.Empty; }
 
-					xWriter.WriteStartElement("PARAMS");
+					xWriter.WriteStartElement(Constants.XmlNodeParams);
 
-					xWriter.WriteElementString("PERSONID", dataToTransfer.S2RecordId);
+					xWriter.WriteElementString(Constants.XmlNodeS2RecordId, dataToTransfer.S2RecordId);
 					// Uses the same identifying fields as AddCredential, so the server can find
 					// the credential by the same values that created it.
 					if (!String.IsNullOrEmpty(dataToTransfer.EncodedCardNumber))
 					{
-						xWriter.WriteElementString("ENCODEDNUM", dataToTransfer.EncodedCardNumber);
+						xWriter.WriteElementString(Constants.XmlNodeEncodedCardNumber, dataToTransfer.EncodedCardNumber);
 					}
 					if (!String.IsNullOrEmpty(dataToTransfer.CardId))
 					{
-						xWriter.WriteElementString("HOTSTAMP", dataToTransfer.CardId);
+						xWriter.WriteElementString(Constants.XmlNodeCardId, dataToTransfer.CardId);
 					}
-					xWriter.WriteElementString("CARDFORMAT", dataToTransfer.S2CardFormat);
+					xWriter.WriteElementString(Constants.XmlNodeCardFormat, dataToTransfer.S2CardFormat);
 
 					xWriter.WriteEndElement();
 					xWriter.Close();
 
-					string myData = stringWriter.ToString();
-					return myData;
+					return stringWriter.ToString();
 				} // end using
 			} // end using
 		}
@@ -967,10 +965,10 @@ namespace Dalladex.S2Connector
 				using (XmlWriter xWriter = XmlWriter.Create(stringWriter, xwSettings))
 				{
 					if (xWriter == null) { return String.Empty; }
-					xWriter.WriteStartElement("PARAMS");
+					xWriter.WriteStartElement(Constants.XmlNodeParams);
 					// Access levels are requested without their keys, so the list holds names
 					// only.
-					xWriter.WriteElementString("WANTKEY", "False");
+					xWriter.WriteElementString(Constants.XmlNodeWantKey, "False");
 					xWriter.WriteEndElement();
 					xWriter.Close();
 
@@ -1000,9 +998,9 @@ namespace Dalladex.S2Connector
 				using (XmlWriter xWriter = XmlWriter.Create(stringWriter, xwSettings))
 				{
 					if (xWriter == null) { return String.Empty; }
-					xWriter.WriteStartElement("ACCESSLEVELS");
+					xWriter.WriteStartElement(Constants.XmlNodeAccessLevels);
 					// Exactly one access level is sent per visitor.
-					xWriter.WriteElementString("ACCESSLEVEL", dataToTransfer.S2AccessLevel);
+					xWriter.WriteElementString(Constants.XmlNodeAccessLevel, dataToTransfer.S2AccessLevel);
 					xWriter.WriteEndElement();
 					xWriter.Close();
 
@@ -1025,17 +1023,15 @@ namespace Dalladex.S2Connector
 			if (responseXml == null || String.IsNullOrEmpty(nodeName)) { return null; }
 
 			// Get the response node
-			XmlNode serverNode = responseXml.SelectSingleNode("NETBOX");
+			XmlNode serverNode = responseXml.SelectSingleNode(Constants.XmlNodeNetbox);
 			if (serverNode == null) { return null; }
 
 			// Get the response node
-			XmlNode responseNode = serverNode.SelectSingleNode("RESPONSE");
+			XmlNode responseNode = serverNode.SelectSingleNode(Constants.XmlNodeResponse);
 			if (responseNode == null) { return null; }
 
 			// Get the node
-			XmlNode detailsNode = responseNode.SelectSingleNode(nodeName);
-
-			return detailsNode;
+			return responseNode.SelectSingleNode(nodeName);
 		}
 
 		/// <summary>
@@ -1047,14 +1043,12 @@ namespace Dalladex.S2Connector
 		private XmlNode GetDetailsNode(XmlDocument responseXml, string nodeName)
 		{
 			// Get the node
-			XmlNode detailsNode = GetInnerResponseNode(responseXml, "DETAILS");
+			XmlNode detailsNode = GetInnerResponseNode(responseXml, Constants.XmlNodeDetails);
 			if (detailsNode == null) { return null; }
 
 			// DETAILS content is always read under NETBOX/RESPONSE/DETAILS. A null result means
 			// that path or the named child is missing.
-			XmlNode commandNode = detailsNode.SelectSingleNode(nodeName);
-
-			return commandNode;
+			return detailsNode.SelectSingleNode(nodeName);
 		}
 
 		/// <summary>
@@ -1070,13 +1064,13 @@ namespace Dalladex.S2Connector
 			try
 			{
 				// Get the command code data.
-				string commandResult = GetInnerResponseNode(responseXml, "CODE").InnerText;
+				string commandResult = GetInnerResponseNode(responseXml, Constants.XmlNodeCode).InnerText;
 
 				// Check if the command succeeded.
-				if (String.Equals("SUCCESS", commandResult, StringComparison.OrdinalIgnoreCase)) { return true; }
+				if (String.Equals(Constants.XmlResponseSuccess, commandResult, StringComparison.OrdinalIgnoreCase)) { return true; }
 
 				// Get the error message.
-				string errMsg = responseXml.SelectSingleNode("ERRMSG").InnerText;
+				string errMsg = responseXml.SelectSingleNode(Constants.XmlNodeErrorMessage).InnerText;
 				// Any server error text is stored on the shared command result here. A later step
 				// can overwrite it, as AddVisitor and ModifyVisitor do with
 				// GetErrorMessageFromResponse.
@@ -1103,7 +1097,7 @@ namespace Dalladex.S2Connector
 			if (responseXml == null) { return string.Empty; }
 
 			// Get the node
-			XmlNode errMsgNode = GetDetailsNode(responseXml, "ERRMSG");
+			XmlNode errMsgNode = GetDetailsNode(responseXml, Constants.XmlNodeErrorMessage);
 
 			// A missing error node gives an empty message, not null.
 			return errMsgNode == null ? string.Empty : errMsgNode.InnerText;
@@ -1113,7 +1107,7 @@ namespace Dalladex.S2Connector
         /// Accepts certificates that pass the platform's chain and host name verification.
         /// </summary>
         /// <returns>True if no SSL policy errors were reported; otherwise false.</returns>
-        public static bool AcceptAllCertificatePolicy(object sender, X509Certificate certificate, X509Chain chain,
+        public static bool AcceptValidCertificatePolicy(object sender, X509Certificate certificate, X509Chain chain,
             System.Net.Security.SslPolicyErrors sslPolicyErrors)
         {
             // Returns true only when the platform reported no policy errors, so a certificate with

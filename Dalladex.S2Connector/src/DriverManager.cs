@@ -213,16 +213,12 @@ namespace Dalladex.S2Connector
 
         public List<string> GetS2AccessLevels()
         {
-            List<string> accessLevels = _s2Driver.GetS2AccessLevels();
-
-            return accessLevels;
+            return _s2Driver.GetS2AccessLevels();
         }
 
         public List<string> GetS2CardFormats()
         {
-            List<string> cardFormats = _s2Driver.GetS2CardFormats();
-
-            return cardFormats;
+            return _s2Driver.GetS2CardFormats();
         }
 
         public void WriteAccessManagerSettingsToLobbyTrackTmpFile(string fileName)
@@ -281,13 +277,14 @@ namespace Dalladex.S2Connector
             if (_logger == null)
                 _logger = new Logger();
 
-            ((FileLog)_logger.GetLogger()).FileName = Constants.FilenameS2Log;
+            var fileLog = (FileLog)_logger.GetLogger();
+            fileLog.FileName = Constants.FilenameS2Log;
             // The log file goes to the user's temp directory, not beside the assembly.
-            ((FileLog)_logger.GetLogger()).FileLocation = Path.GetTempPath();
+            fileLog.FileLocation = Path.GetTempPath();
 
             // With no logger setting the logger keeps its defaults.
             if (!string.IsNullOrEmpty(settings))
-                ((FileLog)_logger.GetLogger()).Configure(settings);
+                fileLog.Configure(settings);
         }
 
         /// <summary>

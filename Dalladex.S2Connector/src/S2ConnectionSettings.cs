@@ -23,8 +23,7 @@ namespace Dalladex.S2Connector
 
         public string GenerateWebAddress()
         {
-            var webAddress = "http://" + IpAddress + ":" + Port + "/goforms/nbapi";
-            return webAddress;
+            return "http://" + IpAddress + ":" + Port + "/goforms/nbapi";
         }
 
         public override void Assign(S2ConnectionSettings s2Connectionsettings)
