@@ -145,9 +145,9 @@ namespace Dalladex.BrivoConnector
             // so no empty or partial struct is sent.
             try
             {
-                this.BrivoId.IdType = "brivo_id";
+                this.BrivoId.IdType = Constants.XmlParamBrivoId;
                 this.BrivoId.IdValue = brivoId;
-                this.LobbyTrackId.IdType = "external_id";
+                this.LobbyTrackId.IdType = Constants.XmlParamExternalId;
                 this.LobbyTrackId.IdValue = dataToTransfer.LobbyTrackRecordId;
                 this.FirstName = dataToTransfer.FirstName;
                 this.LastName = dataToTransfer.LastName;
@@ -159,15 +159,14 @@ namespace Dalladex.BrivoConnector
 
                 // The group is read from the shared connection settings on each call, and it
                 // replaces any groups read earlier. Exactly one group is ever sent.
-                string group;                
-                group = DriverManager.Instance.BrivoConnSettings.BrivoGroup.Id;
-                var brivoGroup = new BrivoStructId("brivo_id", group);
+                string group = DriverManager.Instance.BrivoConnSettings.BrivoGroup.Id;
+                var brivoGroup = new BrivoStructId(Constants.XmlParamBrivoId, group);
                 this.GroupIds.Clear();
                 this.GroupIds.Add(brivoGroup);
 
                 // CardId is replaced on each call, and an empty cardId leaves card_id out of the
                 // struct.
-                this.CardId = new BrivoStructId("brivo_id", cardId);
+                this.CardId = new BrivoStructId(Constants.XmlParamBrivoId, cardId);
 
                 xmlRpcStructure = this.BuildXmlRpcStructure();
             }
@@ -228,25 +227,25 @@ namespace Dalladex.BrivoConnector
             {
                 // Each field is overwritten in order. When a key is missing or holds another type,
                 // the exception returns false, and fields already assigned keep their new values.
-                var tempStruct = (XmlRpcStruct)responseStruct["brivo_id"];
+                var tempStruct = (XmlRpcStruct)responseStruct[Constants.XmlParamBrivoId];
                 this.BrivoId.ReadFromXmlRpcStructure(tempStruct);
 
-                tempStruct = (XmlRpcStruct)responseStruct["card_id"];
+                tempStruct = (XmlRpcStruct)responseStruct[Constants.XmlParamCardId];
                 this.CardId.ReadFromXmlRpcStructure(tempStruct);
 
-                this.FirstName = (string)responseStruct["first_name"];
-                this.LastName = (string)responseStruct["last_name"];
-                this.Pin = (string)responseStruct["pin"];
+                this.FirstName = (string)responseStruct[Constants.XmlParamFirstName];
+                this.LastName = (string)responseStruct[Constants.XmlParamLastName];
+                this.Pin = (string)responseStruct[Constants.XmlParamPin];
                 // The service's "enabled" and "expires" values are stored as text in StartDate and
                 // EndDate, formatted by ToString in the current culture. A missing key, as the
                 // builder leaves out for no date, gives null.
-                this.StartDate = responseStruct["enabled"]?.ToString();
-                this.EndDate = responseStruct["expires"]?.ToString();
+                this.StartDate = responseStruct[Constants.XmlParamEnabledDate]?.ToString();
+                this.EndDate = responseStruct[Constants.XmlParamExpiresDate]?.ToString();
 
                 // Each list is cleared before it is read, so a failed read can leave it empty or
                 // partly filled.
                 this.CardIds.Clear();
-                object responseArray = responseStruct["card_ids"];
+                object responseArray = responseStruct[Constants.XmlParamCardIds];
                 var responseObjectArray = (object[])responseArray;
                 for (int index = 0; index < responseObjectArray.Count(); index++)
                 {
@@ -257,7 +256,7 @@ namespace Dalladex.BrivoConnector
                 }
 
                 this.GroupIds.Clear();
-                responseArray = responseStruct["group_ids"];
+                responseArray = responseStruct[Constants.XmlParamGroupIds];
                 responseObjectArray = (object[])responseArray;
                 for (int index = 0; index < responseObjectArray.Count(); index++)
                 {
@@ -268,7 +267,7 @@ namespace Dalladex.BrivoConnector
                 }
 
                 this.CustomFields.Clear();
-                responseArray = responseStruct["custom_fields"];
+                responseArray = responseStruct[Constants.XmlParamCustomFields];
                 responseObjectArray = (object[])responseArray;
                 for (int index = 0; index < responseObjectArray.Count(); index++)
                 {
@@ -316,17 +315,17 @@ namespace Dalladex.BrivoConnector
                 // applies to external_id below.
                 if (!string.IsNullOrEmpty(this.BrivoId.IdValue))
                 {
-                    xmlRpcStructure["brivo_id"] = this.BrivoId.BuildXmlRpcStructure();
+                    xmlRpcStructure[Constants.XmlParamBrivoId] = this.BrivoId.BuildXmlRpcStructure();
                 }
 
                 if (!string.IsNullOrEmpty(this.LobbyTrackId.IdValue))
                 {
-                    xmlRpcStructure["external_id"] = this.LobbyTrackId.BuildXmlRpcStructure();
+                    xmlRpcStructure[Constants.XmlParamExternalId] = this.LobbyTrackId.BuildXmlRpcStructure();
                 }
 
-                xmlRpcStructure["first_name"] = this.FirstName;
-                xmlRpcStructure["last_name"] = this.LastName;
-                xmlRpcStructure["pin"] = this.Pin;
+                xmlRpcStructure[Constants.XmlParamFirstName] = this.FirstName;
+                xmlRpcStructure[Constants.XmlParamLastName] = this.LastName;
+                xmlRpcStructure[Constants.XmlParamPin] = this.Pin;
                 
                 // When StartDate is empty this stays at DateTime.MinValue, so the expiry check
                 // below uses the branch that does not compare against it.
@@ -346,7 +345,7 @@ namespace Dalladex.BrivoConnector
 
                     // Converting to UTC, formatting with the current culture and parsing again
                     // drops sub-second precision and leaves a DateTime whose Kind is Unspecified.
-                    xmlRpcStructure["enabled"] = DateTime.Parse(tmpStartDate.ToUniversalTime().ToString());
+                    xmlRpcStructure[Constants.XmlParamEnabledDate] = DateTime.Parse(tmpStartDate.ToUniversalTime().ToString());
                 }
 
                 DateTime tmpExpireDate;
@@ -362,11 +361,11 @@ namespace Dalladex.BrivoConnector
                         // and the expiry is sent. An expiry before a future start is dropped.
                         if (!string.IsNullOrEmpty(this.StartDate) && tmpExpireDate >= tmpStartDate)
                         {
-                            xmlRpcStructure["expires"] = DateTime.Parse(tmpExpireDate.ToUniversalTime().ToString());
+                            xmlRpcStructure[Constants.XmlParamExpiresDate] = DateTime.Parse(tmpExpireDate.ToUniversalTime().ToString());
                         }
                         else if (string.IsNullOrEmpty(this.StartDate))
                         {
-                            xmlRpcStructure["expires"] = DateTime.Parse(tmpExpireDate.ToUniversalTime().ToString());
+                            xmlRpcStructure[Constants.XmlParamExpiresDate] = DateTime.Parse(tmpExpireDate.ToUniversalTime().ToString());
                         }
                     }
                 }
@@ -375,7 +374,7 @@ namespace Dalladex.BrivoConnector
                 // filled CardIds, the single card is no longer sent.
                 if (this.CardIds.Count < 1 && !string.IsNullOrEmpty(this.CardId.IdValue))
                 {
-                    xmlRpcStructure["card_id"] = this.CardId.BuildXmlRpcStructure();
+                    xmlRpcStructure[Constants.XmlParamCardId] = this.CardId.BuildXmlRpcStructure();
                 }
                 
                 // The group_ids and custom_fields keys appear only when their list has at least
@@ -391,7 +390,7 @@ namespace Dalladex.BrivoConnector
                             groupIdsArray[index] = this.GroupIds[index].BuildXmlRpcStructure();
                         }
 
-                        xmlRpcStructure["group_ids"] = groupIdsArray;
+                        xmlRpcStructure[Constants.XmlParamGroupIds] = groupIdsArray;
                     }
                 }
 
@@ -406,7 +405,7 @@ namespace Dalladex.BrivoConnector
                             customFieldsArray[index] = this.CustomFields[index].BuildXmlRpcStructure();
                         }
 
-                        xmlRpcStructure["custom_fields"] = customFieldsArray;
+                        xmlRpcStructure[Constants.XmlParamCustomFields] = customFieldsArray;
                     }
                 }
             }
@@ -493,21 +492,21 @@ namespace Dalladex.BrivoConnector
         /// <summary>
         ///     The assign.
         /// </summary>
-        /// <param name="mp">
-        ///     The mp.
+        /// <param name="mappings">
+        ///     The mappings to copy from.
         /// </param>
-        public void Assign(BrivoGroupFieldMappings mp)
+        public void Assign(BrivoGroupFieldMappings mappings)
         {
             // Passing null clears every field to empty rather than leaving the previous values.
-            if (mp != null)
+            if (mappings != null)
             {
-                this.LobbyTrackRecordId = mp.LobbyTrackRecordId;
-                this.CardNumber = mp.CardNumber;
-                this.FirstName = mp.FirstName;
-                this.LastName = mp.LastName;
-                this.StartDate = mp.StartDate;
-                this.EndDate = mp.EndDate;
-                this.Pin = mp.Pin;
+                this.LobbyTrackRecordId = mappings.LobbyTrackRecordId;
+                this.CardNumber = mappings.CardNumber;
+                this.FirstName = mappings.FirstName;
+                this.LastName = mappings.LastName;
+                this.StartDate = mappings.StartDate;
+                this.EndDate = mappings.EndDate;
+                this.Pin = mappings.Pin;
             }
             else
             {
@@ -606,18 +605,18 @@ namespace Dalladex.BrivoConnector
         /// <summary>
         ///     The assign.
         /// </summary>
-        /// <param name="cf">
+        /// <param name="connectionSettings">
         ///     The configuration data to clone from.
         /// </param>
-        public void Assign(BrivoConnectionSettings cf)
+        public void Assign(BrivoConnectionSettings connectionSettings)
         {
             // A null argument throws here.
-            this.Username = cf.Username;
-            this.Password = cf.Password;
-            this.AccountId = cf.AccountId;
+            this.Username = connectionSettings.Username;
+            this.Password = connectionSettings.Password;
+            this.AccountId = connectionSettings.AccountId;
             // This copies the reference, not the group, so later changes to the group through
             // either settings object show in both.
-            this.BrivoGroup = cf.BrivoGroup;
+            this.BrivoGroup = connectionSettings.BrivoGroup;
         }
 
         #endregion

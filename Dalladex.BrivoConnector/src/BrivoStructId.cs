@@ -20,17 +20,17 @@ namespace Dalladex.BrivoConnector
             IdValue = value;
         }
 
-        [XmlRpcMember("type")]
+        [XmlRpcMember(Constants.XmlParamType)]
         public string IdType { get; set; }
 
-        [XmlRpcMember("value")]
+        [XmlRpcMember(Constants.XmlParamValue)]
         public string IdValue { get; set; }
 
         public XmlRpcStruct BuildXmlRpcStructure()
         {
             var theStruct = new XmlRpcStruct();
-            theStruct["type"] = IdType;
-            theStruct["value"] = IdValue;
+            theStruct[Constants.XmlParamType] = IdType;
+            theStruct[Constants.XmlParamValue] = IdValue;
             return theStruct;
         }
 
@@ -41,8 +41,8 @@ namespace Dalladex.BrivoConnector
 
             // A missing member or one that is not a string throws here rather than returning
             // false.
-            IdType = (string) theStruct["type"];
-            IdValue = (string) theStruct["value"];
+            IdType = (string) theStruct[Constants.XmlParamType];
+            IdValue = (string) theStruct[Constants.XmlParamValue];
             return true;
         }
     }

@@ -175,8 +175,8 @@ namespace Dalladex.BrivoConnector
                     return;
 
                 // Stops here when the card is already held by a user or missing, leaving the
-                // result code set to CardIdNotInPool.
-                if (IsBrivoCardIdAssigned(visitorData.CardNumber))
+                // result code set to BadgeIdInUse.
+                if (IsBrivoCardIdNotInPool(visitorData.CardNumber))
                     return;
 
                 //define the rpc call to send
@@ -311,11 +311,11 @@ namespace Dalladex.BrivoConnector
         }
 
         //Cards which have ben created but not assigned yet
-        private bool IsBrivoCardIdAssigned(string cardValue)
+        private bool IsBrivoCardIdNotInPool(string cardValue)
         {
-            bool cardNotAssigned = false;
+            bool cardNotInPool = false;
 
-            GetLogger.RecordMessage("IsBrivoCardIdAssigned: Start ", LogBase.MessageType.Debug);
+            GetLogger.RecordMessage("IsBrivoCardIdNotInPool: Start ", LogBase.MessageType.Debug);
 
             try
             {
@@ -341,25 +341,25 @@ namespace Dalladex.BrivoConnector
                                                                                                 ()
                                                                                         }));
 
-                // The name is inverted: this returns true when no unassigned card with this value
-                // exists, so CreateUser stops only when the card is not free in the pool.
-                cardNotAssigned = (brivoIds.Count < 1);
-                if (cardNotAssigned)
+                // True when no unassigned card with this value exists, so CreateUser stops only
+                // when the card is not free in the pool.
+                cardNotInPool = (brivoIds.Count < 1);
+                if (cardNotInPool)
                 {
                     DriverManager.Instance.CommandResult.ResultCode =
                         CommandResultCodes.BadgeIdInUse;
-                    GetLogger.RecordMessage("IsBrivoCardIdAssigned: End ", LogBase.MessageType.Debug);
+                    GetLogger.RecordMessage("IsBrivoCardIdNotInPool: End ", LogBase.MessageType.Debug);
                 }
             }
             catch (Exception ex)
             {
-                GetLogger.RecordMessage("IsBrivoCardIdAssigned ", LogBase.MessageType.Error);
+                GetLogger.RecordMessage("IsBrivoCardIdNotInPool ", LogBase.MessageType.Error);
                 GetLogger.RecordMessage(ex, LogBase.MessageType.Error);
             }
 
-            GetLogger.RecordMessage("IsBrivoCardIdAssigned: End ", LogBase.MessageType.Debug);
+            GetLogger.RecordMessage("IsBrivoCardIdNotInPool: End ", LogBase.MessageType.Debug);
 
-            return cardNotAssigned;
+            return cardNotInPool;
         }
 
         #endregion //end Card Data Requests
@@ -431,10 +431,10 @@ namespace Dalladex.BrivoConnector
             {
                 //parse the xml response
                 StringReader sr = new StringReader(responseXml);
-                XmlRpcSerializer res = new XmlRpcSerializer();
+                XmlRpcSerializer serializer = new XmlRpcSerializer();
 
                 //Id methods are return a different result type
-                XmlRpcResponse objResponse = res.DeserializeResponse(sr, null);
+                XmlRpcResponse objResponse = serializer.DeserializeResponse(sr, null);
                 // List methods return an array of id structs rather than a status string; any
                 // other shape throws and yields an empty list.
                 object[] objResponseValues = (object[]) objResponse.retVal;
@@ -460,17 +460,13 @@ namespace Dalladex.BrivoConnector
         private static object[] GetRpcXmlRequestArgArray()
         {
             // The list-accounts call takes one empty array argument.
-            object[] nullValue = new object[0];
-            object[] emptyArray = {nullValue};
-            return emptyArray;
+            return new object[] { new object[0] };
         }
 
         private static object[] GetRpcXmlRequestArgArray(object firstArg)
         {
-            object[] nullValue = new object[0];
             // A single argument is followed by an empty array as the second parameter.
-            object[] emptyArray = {firstArg, nullValue};
-            return emptyArray;
+            return new object[] { firstArg, new object[0] };
         }
 
         private static object[] GetRpcXmlRequestArgArray(object firstArg, object secondArg)
@@ -482,7 +478,7 @@ namespace Dalladex.BrivoConnector
         }
 
         /// <summary>
-        /// Criteria go as one array in the second slot, so two criteria in IsBrivoCardIdAssigned
+        /// Criteria go as one array in the second slot, so two criteria in IsBrivoCardIdNotInPool
         /// are combined in one query.
         /// </summary>
         private static object[] GetRpcXmlRequestArgArray(object firstArg, object[] secondArgs)
@@ -653,9 +649,9 @@ namespace Dalladex.BrivoConnector
             {
                 //parse the xml response
                 StringReader sr = new StringReader(responseXml);
-                XmlRpcSerializer res = new XmlRpcSerializer();
+                XmlRpcSerializer serializer = new XmlRpcSerializer();
 
-                rpcResponse = res.DeserializeResponse(sr, typeof (XmlRpcStruct));
+                rpcResponse = serializer.DeserializeResponse(sr, typeof (XmlRpcStruct));
             }
             catch (Exception ex)
             {
@@ -687,15 +683,15 @@ namespace Dalladex.BrivoConnector
 
             //parse the xml response
             StringReader sr = new StringReader(responseXml);
-            XmlRpcSerializer res = new XmlRpcSerializer();
+            XmlRpcSerializer serializer = new XmlRpcSerializer();
 
             try
             {
-                XmlRpcResponse objResponse = res.DeserializeResponse(sr, null);
+                XmlRpcResponse objResponse = serializer.DeserializeResponse(sr, null);
                 string objResponseValue = (string) objResponse.retVal;
 
                 // The reply is a plain string; only "success", in any case, counts as success.
-                status = (objResponseValue.ToLower() == "success");
+                status = (objResponseValue.ToLower() == Constants.XmlRequestSuccess);
             }
             catch (XmlRpcFaultException xmlRpcFaultException)
             {

@@ -135,7 +135,7 @@ namespace Dalladex.BrivoConnector
         /// </summary>
         public string GetResultXml()
         {
-            string xrslt;
+            string resultXml;
             Stream outstream = new MemoryStream();
             using (XmlTextWriter xmlWriter = new XmlTextWriter(outstream, Encoding.UTF8))
             {
@@ -148,11 +148,11 @@ namespace Dalladex.BrivoConnector
                 outstream.Position = 0;
                 using (StreamReader sr = new StreamReader(outstream))
                 {
-                    xrslt = sr.ReadToEnd();
+                    resultXml = sr.ReadToEnd();
                 }
                 xmlWriter.Close();
             }
-            return xrslt;
+            return resultXml;
         }
 
         /// <summary>
@@ -344,32 +344,30 @@ namespace Dalladex.BrivoConnector
                 _logger = new Logger();
             }
 
-            ((FileLog)_logger.GetLogger()).FileName = "caldafen.log";
-            ((FileLog)_logger.GetLogger()).FileLocation = System.IO.Path.GetTempPath();
+            var fileLog = (FileLog)_logger.GetLogger();
+            fileLog.FileName = Constants.FilenameBrivoconLog;
+            fileLog.FileLocation = System.IO.Path.GetTempPath();
         }
 
         private void ConfigureLogger(string settings)
         {
             // I,D,W,E
-            int index = settings.IndexOf('I');
-            if (-1 != index)
+            var fileLog = (FileLog)_logger.GetLogger();
+            if (-1 != settings.IndexOf('I'))
             {
-                ((FileLog)_logger.GetLogger()).IsInfoEnabled = true;
+                fileLog.IsInfoEnabled = true;
             }
-            index = settings.IndexOf('D');
-            if (-1 != index)
+            if (-1 != settings.IndexOf('D'))
             {
-                ((FileLog)_logger.GetLogger()).IsDebugEnabled = true;
+                fileLog.IsDebugEnabled = true;
             }
-            index = settings.IndexOf('W');
-            if (-1 != index)
+            if (-1 != settings.IndexOf('W'))
             {
-                ((FileLog)_logger.GetLogger()).IsWarnEnabled = true;
+                fileLog.IsWarnEnabled = true;
             }
-            index = settings.IndexOf('E');
-            if (-1 != index)
+            if (-1 != settings.IndexOf('E'))
             {
-                ((FileLog)_logger.GetLogger()).IsErrorEnabled = true;
+                fileLog.IsErrorEnabled = true;
             }
             // This is logged at Debug, so it appears only when D is in the setting.
             GetLogger.RecordMessage("Start brivoconnector: " + SystemUtils.AssemblyDirectory(), LogBase.MessageType.Debug);
@@ -446,10 +444,10 @@ namespace Dalladex.BrivoConnector
                 xmlDoc.Load(reader);
                 // The field list is cleared and refilled only when a cardsourcename element
                 // exists. Otherwise the previous values are kept.
-                XmlNode op = xmlDoc.SelectSingleNode("/cardsourceproperties/cardsourcename");
-                if (op != null)
+                XmlNode cardSourceName = xmlDoc.SelectSingleNode("/cardsourceproperties/cardsourcename");
+                if (cardSourceName != null)
                 {
-                    CardSourceName = op.InnerText;
+                    CardSourceName = cardSourceName.InnerText;
                     CardSourceDatabaseFields.Clear();
                     XmlNodeList nodes = xmlDoc.SelectNodes("/cardsourceproperties/databasecolumn");
                     if (nodes != null)
@@ -515,15 +513,15 @@ namespace Dalladex.BrivoConnector
         {
             var settingsXml = new XmlDocument();
             settingsXml.XmlResolver = null;
-            settingsXml.Load(SystemUtils.AssemblyDirectory() + "\\brivo-config.xml");
+            settingsXml.Load(SystemUtils.AssemblyDirectory() + "\\" + Constants.FilenameBrivoconXml);
             XmlElement root = settingsXml.DocumentElement;
             if (root == null)
                 return;
             // The file must contain a loggersetting element, since the result is dereferenced
             // without a null check. An empty value leaves every level at its default.
-            XmlNode op3 = root.SelectSingleNode("/connector/settings/loggersetting");
-            if (op3.InnerText.Length > 0)
-                ConfigureLogger(op3.InnerText);
+            XmlNode loggerSetting = root.SelectSingleNode("/connector/settings/loggersetting");
+            if (loggerSetting.InnerText.Length > 0)
+                ConfigureLogger(loggerSetting.InnerText);
 
             // Optional: the web service's scheme, host and port, e.g. "http://127.0.0.1:8612".
             XmlNode webService = root.SelectSingleNode("/connector/settings/webservice");
@@ -560,12 +558,12 @@ namespace Dalladex.BrivoConnector
                     BrivoConnSettings.Username = connection.SelectSingleNode("username").InnerText;
                     BrivoConnSettings.Password = connection.SelectSingleNode("password").InnerText;
                     BrivoConnSettings.AccountId = connection.SelectSingleNode("accountid").InnerText;
-                    var group2 = connection.SelectSingleNode("group");
-                    if (group2 != null)
+                    var brivoGroup = connection.SelectSingleNode("group");
+                    if (brivoGroup != null)
                     {
                         // BrivoGroup must already be created by BrivoConnectionSettings.
-                        BrivoConnSettings.BrivoGroup.Id = group2.SelectSingleNode("id").InnerText;
-                        BrivoConnSettings.BrivoGroup.Name = group2.SelectSingleNode("name").InnerText;
+                        BrivoConnSettings.BrivoGroup.Id = brivoGroup.SelectSingleNode("id").InnerText;
+                        BrivoConnSettings.BrivoGroup.Name = brivoGroup.SelectSingleNode("name").InnerText;
                     }
                 }
             }

@@ -23,15 +23,15 @@ namespace Dalladex.BrivoConnector
 
         public XmlRpcStruct BuildXmlRpcStructure()
         {
-            var criteria = new XmlRpcStruct { { "keyword", Keyword }, { "operator", Operator } };
+            var criteria = new XmlRpcStruct { { Constants.XmlParamKeyword, Keyword }, { Constants.XmlParamLogicalOperator, Operator } };
             // When an id struct is set, it is sent as the value and Value is ignored.
             if (CompareIdStruct != null)
             {
-                criteria.Add("value", CompareIdStruct.BuildXmlRpcStructure());
+                criteria.Add(Constants.XmlParamValue, CompareIdStruct.BuildXmlRpcStructure());
             }
             else
             {
-                criteria.Add("value", Value);
+                criteria.Add(Constants.XmlParamValue, Value);
             }
             return criteria;
         }

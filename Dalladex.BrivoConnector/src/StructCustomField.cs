@@ -20,8 +20,8 @@ namespace Dalladex.BrivoConnector
         {
             var customFieldStruct = new XmlRpcStruct
                 {
-                    {"id", Id.BuildXmlRpcStructure()},
-                    {"value", Value}
+                    {Constants.XmlParamId, Id.BuildXmlRpcStructure()},
+                    {Constants.XmlParamValue, Value}
                 };
             return customFieldStruct;
         }
@@ -33,8 +33,8 @@ namespace Dalladex.BrivoConnector
             if (theStruct == null)
                 return false;
 
-            Id.ReadFromXmlRpcStructure((XmlRpcStruct) theStruct["id"]);
-            Value = (string) theStruct["value"];
+            Id.ReadFromXmlRpcStructure((XmlRpcStruct) theStruct[Constants.XmlParamId]);
+            Value = (string) theStruct[Constants.XmlParamValue];
 
             return true;
         }

@@ -21,9 +21,9 @@ namespace Dalladex.BrivoConnector
         public XmlRpcStruct BuildXmlRpcStructure()
         {
             var theStruct = new XmlRpcStruct();
-            theStruct["name"] = Name;
-            theStruct["brivo_id"] = BrivoId.BuildXmlRpcStructure();
-            theStruct["member_count"] = MemberCount;
+            theStruct[Constants.XmlParamName] = Name;
+            theStruct[Constants.XmlParamBrivoId] = BrivoId.BuildXmlRpcStructure();
+            theStruct[Constants.XmlParamMemberCount] = MemberCount;
             return theStruct;
         }
 
@@ -32,10 +32,10 @@ namespace Dalladex.BrivoConnector
             if (theStruct == null)
                 return false;
 
-            Name = (string) theStruct["name"];
-            BrivoId.ReadFromXmlRpcStructure((XmlRpcStruct) theStruct["brivo_id"]);
+            Name = (string) theStruct[Constants.XmlParamName];
+            BrivoId.ReadFromXmlRpcStructure((XmlRpcStruct) theStruct[Constants.XmlParamBrivoId]);
             // The unboxing cast throws if "member_count" is missing or not an int.
-            MemberCount = (int) theStruct["member_count"];
+            MemberCount = (int) theStruct[Constants.XmlParamMemberCount];
             return true;
         }
     }
