@@ -1,7 +1,7 @@
 namespace Dalladex.DsxConnector
 {
     /// <summary>
-    /// Constinats (Reserved words)
+    /// Constants (Reserved words)
     /// </summary>
     class Constants
     {
@@ -46,7 +46,7 @@ namespace Dalladex.DsxConnector
         public const string DsxFieldCompany = "F Company";
         public const string DsxFieldVisitor = "F Visitor";
         public const string DsxFieldUdfNum = "F UdfNum";
-        public const string DsxfieldUdfText = "F UdfText";
+        public const string DsxFieldUdfText = "F UdfText";
         public const string DsxFieldCardCode = "F Code";
         public const string DsxFieldCardNum = "F CardNum";
         public const string DsxFieldPin = "F PIN";

@@ -56,7 +56,7 @@ namespace Dalladex.DsxConnector
                         break;
 
                     case AcsCommands.GetBadgeIdColumnName:
-                        GetBadgeIDColumnName();
+                        GetBadgeIdColumnName();
                         break;
                     
                 }
@@ -72,15 +72,15 @@ namespace Dalladex.DsxConnector
         /// <summary>
         /// This method is used to get the badge column name
         /// </summary>
-        private static void GetBadgeIDColumnName()
+        private static void GetBadgeIdColumnName()
         {
             try
             {
-                var settings = DriverManager.Instance.Settings.FieldMappings;
+                var fieldMappings = DriverManager.Instance.Settings.FieldMappings;
                 DriverManager.Instance.CommandResult.ResultCode = CommandResultCodes.Success;
                 // The result text carries the configured column name for the badge code, not a
                 // badge value.
-                DriverManager.Instance.CommandResult.ResultText = settings.CardCode;
+                DriverManager.Instance.CommandResult.ResultText = fieldMappings.CardCode;
             }
             catch (Exception)
             {
@@ -284,19 +284,18 @@ namespace Dalladex.DsxConnector
             {
                 return null;
             }
-            string namesRow = "T Names" + System.Environment.NewLine;
+            string namesRow = Constants.DsxTableNames + System.Environment.NewLine;
             namesRow += "F FName ^" + FieldValue(dataToTransfer.FirstName) + "^^^" + System.Environment.NewLine;
             namesRow += "F LName ^" + FieldValue(dataToTransfer.LastName) + "^^^" + System.Environment.NewLine;
             if (deleteAcsData)
             {
-                namesRow += "D" + System.Environment.NewLine;
+                namesRow += Constants.DsxTableCommandDelete + System.Environment.NewLine;
             }
             else
             {
                 namesRow += "F Company ^" + FieldValue(dataToTransfer.Company) + "^^^" + System.Environment.NewLine;
-                // Only an explicit true gives 1; false and null both give 0.
-                namesRow += "F Visitor ^" + (dataToTransfer.IsVisitor == true ? 1 : 0) + "^^^" + System.Environment.NewLine;
-                namesRow += "W" + System.Environment.NewLine;
+                namesRow += "F Visitor ^" + (dataToTransfer.IsVisitor ? 1 : 0) + "^^^" + System.Environment.NewLine;
+                namesRow += Constants.DsxTableCommandWrite + System.Environment.NewLine;
             }
             return namesRow;
         }
@@ -307,16 +306,16 @@ namespace Dalladex.DsxConnector
             {
                 return null;
             }
-            string udfRow = "T UDF" + System.Environment.NewLine;
+            string udfRow = Constants.DsxTableUdf + System.Environment.NewLine;
             udfRow += "F UdfNum ^" + FieldValue(dataToTransfer.DsxUniqueIdUdf) + "^^^" + System.Environment.NewLine;
             udfRow += "F UdfText ^" + FieldValue(dataToTransfer.UniqueId) + "^^^" + System.Environment.NewLine;
             if (deleteAcsData)
             {
-                udfRow += "D" + System.Environment.NewLine;
+                udfRow += Constants.DsxTableCommandDelete + System.Environment.NewLine;
             }
             else
             {
-                udfRow += "W" + System.Environment.NewLine;
+                udfRow += Constants.DsxTableCommandWrite + System.Environment.NewLine;
             }
             return udfRow;
         }
@@ -328,11 +327,11 @@ namespace Dalladex.DsxConnector
                 return null;
             }
 
-            string cardsRow = "T Cards" + System.Environment.NewLine;
+            string cardsRow = Constants.DsxTableCards + System.Environment.NewLine;
             cardsRow += "F Code ^" + FieldValue(dataToTransfer.CardCode) + "^^^" + System.Environment.NewLine;
             if (deleteAcsData)
             {
-                cardsRow += "D" + System.Environment.NewLine;
+                cardsRow += Constants.DsxTableCommandDelete + System.Environment.NewLine;
             }
             else
             {
@@ -341,7 +340,7 @@ namespace Dalladex.DsxConnector
                 cardsRow += "F StopDate ^" + FieldValue(dataToTransfer.EndDate) + "^^^" + System.Environment.NewLine;
                 cardsRow += "F CardNum ^" + FieldValue(dataToTransfer.CardNumber) + "^^^" + System.Environment.NewLine;
                 cardsRow += "F AddAcl ^" + FieldValue(dataToTransfer.DsxAccessLevel) + "^^^" + System.Environment.NewLine;
-                cardsRow += "W" + System.Environment.NewLine;
+                cardsRow += Constants.DsxTableCommandWrite + System.Environment.NewLine;
             }
             return cardsRow;
         }
@@ -403,11 +402,11 @@ namespace Dalladex.DsxConnector
                 streamWriter.Close();
 
                 // generate a unique file name
-                string DsxImportName = GenerateImportFilePath(importFileFolder);
+                string dsxImportName = GenerateImportFilePath(importFileFolder);
 
                 // File.Move throws if the target already exists, so a number taken between
                 // scanning and moving ends in a failed write rather than an overwrite.
-                File.Move(filename, DsxImportName);
+                File.Move(filename, dsxImportName);
             }
             catch (System.Exception exception)
             {
@@ -429,7 +428,7 @@ namespace Dalladex.DsxConnector
             {
                 // The pattern matches the literal "^Imp" prefix; the caret is an ordinary file
                 // name character here, not a wildcard.
-                string[] arrFiles = Directory.GetFiles(importFileFolder, "^Imp*.txt");
+                string[] arrFiles = Directory.GetFiles(importFileFolder, Constants.ImportFileNamePrefix + "*.txt");
 
                 int lastFileNumber = arrFiles.Length;   // default to this if something goes wrong
                 // Starts at the count of matching files, so a folder holding only unparseable
@@ -446,7 +445,7 @@ namespace Dalladex.DsxConnector
 
                     // Removing the prefix leaves only the numeric part, so "^Imp12" parses as 12
                     // while names like "^ImpOld" fail TryParse and are ignored.
-                    fileName = fileName.Replace("^Imp", "");
+                    fileName = fileName.Replace(Constants.ImportFileNamePrefix, "");
 
                     int fileNameNumber;
                     if (Int32.TryParse(fileName, out fileNameNumber))
@@ -456,7 +455,7 @@ namespace Dalladex.DsxConnector
                 }
                 // create path for the new file number
                 lastFileNumber++;
-                saveFilePath = importFileFolder + @"\^Imp" + lastFileNumber + ".txt";  // looking for format "c:\DSXinterface\^Imp1.txt"
+                saveFilePath = importFileFolder + @"\" + Constants.ImportFileNamePrefix + lastFileNumber + ".txt";  // looking for format "c:\DSXinterface\^Imp1.txt"
             }
             catch (Exception)
             {

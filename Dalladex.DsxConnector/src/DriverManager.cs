@@ -220,12 +220,12 @@ namespace Dalladex.DsxConnector
 
 			// The cast assumes the logger hands back a FileLog. Any other type throws here, which
 			// fails the first Instance access.
-			var logBase = (FileLog)_logger.GetLogger();
-			logBase.FileName = "gardelor.log";
-			logBase.FileLocation = Path.GetTempPath();
+			var fileLog = (FileLog)_logger.GetLogger();
+			fileLog.FileName = Constants.FilenameDsxLog;
+			fileLog.FileLocation = Path.GetTempPath();
 
 			if (!String.IsNullOrEmpty(settings))
-				logBase.Configure(settings);
+				fileLog.Configure(settings);
 		}
 
 		/// <summary>
@@ -314,7 +314,7 @@ namespace Dalladex.DsxConnector
 		private void ReadSettingsFromConnectorConfigFile()
 		{
 			var doc = new XmlDocument { XmlResolver = null };
-			doc.Load(SystemUtils.AssemblyDirectory() + @"\dsx-config.xml");
+			doc.Load(SystemUtils.AssemblyDirectory() + @"\" + Constants.FilenameDsxXml);
 			XmlElement root = doc.DocumentElement;
 			if (root == null) return;
 

@@ -169,7 +169,7 @@ namespace Dalladex.DsxConnector.Views
         /// </summary>
         private DsxFieldMappings ReadDebugDataFromUI()
         {
-            var fieldMappings = new DsxFieldMappings
+            return new DsxFieldMappings
                                    {
                                        IsVisitor = chkIsVisitor.IsChecked.Value,
                                        DsxLocation = txtLocationNum.Text.Trim(),
@@ -185,8 +185,6 @@ namespace Dalladex.DsxConnector.Views
                                        EndDate = txtEndDate.Text,
                                        Pin = txtPIN.Text
                                    };
-
-            return fieldMappings;
         }
 
 
