@@ -62,10 +62,10 @@ namespace Dalladex.FaceDetect
         {
             // These values are only meaningful after a successful DetectFace. The method returns
             // true even when no face was found.
-            left = Convert.ToInt32(_detectedFace.Left);
-            top = Convert.ToInt32(_detectedFace.Top);
-            width = Convert.ToInt32(_detectedFace.Width);
-            height = Convert.ToInt32(_detectedFace.Height);
+            left = _detectedFace.Left;
+            top = _detectedFace.Top;
+            width = _detectedFace.Width;
+            height = _detectedFace.Height;
             return true;
         }
 
@@ -101,9 +101,9 @@ namespace Dalladex.FaceDetect
 
             if (downSample)
             {
-                // A factor of 0.0 is the Auto marker (AutoSelectDownSample), not a scale. Passing
-                // it to Resize would give an empty image.
-                if (downSampleFactor == 0.0)
+                // AutoSelectDownSample (0.0) is the Auto marker, not a scale. Passing it to Resize
+                // would give an empty image.
+                if (downSampleFactor == AutoSelectDownSample)
                 {
                     // Auto-select the downsampling ratio
                     if (Math.Max(grayscale.Width, grayscale.Height) > 500)
