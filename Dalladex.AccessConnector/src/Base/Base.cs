@@ -78,23 +78,19 @@ namespace Dalladex.AccessConnector.Base
                 // Each letter switches one level on and none switches a level off, so calling
                 // Configure again only widens logging. Matching is case-sensitive, and Fatal can
                 // only be enabled through IsFatalEnabled.
-                int index = settings.IndexOf('I');
-                if (index != -1)
+                if (settings.IndexOf('I') != -1)
                 {
                     IsInfoEnabled = true;
                 }
-                index = settings.IndexOf('D');
-                if (index != -1)
+                if (settings.IndexOf('D') != -1)
                 {
                     IsDebugEnabled = true;
                 }
-                index = settings.IndexOf('W');
-                if (index != -1)
+                if (settings.IndexOf('W') != -1)
                 {
                     IsWarnEnabled = true;
                 }
-                index = settings.IndexOf('E');
-                if (index != -1)
+                if (settings.IndexOf('E') != -1)
                 {
                     IsErrorEnabled = true;
                 }
