@@ -240,11 +240,11 @@ namespace Dalladex.DsxConnector
 				{
 					using (var reader = XmlReader.Create(settingsStream))
 					{
-						var doc1 = new XmlDocument();
-						doc1.Load(reader);
+						var doc = new XmlDocument();
+						doc.Load(reader);
 						// When there is no root settings element, node is null and it is handed to
 						// ReadXmlNode as is.
-						XmlNode node = doc1.SelectSingleNode("/settings");
+						XmlNode node = doc.SelectSingleNode("/settings");
 						Settings.ReadXmlNode(node);
 
 						reader.Close();

@@ -424,7 +424,7 @@ namespace Dalladex.S2Connector
             GetLogger.RecordMessage("DeleteVisitor: Start ", LogBase.MessageType.Debug);
 
 			// SET the XML connection.
-			var xRequest = new XmlDocument();
+			var xResponse = new XmlDocument();
 
 			// Copy data
 			var dataToDelete = new S2FieldMappings();
@@ -432,8 +432,8 @@ namespace Dalladex.S2Connector
 			// passed to the request builders.
 			dataToDelete.Assign(s2FieldMappings);
 
-			SendXml(BuildXmlRequest(S2Commands.DeleteCredential, dataToDelete), ref xRequest);
-			SendXml(BuildXmlRequest(S2Commands.DeleteVisitor, dataToDelete), ref xRequest);
+			SendXml(BuildXmlRequest(S2Commands.DeleteCredential, dataToDelete), ref xResponse);
+			SendXml(BuildXmlRequest(S2Commands.DeleteVisitor, dataToDelete), ref xResponse);
 
 			// The outcome of both delete requests is ignored. The result is always Success and the
 			// card-number column is blanked, and the record id column keeps whatever
