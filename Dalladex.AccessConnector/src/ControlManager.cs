@@ -156,17 +156,7 @@ namespace Dalladex.AccessConnector
             fileLog.FileLocation = tempPath;
 
             
-			if (logSettings.IndexOf('I') != -1)
-				fileLog.IsInfoEnabled = true;
-
-			if (logSettings.IndexOf('D') != -1)
-				fileLog.IsDebugEnabled = true;
-
-			if (logSettings.IndexOf('W') != -1)
-				fileLog.IsWarnEnabled = true;
-
-			if (logSettings.IndexOf('E') != -1)
-				fileLog.IsErrorEnabled = true;
+			fileLog.Configure(logSettings);
 
             GetLogger.RecordMessage("Start connector: " + tempPath, LogBase.MessageType.Info);
         }

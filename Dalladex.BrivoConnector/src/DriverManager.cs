@@ -352,23 +352,7 @@ namespace Dalladex.BrivoConnector
         private void ConfigureLogger(string settings)
         {
             // I,D,W,E
-            var fileLog = (FileLog)_logger.GetLogger();
-            if (-1 != settings.IndexOf('I'))
-            {
-                fileLog.IsInfoEnabled = true;
-            }
-            if (-1 != settings.IndexOf('D'))
-            {
-                fileLog.IsDebugEnabled = true;
-            }
-            if (-1 != settings.IndexOf('W'))
-            {
-                fileLog.IsWarnEnabled = true;
-            }
-            if (-1 != settings.IndexOf('E'))
-            {
-                fileLog.IsErrorEnabled = true;
-            }
+            ((FileLog)_logger.GetLogger()).Configure(settings);
             // This is logged at Debug, so it appears only when D is in the setting.
             GetLogger.RecordMessage("Start brivoconnector: " + SystemUtils.AssemblyDirectory(), LogBase.MessageType.Debug);
         }
